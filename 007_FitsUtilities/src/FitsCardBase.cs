@@ -1,4 +1,3 @@
-using LANVENO;
 using nom.tam.fits;
 using System;
 

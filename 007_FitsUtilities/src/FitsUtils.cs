@@ -161,7 +161,7 @@ namespace FitsUtilities
 			{
 				int width = image.GetLength(0);
 				int height = image.GetLength(1);
-				ushort[,] fitsImage = new ushort[width, height];
+				ushort[,] fitsImage = new ushort[height, width];
 				// Transpose the image
 				for (int y = 0; y < height; ++y)
 				{
@@ -201,7 +201,7 @@ namespace FitsUtilities
 			{
 				int width = image.GetLength(0);
 				int height = image.GetLength(1);
-				Int16[,] fitsImage = new Int16[width, height];
+				Int16[,] fitsImage = new Int16[height, width];
 				// Transpose the image
 				for (int y = 0; y < height; ++y)
 				{

@@ -188,7 +188,7 @@ namespace Kepler.Test.ConsoleApplication
             _deviceInfo = _devicesInfo[0];
             // Open fills _dev through ref. A negative result or a handle of zero or below is both
             // treated as no camera.
-            var result = WrapperPro.Open(ref _dev, ref _deviceInfo);
+            var result = WrapperPro.Open(out _dev, ref _deviceInfo);
             if (result < 0 || _dev <= 0)
             {
                 Console.WriteLine("No Kepler connected...");
@@ -251,19 +251,19 @@ namespace Kepler.Test.ConsoleApplication
         private static void GetDevices()
         {
             // GET LIST
-            var res = WrapperPro.GetCameraList(ref _devicesInfo);
+            var res = WrapperPro.GetCameraList(out _devicesInfo);
             CheckResult(res, "GetCameraList");
         }
 
         private static void GetCapabilities()
         {
-            var result = WrapperPro.GetCaps(_dev, ref _caps);
+            var result = WrapperPro.GetCaps(_dev, out _caps);
             CheckResult(result, "GetCapabilities");
 
             LogMessage("GetCapabilities", "DeviceType = " + _caps.DeviceType);
             LogMessage("GetCapabilities", "MetaDataSize = " + _caps.MetaDataSize);
-            LogMessage("GetCapabilities", "LDRGain = " + _caps.LDRGain);
-            LogMessage("GetCapabilities", "HDRGain = " + _caps.HDRGain);
+            LogMessage("GetCapabilities", "LDRGain = " + _caps.LowGain);
+            LogMessage("GetCapabilities", "HDRGain = " + _caps.HighGain);
             LogMessage("GetCapabilities", "GlobalGain = " + _caps.GlobalGain);
             LogMessage("GetCapabilities", "MaxPixelImageWidth = " + _caps.MaxPixelImageWidth);
             LogMessage("GetCapabilities", "MaxPixelImageHeight = " + _caps.MaxPixelImageHeight);
@@ -291,7 +291,7 @@ namespace Kepler.Test.ConsoleApplication
                 SENSEMODE mode = default(SENSEMODE);
                 for (uint idx = 0; idx < count; idx++)
                 {
-                    result = WrapperPro.GetMode(_dev, idx, ref mode);
+                    result = WrapperPro.GetMode(_dev, idx, out mode);
                     CheckResult(result, "GetMode: mode = " + mode.Name);
                     Console.WriteLine(String.Format("GetModes mode: '{0}', {1}", mode.Name, mode.Index));
                 }
@@ -313,14 +313,14 @@ namespace Kepler.Test.ConsoleApplication
             {
                 // Both indices are kept in fields. The overload below asks for each index again on
                 // its own.
-                var result = WrapperPro.GetGainIndex(_dev, GainTable.GT_LDR, out _ldrGainIndex);
+                var result = WrapperPro.GetGainIndex(_dev, GainTable.LDR, out _ldrGainIndex);
                 CheckResult(result, String.Format("GetGainIndex, # = {0}", _ldrGainIndex));
 
-                result = WrapperPro.GetGainIndex(_dev, GainTable.GT_HDR, out _hdrGainIndex);
+                result = WrapperPro.GetGainIndex(_dev, GainTable.HDR, out _hdrGainIndex);
                 CheckResult(result, String.Format("GetGainIndex, # = {0}", _hdrGainIndex));
 
-                GetGainTable(_dev, GainTable.GT_LDR);
-                GetGainTable(_dev, GainTable.GT_HDR);
+                GetGainTable(_dev, GainTable.LDR);
+                GetGainTable(_dev, GainTable.HDR);
             }
             catch (Exception ex)
             {
@@ -375,46 +375,5 @@ namespace Kepler.Test.ConsoleApplication
         }
 
         #endregion
-
-        // NESTED TYPES
-        private class SensorGain
-        {
-        #region Fields
-
-            private readonly string _name;
-
-        #endregion
-
-        #region Constructors and Destructors
-
-            public SensorGain(int index, uint gain)
-            {
-                Index = index;
-                // Converts thousandths to a factor: 2500 gives 2.5 and 1234 gives 1.234.
-                Gain = gain / (double) 1000;
-                // The name keeps at most three decimals and drops trailing zeros, so 2.5 prints as
-                // "2.5" rather than "2.500".
-                this._name = Gain.ToString("0.###");
-            }
-
-        #endregion
-
-        #region Public Properties
-
-            public int Index { get; }
-
-            public double Gain { get; }
-
-        #endregion
-
-        #region Public Methods and Operators
-
-            public override string ToString()
-            {
-                return this._name;
-            }
-
-        #endregion
-        }
     }
 }

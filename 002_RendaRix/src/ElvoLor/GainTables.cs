@@ -490,44 +490,44 @@ namespace ElvoLor
             LowGainValue = GetGainValueFromIndex(LowGainTable, 5);
             HighGainValue = GetGainValueFromIndex(HighGainTable, 37);
         }
+    }
+
+    /// <summary>
+    /// The Gain setter keeps Name in step as a three-decimal string in the current culture,
+    /// e.g. 18.6916 → "18.692". Name can still be set on its own, and then differs from Gain
+    /// until Gain is next set.
+    /// </summary>
+    public class SensorGain
+    {
+        public const double GAIN_SCALE_FACTOR = 1000.0;
+
+        public int Index { get; }
+        public int DacIndex { get; }
+
+        private double _gain;
+        public double Gain { get { return _gain; } set { _gain = value; Name = _gain.ToString("0.000"); } }
+        public string Name { get; set; }
+
+        public SensorGain(int index, double gain, int dacIndex)
+        {
+            Index = index;
+            DacIndex = dacIndex;
+            Gain = gain;
+        }
 
         /// <summary>
-        /// The Gain setter keeps Name in step as a three-decimal string in the current culture,
-        /// e.g. 18.6916 → "18.692". Name can still be set on its own, and then differs from Gain
-        /// until Gain is next set.
+        /// Takes the gain in thousandths, so 1000U gives Gain 1.0 and Name "1.000".
         /// </summary>
-        public class SensorGain
+        public SensorGain(int index, uint gain, int dacIndex = 0)
         {
-            public const double GAIN_SCALE_FACTOR = 1000.0;
+            Index = index;
+            DacIndex = dacIndex;
+            Gain = gain / GAIN_SCALE_FACTOR;
+        }
 
-            public int Index { get; }
-            public int DacIndex { get; }
-
-            private double _gain;
-            public double Gain { get { return _gain; } set { _gain = value; Name = _gain.ToString("0.000"); } }
-            public string Name { get; set; }
-
-            public SensorGain(int index, double gain, int dacIndex)
-            {
-                Index = index;
-                DacIndex = dacIndex;
-                Gain = gain;
-            }
-
-            /// <summary>
-            /// Takes the gain in thousandths, so 1000U gives Gain 1.0 and Name "1.000".
-            /// </summary>
-            public SensorGain(int index, uint gain, int dacIndex)
-            {
-                Index = index;
-                DacIndex = dacIndex;
-                Gain = gain / GAIN_SCALE_FACTOR;
-            }
-
-            public override string ToString()
-            {
-                return Name;
-            }
+        public override string ToString()
+        {
+            return Name;
         }
     }
 }

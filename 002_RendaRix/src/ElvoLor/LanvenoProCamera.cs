@@ -10,7 +10,7 @@ using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
 using log4net.Repository.Hierarchy;
-using RendaRix.Logger;
+using static RendaRix.Logger;
 
 namespace ElvoLor
 {

@@ -35,15 +35,16 @@ namespace ElvoLor
         }
 
         /// <summary>
-        /// The scratch buffer is cleared first so bytes beyond size are zero. With offset 0,
-        /// reading 2 bytes for ToInt32 gives zeros in the high bytes after the reversal.
+        /// The scratch buffer is cleared first, so the offset bytes in front of the value and the
+        /// bytes beyond it are zero; reversing offset + size bytes puts the big-endian value in the
+        /// low bytes, e.g. 3 bytes read with offset 1 for ToInt32.
         /// </summary>
         private byte[] GetData(byte[] array, int offset, int size)
         {
             Array.Clear(array, 0, array.Length);
             Array.Copy(Data, CurrentIndex, array, offset, size);
             CurrentIndex += size;
-            return CheckEndian(array, size);
+            return CheckEndian(array, offset + size);
         }
 
         public byte ToByte() => Data[CurrentIndex++];

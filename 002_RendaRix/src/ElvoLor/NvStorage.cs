@@ -311,7 +311,7 @@ namespace ElvoLor
 
             // The reader wraps this header buffer only. The ReadNVStorage call below fills it in
             // place, and the reader sees those bytes.
-            var reader = new NvData(data);
+            var reader = new MetaData(data);
             RestoringMergeSettings = true;
             try
             {
@@ -377,7 +377,7 @@ namespace ElvoLor
         {
             var data = new byte[NVSTORAGE_VERSION_2_HEADER_LENGTH];
 
-            var reader = new NvData(data);
+            var reader = new MetaData(data);
             RestoringMergeSettings = true;
             try
             {
@@ -581,7 +581,7 @@ namespace ElvoLor
         /// </summary>
         private void ParseNVStorage(byte[] data)
         {
-            var reader = new NvData(data);
+            var reader = new MetaData(data);
             MagicNumber = reader.ToInt32(0, MAGIC_NUMBER_SIZE);
             NVLength = reader.ToUInt16(0, NVSTORAGE_LENGTH_SIZE);
             NVVersion = reader.ToUInt16(0, NVSTORAGE_VERSION_SIZE);
@@ -614,7 +614,7 @@ namespace ElvoLor
         /// reader or supplies a value for versions that do not store it. A null threshold delegate
         /// gives 0.
         /// </summary>
-        static MergeLineOffsetClass ReadMergeLineOffset(NvData reader, Func<int> thresholdIndex,
+        static MergeLineOffsetClass ReadMergeLineOffset(MetaData reader, Func<int> thresholdIndex,
                                                         Func<double> gain, Func<uint> blackHigh, Func<uint> blackLow) => new MergeLineOffsetClass
         {
             HighLowThreshold = thresholdIndex?.Invoke() ?? 0,
@@ -631,7 +631,7 @@ namespace ElvoLor
             LineOffset3 = reader.ToInt16(0, SLOPE_OFFSET_SIZE)
         };
 
-        private void ParseNVStorageHeader(NvData reader, Func<int> thresholdIndex,
+        private void ParseNVStorageHeader(MetaData reader, Func<int> thresholdIndex,
                                           Func<double> gain, Func<uint> blackHigh, Func<uint> blackLow)
         {
 
@@ -675,7 +675,7 @@ namespace ElvoLor
         /// Version 1 stores no threshold, per-line gain ratio or black levels. The current
         /// NVGainRatio, set from the header just before, and the current black levels fill them in.
         /// </summary>
-        private void ParseNVStorageVersion1(NvData reader) => ParseNVStorageHeader(reader,
+        private void ParseNVStorageVersion1(MetaData reader) => ParseNVStorageHeader(reader,
                                                            null,
                                                            () => NVGainRatio,
                                                            () => BlackLevelHigh,
@@ -684,7 +684,7 @@ namespace ElvoLor
         /// <summary>
         /// Version 2 adds a per-line gain ratio.
         /// </summary>
-        private void ParseNVStorageVersion2(NvData reader) => ParseNVStorageHeader(reader,
+        private void ParseNVStorageVersion2(MetaData reader) => ParseNVStorageHeader(reader,
                                                            null,
                                                            () => (double)reader.ToUInt32(0, GAIN_RATIO_SIZE) / NVGAIN_RATIO_DIVISOR,
                                                            () => BlackLevelHigh,
@@ -693,7 +693,7 @@ namespace ElvoLor
         /// <summary>
         /// Version 3 adds per-line black levels.
         /// </summary>
-        private void ParseNVStorageVersion3(NvData reader) => ParseNVStorageHeader(reader,
+        private void ParseNVStorageVersion3(MetaData reader) => ParseNVStorageHeader(reader,
                                                            null,
                                                            () => (double)reader.ToUInt32(0, GAIN_RATIO_SIZE) / NVGAIN_RATIO_DIVISOR,
                                                            () => reader.ToUInt16(0, BLACK_LEVEL_SIZE),
@@ -702,7 +702,7 @@ namespace ElvoLor
         /// <summary>
         /// Version 4 adds the high/low threshold at the start of each line.
         /// </summary>
-        private void ParseNVStorageVersion4(NvData reader) => ParseNVStorageHeader(reader,
+        private void ParseNVStorageVersion4(MetaData reader) => ParseNVStorageHeader(reader,
                                                            () => reader.ToInt16(0, HIGH_LOW_THRESHOLD_INDEX_SIZE),
                                                            () => (double)reader.ToUInt32(0, GAIN_RATIO_SIZE) / NVGAIN_RATIO_DIVISOR,
                                                            () => reader.ToUInt16(0, BLACK_LEVEL_SIZE),

@@ -276,4 +276,41 @@ namespace ElvoLor
         [MarshalAs(UnmanagedType.U4)] public uint uiValue;
     }
 
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct FPRODEVICEINFO
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string cFriendlyName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string cSerialNo;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 1024)] public string cDevicePath;
+        public FProConnection eConnType;
+        public uint uiVendorId;
+        public uint uiProdId;
+        public FProUSBSpeed USBSpeed;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct SENSEMODE
+    {
+        public uint Index;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Name;
+
+        public SENSEMODE(uint index, string name)
+        {
+            Index = index;
+            Name = name;
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct GainValue
+    {
+        public uint Value;
+        public uint DeviceIndex;
+
+        public GainValue(uint value, uint deviceIndex)
+        {
+            Value = value;
+            DeviceIndex = deviceIndex;
+        }
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ElvoLor;
-using RendaRix.Interface;
 
 namespace RendaRix.Lib
 {

@@ -1,0 +1,44 @@
+using ElvoLor;
+using Xunit;
+
+public class FrameTests
+{
+    // Two 12-bit pixels packed in three bytes, rows alternating low gain and high gain in HDR.
+    [Fact]
+    public void UnpacksPackedRowsIntoTheLowAndHighGainPlanes()
+    {
+        var raw = new byte[] { 0, 0, 0xAB, 0xC1, 0x23, 0xFF, 0xF0, 0x01 };
+        var low = new ushort[2];
+        var high = new ushort[2];
+        WrapperPro.UnpackVideoFrame(2, raw, low, high, 2, 1, true);
+        Assert.Equal(new ushort[] { 0xABC, 0x123 }, low);
+        Assert.Equal(new ushort[] { 0xFFF, 0x001 }, high);
+    }
+
+    [Fact]
+    public void MergeRebuildsSaturatedHighGainPixelsFromLowGain()
+    {
+        ushort[] final = { 10, 20, 30000 };
+        ushort[] high = { 100, 4095, 4095 };
+        WrapperPro.MergeFrames(final, high, 3, 1, 4000, 16.0, 5.0);
+        Assert.Equal(new ushort[] { 100, 325, 65535 }, final);
+    }
+
+    [Fact]
+    public void MergeFitsTheGainRatioFromPixelsBelowTheThreshold()
+    {
+        var low = new ushort[100];
+        var high = new ushort[100];
+        for (var i = 0; i < 100; i++)
+        {
+            low[i] = (ushort)(10 + i * 4);
+            high[i] = (ushort)(3 * low[i] + 12);
+        }
+        high[99] = 4095;
+        var fit = WrapperPro.MergeFrames(low, high, 10, 10, 4000);
+        Assert.Equal(3.0, fit[0], 6);
+        Assert.Equal(12.0, fit[1], 6);
+        Assert.Equal(3 * (10 + 99 * 4) + 12, low[99]);
+        Assert.Equal(high[0], low[0]);
+    }
+}
