@@ -30,7 +30,7 @@ namespace LANVENO.Server.Contracts
             }
         }
 
-        public LanvenoLogLevel LogLevel { get; set; } = LanvenoLogLevel.Info;
+        public LanvenoLogLevel LogLevel { get; set; } = LanvenoLogLevel.Information;
         private string _logStart = string.Empty;
         protected abstract string LogName { get; }
 
@@ -61,7 +61,7 @@ namespace LANVENO.Server.Contracts
         {
             // Logged first, because the logger is disabled and released below and would drop the
             // message.
-            LogMessage("disposing", nameof(Dispose), LanvenoLogLevel.Info);
+            LogMessage("disposing", nameof(Dispose), LanvenoLogLevel.Information);
 
             try
             {
@@ -108,7 +108,7 @@ namespace LANVENO.Server.Contracts
             _logStart = string.Empty;
         }
 
-        public void LogMessage(string message, [CallerMemberName] string funcName = "", LanvenoLogLevel level = LanvenoLogLevel.Info)
+        public void LogMessage(string message, [CallerMemberName] string funcName = "", LanvenoLogLevel level = LanvenoLogLevel.Information)
         {
             // A message is dropped when LogLevel is greater than its level. Trace output is
             // further gated by IsLogEnabled.

@@ -20,11 +20,11 @@ namespace LANVENO.Server.Contracts
         public bool ServerCommand { get; set; }
         protected abstract AscomDriver AscomDriver { get; }
         public ASCOM.Utilities.TraceLogger LogFile => _log;
-        public LanvenoLogLevel LogLevel { get; set; } = LanvenoLogLevel.Info;
+        public LanvenoLogLevel LogLevel { get; set; } = LanvenoLogLevel.Information;
         /// <summary>
-        /// True only when LogLevel is Trace or higher.
+        /// True only when LogLevel lets Verbose messages through, as LogMessage gates them.
         /// </summary>
-        public bool IsTraceEnabled => LogLevel >= LanvenoLogLevel.Trace;
+        public bool IsTraceEnabled => LogLevel <= LanvenoLogLevel.Verbose;
         public virtual bool IsLogEnabled
         {
             get
@@ -108,7 +108,7 @@ namespace LANVENO.Server.Contracts
 
         public virtual void Dispose()
         {
-            LogMessage("disposing", nameof(Dispose), LanvenoLogLevel.Info);
+            LogMessage("disposing", nameof(Dispose), LanvenoLogLevel.Information);
 
             try
             {
@@ -149,7 +149,7 @@ namespace LANVENO.Server.Contracts
             _logStart = string.Empty;
         }
 
-        public void LogMessage(string message, [System.Runtime.CompilerServices.CallerMemberName] string funcName = "", LanvenoLogLevel level = LanvenoLogLevel.Info)
+        public void LogMessage(string message, [System.Runtime.CompilerServices.CallerMemberName] string funcName = "", LanvenoLogLevel level = LanvenoLogLevel.Information)
         {
             if (LogLevel > level) return;
             _log?.LogMessage(funcName, message);

@@ -13,7 +13,7 @@ namespace LANVENO.Server.Contracts
 		/// <summary>
 		/// Built once per process. It contains only interface properties that carry
 		/// StorePropertyAttribute and have a public property of the same name on
-		/// LanvenoProProfileData.
+		/// LanvenoProProfile.
 		/// </summary>
 		private static readonly StorePropertyAttribute[] _properties = ExtractProfileProperties(typeof(ILanvenoProProfile));
 		/// <summary>
@@ -21,9 +21,9 @@ namespace LANVENO.Server.Contracts
 		/// </summary>
 		private const string DeviceType = "Camera";
 
-		public static LanvenoProProfileData ReadProfile(string driverId = LanvenoServerConstants.KeplerDriverId)
+		public static LanvenoProProfile ReadProfile(string driverId = LanvenoServerConstants.KeplerDriverId)
 		{
-			var profileData = new LanvenoProProfileData();
+			var profileData = new LanvenoProProfile();
 			try
 			{
 				using (var profile = new Profile(true) { DeviceType = DeviceType })
@@ -43,7 +43,7 @@ namespace LANVENO.Server.Contracts
 								? Enum.Parse(profileType, value, true)
 								: Convert.ChangeType(value, profileType, CultureInfo.InvariantCulture);
 							// A value that fails to convert is skipped, and that property keeps
-							// its LanvenoProProfileData default.
+							// its LanvenoProProfile default.
 							prop.PropertyInfo.SetValue(profileData, converted, null);
 						}
 						catch
@@ -156,7 +156,7 @@ namespace LANVENO.Server.Contracts
 								value = Path.Combine(new[] { rootFolderPath }.Concat(parts.Skip(1)).ToArray());
 							}
 						}
-						var propertyInfo = typeof(LanvenoProProfileData).GetProperty(prop.Name, BindingFlags.Instance | BindingFlags.Public);
+						var propertyInfo = typeof(LanvenoProProfile).GetProperty(prop.Name, BindingFlags.Instance | BindingFlags.Public);
 						if (propertyInfo != null)
 						{
 							// A new attribute carries the expanded default together with the

@@ -29,7 +29,7 @@ namespace ASCOM.LANVENO {
         void LogMessage(
             string message, 
             [CallerMemberName] string funcName = "",
-            LanvenoLogLevel level = LanvenoLogLevel.Info
+            LanvenoLogLevel level = LanvenoLogLevel.Information
             );
         void LogError(
             Exception ex, 

@@ -94,7 +94,7 @@ namespace ASCOM.LANVENO
 
         private void LogMessage(string message, [CallerMemberName] string function = "")
         {
-            _log?.Invoke(message, function, LanvenoLogLevel.MostMessages);
+            _log?.Invoke(message, function, LanvenoLogLevel.Debug);
         }
     }
 }

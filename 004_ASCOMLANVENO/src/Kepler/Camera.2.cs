@@ -218,7 +218,7 @@ namespace ASCOM.LANVENO.Kepler
             FrameExposureDelay = 0;
             _postDummyPixels = 0;
             FramePassChannel = FinalDataType.Merged;
-            MergeCoefficientsType = MergeCoefficientsType.Default;
+            MergeCoefficientsType = MergeCoefficientsType.UseNvData;
             IsAutoForceTraining = true;
             AutoForceRangeTemperature = 5;
             StartCamServerOnCameraConnected = true;

@@ -52,7 +52,7 @@ namespace ASCOM.LANVENO.Kepler
                     _cameraStartY = n;
                     _areaUpdated  = true;
                 }
-                LogMessage(ToSetString(_cameraStartY), nameof(StartY), LanvenoLogLevel.All);
+                LogMessage(ToSetString(_cameraStartY), nameof(StartY), LanvenoLogLevel.Verbose);
             }
         }
 
@@ -88,7 +88,7 @@ namespace ASCOM.LANVENO.Kepler
                 // unchanged.
                 if (!_coolerOn)
                 {
-                    LogMessage($"Cooler is OFF, skip SetTemperature = {value}", nameof(SetCCDTemperature), LanvenoLogLevel.Security);
+                    LogMessage($"Cooler is OFF, skip SetTemperature = {value}", nameof(SetCCDTemperature), LanvenoLogLevel.Error);
                     return;
                 }
                 LogMessage(ToRetString(value), nameof(SetCCDTemperature), LanvenoLogLevel.Debug);
@@ -102,7 +102,7 @@ namespace ASCOM.LANVENO.Kepler
                 // it.
                 CheckRange(-60, value, 60, nameof(SetCCDTemperature));
                 CheckResult(WrapperPro.SetTemperature(_dev, value));
-                LogMessage($"SetTemperature = {value}", nameof(SetCCDTemperature), LanvenoLogLevel.All);
+                LogMessage($"SetTemperature = {value}", nameof(SetCCDTemperature), LanvenoLogLevel.Verbose);
 
                 _targetTemperature = value;
             }
@@ -215,7 +215,7 @@ namespace ASCOM.LANVENO.Kepler
             var width  = _cameraNumX;
             var height = _cameraNumY;
 
-            LogMessage($"Sizes: realWidth={width}, realHeight={height}, binWidth={realWidth}, binHeight={realHeight}", nameof(SetExposureParameters), LanvenoLogLevel.All);
+            LogMessage($"Sizes: realWidth={width}, realHeight={height}, binWidth={realWidth}, binHeight={realHeight}", nameof(SetExposureParameters), LanvenoLogLevel.Verbose);
 
             var binChanged = false;
             // Binning is sent to the device only when it differs from the last value applied. A
@@ -246,7 +246,7 @@ namespace ASCOM.LANVENO.Kepler
                 // next call recompute the size.
                 _lastKnownBufferSize = (uint)Math.Max(0, WrapperPro.ComputeFrameSize(_dev));
 
-                LogMessage($"{nameof(WrapperPro.ComputeFrameSize)}( {_cameraStartX}, {_cameraStartY}, {_cameraNumX}, {_cameraNumY}, bin=({_binX}, {_binY}) ) = {_lastKnownBufferSize}", nameof(SetExposureParameters), LanvenoLogLevel.All);
+                LogMessage($"{nameof(WrapperPro.ComputeFrameSize)}( {_cameraStartX}, {_cameraStartY}, {_cameraNumX}, {_cameraNumY}, bin=({_binX}, {_binY}) ) = {_lastKnownBufferSize}", nameof(SetExposureParameters), LanvenoLogLevel.Verbose);
             }
 
             // The raw buffer must exactly match the device frame size, because AcquireSingleFrame
@@ -265,7 +265,7 @@ namespace ASCOM.LANVENO.Kepler
 
         private void SetShutterState(bool isLight)
         {
-            LogMessage($"{nameof(AscomControlsShutter)} = {AscomControlsShutter}", nameof(SetShutterState), LanvenoLogLevel.All);
+            LogMessage($"{nameof(AscomControlsShutter)} = {AscomControlsShutter}", nameof(SetShutterState), LanvenoLogLevel.Verbose);
 
             // The manual shutter state is remembered so FinalizeShutter can restore it after a
             // dark or bias frame.
@@ -279,13 +279,13 @@ namespace ASCOM.LANVENO.Kepler
                 if (!isLight)
                 {
                     OpenShutter(false, true);
-                    LogMessage("BIAS/DARK frame, closing the shutter", nameof(SetShutterState), LanvenoLogLevel.All);
+                    LogMessage("BIAS/DARK frame, closing the shutter", nameof(SetShutterState), LanvenoLogLevel.Verbose);
                 }
                 return;
             }
 
             OpenShutter(_shutterOpen, true);
-            LogMessage($"{nameof(OpenShutter)}({_shutterOpen})", nameof(SetShutterState), LanvenoLogLevel.All);
+            LogMessage($"{nameof(OpenShutter)}({_shutterOpen})", nameof(SetShutterState), LanvenoLogLevel.Verbose);
         }
 
         internal void SetFrameType(double duration, bool isLight)
@@ -316,7 +316,7 @@ namespace ASCOM.LANVENO.Kepler
             CheckCameraX();
             CheckCameraY();
 
-            LogMessage($"StartX={StartX}, StartY={StartY}, NumX={NumX}, NumY={NumY}", nameof(SetImageArea), LanvenoLogLevel.All);
+            LogMessage($"StartX={StartX}, StartY={StartY}, NumX={NumX}, NumY={NumY}", nameof(SetImageArea), LanvenoLogLevel.Verbose);
 
             // The driver stores the window in binned pixels, but the device takes unbinned
             // coordinates. For example, StartY=10 with BinY=2 gives row 20.
@@ -335,7 +335,7 @@ namespace ASCOM.LANVENO.Kepler
             {
                 sz = $@"({_unbinnedAcqAreaX}, {_unbinnedAcqAreaY}, {_unbinnedAcqAreaW}, {_unbinnedAcqAreaH})";
                 CheckResult(() => WrapperPro.SetImageArea(_dev, _unbinnedAcqAreaX, _unbinnedAcqAreaY, _unbinnedAcqAreaW, _unbinnedAcqAreaH), sz);
-                LogMessage($@"{nameof(SetImageArea)} -> " + sz, nameof(SetImageArea), LanvenoLogLevel.All);
+                LogMessage($@"{nameof(SetImageArea)} -> " + sz, nameof(SetImageArea), LanvenoLogLevel.Verbose);
                 return;
             }
 
@@ -374,7 +374,7 @@ namespace ASCOM.LANVENO.Kepler
             // full-width rows.
             sz = $@"(0, {_unbinnedAcqAreaY}, {_ccdWidth}, {_unbinnedAcqAreaH})";
             CheckResult(() => WrapperPro.SetImageArea(_dev, 0, (uint)_unbinnedAcqAreaY, _ccdWidth, _unbinnedAcqAreaH), sz);
-            LogMessage($@"{nameof(SetImageArea)} -> size={sz}, skip: 1st row={_skipFirstRow}", nameof(SetImageArea), LanvenoLogLevel.All);
+            LogMessage($@"{nameof(SetImageArea)} -> size={sz}, skip: 1st row={_skipFirstRow}", nameof(SetImageArea), LanvenoLogLevel.Verbose);
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace ASCOM.LANVENO.Kepler
         /// </summary>
         internal void StartFrameExposure()
         {
-            LogMessage("started", nameof(StartFrameExposure), LanvenoLogLevel.All);
+            LogMessage("started", nameof(StartFrameExposure), LanvenoLogLevel.Verbose);
 
             _imageReady = false;
             _downloadingFrame = false;
@@ -398,7 +398,7 @@ namespace ASCOM.LANVENO.Kepler
                 numFrames = FastReadout ? 0 : numFrames;
             }
 
-            LogMessage(nameof(WrapperPro.CaptureStart), nameof(StartFrameExposure), LanvenoLogLevel.All);
+            LogMessage(nameof(WrapperPro.CaptureStart), nameof(StartFrameExposure), LanvenoLogLevel.Verbose);
             CheckResult(() => WrapperPro.CaptureStart(_dev, numFrames), string.Empty);
 
             _exposureStartTime = DateTime.Now;
@@ -418,7 +418,7 @@ namespace ASCOM.LANVENO.Kepler
                     }
                 }
 
-                LogMessage($@"Done, acquire image time = {sw.ElapsedMilliseconds*MinExposureResolution:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.All);
+                LogMessage($@"Done, acquire image time = {sw.ElapsedMilliseconds*MinExposureResolution:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.Verbose);
                 
                 CheckResult(() => WrapperPro.CaptureStop(_dev), string.Empty);
                 FinalizeShutter();
@@ -432,11 +432,11 @@ namespace ASCOM.LANVENO.Kepler
 
                 UpdateLastExposureDuration();
                 CameraState = CameraStates.cameraDownload;
-                LogMessage($@"Last exposure time = {_lastExposureDuration:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.All);
+                LogMessage($@"Last exposure time = {_lastExposureDuration:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.Verbose);
                 
                 _imageReady = DownloadFrame(numFrames, binWidth, binHeight);
                 
-                LogMessage($@"Frame download time = {_lastExposureDuration:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.All);
+                LogMessage($@"Frame download time = {_lastExposureDuration:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.Verbose);
 
             }, _cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current).ContinueWith(_ =>
             {
@@ -461,7 +461,7 @@ namespace ASCOM.LANVENO.Kepler
 
         public void StartExposure(double duration, bool isLight)
         {
-            LogMessage(($@"Duration {duration}, Light {isLight}"), nameof(StartExposure), LanvenoLogLevel.All);
+            LogMessage(($@"Duration {duration}, Light {isLight}"), nameof(StartExposure), LanvenoLogLevel.Verbose);
 
             SetExposureParameters(duration, isLight);
 
@@ -551,7 +551,7 @@ namespace ASCOM.LANVENO.Kepler
                 if (_currentFrameType == FPRO_FRAME_TYPE.FPRO_BIAS_FRAME || _currentFrameType == FPRO_FRAME_TYPE.FPRO_DARK_FRAME)
                 {
                     OpenShutter(_lastShutterState, true);
-                    LogMessage("Manual shutter restored after BIAS/DARK frame", nameof(FinalizeShutter), LanvenoLogLevel.All);
+                    LogMessage("Manual shutter restored after BIAS/DARK frame", nameof(FinalizeShutter), LanvenoLogLevel.Verbose);
                 }
             }
 
@@ -604,7 +604,7 @@ namespace ASCOM.LANVENO.Kepler
 
             var size = WrapperPro.GetVideoFrame(_dev, _buffer, _lastKnownBufferSize, 0);
 
-            LogMessage($@"{nameof(WrapperPro.GetVideoFrame)}: res={size}, should be {_lastKnownBufferSize}, width={binWidth}, height={binHeight}", nameof(AcquireSingleFrame), LanvenoLogLevel.All);
+            LogMessage($@"{nameof(WrapperPro.GetVideoFrame)}: res={size}, should be {_lastKnownBufferSize}, width={binWidth}, height={binHeight}", nameof(AcquireSingleFrame), LanvenoLogLevel.Verbose);
 
             // A zero-byte read means no frame was delivered.
             if (size == 0)
@@ -674,11 +674,11 @@ namespace ASCOM.LANVENO.Kepler
                 // The Cobalt crop rectangle is given in unbinned pixels. For example, StartX=100
                 // with BinX=2 gives X=200.
                 var rect = new LanvenoRect(_binX * (int)_cameraStartX, _binY * (int)_cameraStartY, _binX * (int)_cameraNumX, _binY * (int)_cameraNumY);
-                LogMessage($"requiredRect:{rect.X}, {rect.Y}, {rect.W}, {rect.H}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                LogMessage($"requiredRect:{rect.X}, {rect.Y}, {rect.W}, {rect.H}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
 
                 WrapperPro.GetUnscrambledCobaltImageData(_buffer, _currentMetadata.MetadataLength, out var cobaltImage, out var width, out var height, _currentMetadata, rect, false, false);
                 CopyCobaltImageData(cobaltImage, width, height, FinalImageArray, _currentMetadata, rect);
-                LogMessage($@"W={binWidth}, H={binHeight}, IsHDR={IsHDR}, LDR[0,0]={FinalImageArray[0,0]}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                LogMessage($@"W={binWidth}, H={binHeight}, IsHDR={IsHDR}, LDR[0,0]={FinalImageArray[0,0]}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
             }
             else
             {
@@ -714,7 +714,7 @@ namespace ASCOM.LANVENO.Kepler
                     hdrSuff =  $@", HDR[0,0]={_highGainBuffer[0]:0.#}";
                 }
 
-                LogMessage($@"W={binWidth}, H={binHeight}, IsHDR={IsHDR}, LDR[0,0]={_lowGainBuffer[0]:0.#}{hdrSuff}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                LogMessage($@"W={binWidth}, H={binHeight}, IsHDR={IsHDR}, LDR[0,0]={_lowGainBuffer[0]:0.#}{hdrSuff}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
 
                 var expTimeSec = _exposureDurationSec;
                 // Exposure time is counted in units of 10.26 µs, and HDR mode doubles it. For
@@ -722,7 +722,7 @@ namespace ASCOM.LANVENO.Kepler
                 var expTime    = _currentMetadata.ExposureTime * 10.26;
                 var expTimeMs  = (int)((_currentMetadata.HDRMode ? expTime * 2 : expTime) / 1000); // Exposure time is counted in units of 10.26 microseconds
                 
-                LogMessage($@"HDRMode={_currentMetadata.HDRMode}, expTime={expTime}, expTimeMs={expTimeMs}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                LogMessage($@"HDRMode={_currentMetadata.HDRMode}, expTime={expTime}, expTimeMs={expTimeMs}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                 
                 SaveLdrHdr(out var fileldr, out var filehdr);
 
@@ -730,7 +730,7 @@ namespace ASCOM.LANVENO.Kepler
                 {
                     if (FramePassChannel == FinalDataType.LDR)
                     {
-                        LogMessage($@"Copy LDR frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                        LogMessage($@"Copy LDR frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                         
                         if (DoBiasDarkCorrection)
                         {
@@ -740,7 +740,7 @@ namespace ASCOM.LANVENO.Kepler
                     }
                     else if (FinalDataType.HDR == FramePassChannel)
                     {
-                        LogMessage($@"Copy HDR frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                        LogMessage($@"Copy HDR frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
 
                         if (DoBiasDarkCorrection)
                         {
@@ -754,7 +754,7 @@ namespace ASCOM.LANVENO.Kepler
                              lowDarkEstimation, highDarkEstimation,
                              isEstimation) = GetMergeScales(_exposureDurationSec, MergeCoefficientsType);
 
-                        LogMessage($@"Merge: gainRatio={ldrToHdrGainRatio}, offset={commonOffset}, Overflow={overflow}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                        LogMessage($@"Merge: gainRatio={ldrToHdrGainRatio}, offset={commonOffset}, Overflow={overflow}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                         
                         // The overflow mask is built from the high-gain data before dark
                         // correction changes it.
@@ -776,12 +776,12 @@ namespace ASCOM.LANVENO.Kepler
                         {
                             switch (MergeCoefficientsType)
                             {
-                                case MergeCoefficientsType.Gain:
-                                case MergeCoefficientsType.Time:
+                                case MergeCoefficientsType.UseNvData:
+                                case MergeCoefficientsType.UseDialog:
                                     mergedScales = ElvoLor.WrapperPro.MergeFrames(_lowGainBuffer, _highGainBuffer, _overflowMask, binWidth, binHeight, overflow, 0, commonOffset, ldrToHdrGainRatio);
                                     break;
-                                case MergeCoefficientsType.Estimate:
-                                    LogMessage($@"Dark estimation for t={_exposureDurationSec}s: Low={lowDarkEstimation}, High={highDarkEstimation}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                                case MergeCoefficientsType.UseAscomCalibration:
+                                    LogMessage($@"Dark estimation for t={_exposureDurationSec}s: Low={lowDarkEstimation}, High={highDarkEstimation}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                                     mergedScales = ElvoLor.WrapperPro.MergeFrames(_lowGainBuffer, _highGainBuffer, _overflowMask, binWidth, binHeight, overflow, lowDarkEstimation, highDarkEstimation, ldrToHdrGainRatio);
                                     break;
                                 default:
@@ -797,11 +797,11 @@ namespace ASCOM.LANVENO.Kepler
                         }
 
                         var merged = mergedScales == null ? "" : string.Join(", ", mergedScales);
-                        LogMessage($@"{strMergeMethod}: LDR[0,0]={ldr0:0.#}, HDR[0,0]={_highGainBuffer[0]:0.#}, MERGE[0,0]={_lowGainBuffer[0]:0.#}, scales={merged}", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                        LogMessage($@"{strMergeMethod}: LDR[0,0]={ldr0:0.#}, HDR[0,0]={_highGainBuffer[0]:0.#}, MERGE[0,0]={_lowGainBuffer[0]:0.#}, scales={merged}", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                         
                         if (FinalDataType.Merged == FramePassChannel)
                         {
-                            LogMessage($@"Copy Merged frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                            LogMessage($@"Copy Merged frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                             CopyFinalFrame(_lowGainBuffer, FinalImageArray);
                         }
 
@@ -810,7 +810,7 @@ namespace ASCOM.LANVENO.Kepler
                 }
                 else
                 {
-                    LogMessage($@"Copy LDR frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.All);
+                    LogMessage($@"Copy LDR frame data", nameof(DownloadSingleFrame), LanvenoLogLevel.Verbose);
                     
                     if (DoBiasDarkCorrection)
                     {

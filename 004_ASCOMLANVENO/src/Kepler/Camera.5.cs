@@ -151,12 +151,12 @@ namespace ASCOM.LANVENO.Kepler
             SaveLdrHdr(out var folder, out var fileName);
             // Merged output is always taken from the high gain sum, whatever channel is passed on
             // to the client.
-            SaveMerged(folder, fileName, FinalDataType.HighGain);
+            SaveMerged(folder, fileName, FinalDataType.HDR);
 
-            // HighGainHDR and HighGain deliver the high gain sum; every other channel delivers the
+            // Merged and HDR deliver the high gain sum; every other channel delivers the
             // low gain sum.
             var finalGain = _lowGainBuffer;
-            if (FramePassChannel is FinalDataType.HighGainHDR or FinalDataType.HighGain)
+            if (FramePassChannel is FinalDataType.Merged or FinalDataType.HDR)
             {
                 finalGain = _highGainBuffer;
                 LogMessage("Copy HGC sum frame data");
@@ -289,14 +289,14 @@ namespace ASCOM.LANVENO.Kepler
             }
         }
 
-        private void SaveMerged(string folder, string fileName, FinalDataType channel = FinalDataType.LowGain)
+        private void SaveMerged(string folder, string fileName, FinalDataType channel = FinalDataType.LDR)
         {
             if (!IsSaveMerged)
                 return;
 
             LogMessage($"'{fileName}'");
 
-            var source = channel == FinalDataType.LowGain ? _lowGainBuffer : _highGainBuffer;
+            var source = channel == FinalDataType.LDR ? _lowGainBuffer : _highGainBuffer;
             Prelude.Try(() =>
             {
                 if (IsSaveAsBin)
@@ -528,7 +528,7 @@ namespace ASCOM.LANVENO.Kepler
 
             // The dark with the exposure closest to the requested one is chosen; it is not
             // required to match exactly.
-            var masterDarkLowGainFile = masters.Where(x => x.BiasDarkFlat == BiasDarkFlatType.DarkFrame).OrderBy(x => Math.Abs(exposure - x.Exposure)).FirstOrDefault();
+            var masterDarkLowGainFile = masters.Where(x => x.BiasDarkFlat == BiasDarkFlatType.Dark).OrderBy(x => Math.Abs(exposure - x.Exposure)).FirstOrDefault();
             if (masterDarkLowGainFile == null)
             {
                 LogMessage($"No MASTER DARK found for exp={exposure}s");
@@ -554,7 +554,7 @@ namespace ASCOM.LANVENO.Kepler
                 res.DarkExposure = masterDarkLowGainFile.Exposure;
             }
 
-            var masterFlatLowGainFile = masters.Where(x => x.BiasDarkFlat == BiasDarkFlatType.FlatFrame).OrderBy(x => Math.Abs(exposure - x.Exposure)).FirstOrDefault();
+            var masterFlatLowGainFile = masters.Where(x => x.BiasDarkFlat == BiasDarkFlatType.Flat).OrderBy(x => Math.Abs(exposure - x.Exposure)).FirstOrDefault();
             if (masterFlatLowGainFile == null)
             {
                 LogMessage($"No MASTER FLAT found for exp={exposure}s");
@@ -565,7 +565,7 @@ namespace ASCOM.LANVENO.Kepler
 
             // The dark for the flat is matched to the flat's own exposure, not the light frame's,
             // so the flat's dark current is taken out before normalising.
-            var masterDarkFlat = masters.Where(x => x.BiasDarkFlat == BiasDarkFlatType.DarkFrame).OrderBy(x => Math.Abs(masterFlatLowGainFile.Exposure - x.Exposure))
+            var masterDarkFlat = masters.Where(x => x.BiasDarkFlat == BiasDarkFlatType.Dark).OrderBy(x => Math.Abs(masterFlatLowGainFile.Exposure - x.Exposure))
                 .FirstOrDefault();
 
             // Cached flats are already dark-subtracted and normalised in place. Reloading is keyed
@@ -643,8 +643,8 @@ namespace ASCOM.LANVENO.Kepler
         {
             CopyFrameData(source, result);
 
-            // The four-bit shift, which scales values by 16, is skipped for HighGainHDR.
-            if (!ScaleX16 || FinalDataType.HighGainHDR == FramePassChannel)
+            // The four-bit shift, which scales values by 16, is skipped for Merged.
+            if (!ScaleX16 || FinalDataType.Merged == FramePassChannel)
                 return;
 
             for (long y = 0; y < _cameraNumY; y++)

@@ -43,14 +43,14 @@ namespace ASCOM.LANVENO.Kepler
         {
             switch (mergeType)
             {
-                case MergeCoefficientsType.Calibration:
+                case MergeCoefficientsType.UseNvData:
                     if (_haveDataNV)
                     {
                         return (_gainRatioNV, _offsetNV, _overflowNV, 0, 0, true);
                     }
 
                     break;
-                case MergeCoefficientsType.Manual2:
+                case MergeCoefficientsType.UseAscomCalibration:
                     // A scale of 1 or less counts as no usable manual fit, so control falls
                     // through to the neutral result at the end.
                     if (_mergeCalcItem != null && _mergeCalcItem.Scale > 1)
@@ -69,7 +69,7 @@ namespace ASCOM.LANVENO.Kepler
                     }
 
                     break;
-                case MergeCoefficientsType.Manual1:
+                case MergeCoefficientsType.UseDialog:
                     // Manual1 always returns the stored values. hasValues is true only when the
                     // gain ratio is positive, so a ratio of 0 or less is reported as not set.
                     return (ManualMergeGainRatio, ManualMergeOffset, MergeThreshold, 0, 0, ManualMergeGainRatio > 0);
@@ -145,7 +145,7 @@ namespace ASCOM.LANVENO.Kepler
         internal void WriteMastersInfo()
         {
             string folder = GetCalibrationFolder();
-            LogMessage("BDF Master folder: '" + folder + "'", "WriteMastersInfo", LanvenoLogLevel.Log);
+            LogMessage("BDF Master folder: '" + folder + "'", "WriteMastersInfo", LanvenoLogLevel.Information);
             string filePath = Path.Combine(folder, BdfMastersDataFileName);
             try
             {
@@ -187,7 +187,7 @@ namespace ASCOM.LANVENO.Kepler
         internal void WriteCalibrations()
         {
             var folder = GetCalibrationFolder();
-            LogMessage("Calibrations folder: '" + folder + "'", "WriteCalibrations", LanvenoLogLevel.Log);
+            LogMessage("Calibrations folder: '" + folder + "'", "WriteCalibrations", LanvenoLogLevel.Information);
             WriteCalibrations(Calibrations, Path.Combine(folder, CalibrationsFileName));
         }
 
@@ -571,77 +571,5 @@ namespace ASCOM.LANVENO.Kepler
         }
 
     }
-
-    #region ExtractProperties class
-    /// <summary>
-    /// Utility class to extract list of properties with adjoint StorePropertyAttribute
-    /// </summary>
-    static class ExtractProperties
-    {
-        /// <summary>
-        /// To extract list of properties with adjoint StorePropertyAttribute
-        /// </summary>
-        /// <param name="type">Type.</param>
-        public static StorePropertyAttribute[] GetProfileProperties(Type type)
-        {
-            // Collects every instance property, public or not, that carries
-            // StorePropertyAttribute. Inherited attributes are included.
-            var retVal = new List<StorePropertyAttribute>();
-            try
-            {
-                foreach (var ch in type.GetProperties(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
-                {
-
-                    if (!(ch.GetCustomAttributes(typeof(StorePropertyAttribute), true).FirstOrDefault() is StorePropertyAttribute proFA))
-                    {
-                        continue;
-                    }
-                    
-                    string val = proFA.DefaultValue;
-                    // A default such as "Environment:MyDocuments\Sub\Dir" is resolved to that
-                    // special folder with the rest of the path appended. The prefix match ignores
-                    // case.
-                    if (val.StartsWith("Environment:", StringComparison.InvariantCultureIgnoreCase))
-                    {
-                        var words = val.Substring("Environment:".Length, val.Length - "Environment:".Length).Split("\\".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                        if (words.Length > 0)
-                        {
-                            try
-                            {
-                                // If the first word is not a SpecialFolder name, the default keeps
-                                // its raw "Environment:" text.
-                                if (Enum.TryParse(words[0], true, out Environment.SpecialFolder folder))
-                                {
-                                    val = Environment.GetFolderPath(folder);
-                                    // Words after the folder name are rejoined with backslashes.
-                                    // Empty segments were already dropped by the split.
-                                    val = Path.Combine(val, string.Join("\\", words.Skip(1)));
-                                }
-                            }
-                            catch (Exception)
-                            {
-                                // not a valid environment folder value
-                            }
-                        }
-                    }
-
-                    // A new attribute is built so that the resolved default and the property it
-                    // belongs to are stored together. The attribute instance read from the type is
-                    // left as it was.
-                    proFA = new StorePropertyAttribute(proFA.ProfileName, val) { PropertyInfo = ch };
-                    retVal.Add(proFA);
-                }
-            }
-            catch (Exception)
-            {
-                // ignored
-            }
-            // If an exception escapes the loop, the properties gathered before it are still
-            // returned.
-            return retVal.ToArray();
-        }
-
-    }
-    #endregion
 
 }

@@ -360,13 +360,13 @@ namespace ASCOM.LANVENO.Kepler
         public bool IsSaveLdr
         {
             get => _isSaveLdr;
-            set => SendMessageToServer(ref _isSaveLdr, value, t => t.SaveChannel(FinalDataType.Ldr, value));
+            set => SendMessageToServer(ref _isSaveLdr, value, t => t.SaveChannel(FinalDataType.LDR, value));
         }
 
         public bool IsSaveHdr
         {
             get => _isSaveHdr;
-            set => SendMessageToServer(ref _isSaveHdr, value, t => t.SaveChannel(FinalDataType.Hdr, value));
+            set => SendMessageToServer(ref _isSaveHdr, value, t => t.SaveChannel(FinalDataType.HDR, value));
         }
 
         public bool IsSaveMerged

@@ -163,10 +163,10 @@ namespace ASCOM.LANVENO.Kepler
                 {
                     switch (this.CurrentCamera.FramePassChannel)
                     {
-                        case FinalDataType.Ldr:
+                        case FinalDataType.LDR:
                             this.radioPassLowChannelData.Checked = true;
                             break;
-                        case FinalDataType.Hdr:
+                        case FinalDataType.HDR:
                             this.radioPassHighChannelData.Checked = true;
                             break;
                         case FinalDataType.Merged:
@@ -430,11 +430,11 @@ namespace ASCOM.LANVENO.Kepler
                       // Frame form showing
                       if (this.radioPassLowChannelData.Checked)
                       {
-                          this.CurrentCamera.FramePassChannel = FinalDataType.Ldr;
+                          this.CurrentCamera.FramePassChannel = FinalDataType.LDR;
                       }
                       else if (this.radioPassHighChannelData.Checked)
                       {
-                          this.CurrentCamera.FramePassChannel = FinalDataType.Hdr;
+                          this.CurrentCamera.FramePassChannel = FinalDataType.HDR;
                       }
                       else if (this.radioPassMergedData.Checked)
                       {
@@ -739,7 +739,7 @@ namespace ASCOM.LANVENO.Kepler
             if (!this.CurrentCamera.IsCobalt)
             {
                 this.CalibrationDataType = CalibrationDataType.Dark;
-                this.PlotDataType = FinalDataType.Hdr;
+                this.PlotDataType = FinalDataType.HDR;
             }
 
             this.SetDataBindings();

@@ -158,7 +158,7 @@ namespace ASCOM.LANVENO.Kepler
 
                 // The fit is redrawn only when the edited list matches the plotted channel.
                 // Otherwise only the Use flag changes.
-                if (FinalDataType.Low == PlotDataType)
+                if (FinalDataType.LDR == PlotDataType)
                 {
                     valuesX = data.Where(f => f.UseLow).Select(f => f.Exposure).ToArray();
                     valuesZ = data.Where(f => f.UseLow).Select(f => f.AvgLow).ToArray();
@@ -170,7 +170,7 @@ namespace ASCOM.LANVENO.Kepler
 
                 data[e.Index].UseHigh = e.NewValue == CheckState.Checked;
 
-                if (FinalDataType.High == PlotDataType)
+                if (FinalDataType.HDR == PlotDataType)
                 {
                     valuesX = data.Where(f => f.UseHigh).Select(f => f.Exposure).ToArray();
                     valuesZ = data.Where(f => f.UseHigh).Select(f => f.AvgHigh).ToArray();

@@ -449,8 +449,8 @@ namespace ASCOM.LANVENO.Kepler
             // plot data type buttons
             this.AddRadioCheckedBinding(radMergeCalcUseDarkFrames, this, nameof(CalibrationDataType), CalibrationDataType.Dark);
             this.AddRadioCheckedBinding(radMergeCalcUseFlatFrames, this, nameof(CalibrationDataType), CalibrationDataType.Flat);
-            this.AddRadioCheckedBinding(radLowGainPlot, this, nameof(PlotDataType), FinalDataType.LowGain);
-            this.AddRadioCheckedBinding(radHighGainPlot, this, nameof(PlotDataType), FinalDataType.HighGain);
+            this.AddRadioCheckedBinding(radLowGainPlot, this, nameof(PlotDataType), FinalDataType.LDR);
+            this.AddRadioCheckedBinding(radHighGainPlot, this, nameof(PlotDataType), FinalDataType.HDR);
 
             this.BindProperty(lblCalibrationDate, x => x.Text, () => MergeCalcDate);
             // LED/Exposure controls

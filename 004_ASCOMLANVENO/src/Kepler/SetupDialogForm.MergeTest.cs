@@ -67,7 +67,7 @@ namespace ASCOM.LANVENO.Kepler
             MergeTestExposureStart = 0.1d;
             MergeTestExposureStep = 0.05d;
             NumOfMergeTestFrames = 20;
-            MergeTestPlotDataType = FinalDataType.Merge;
+            MergeTestPlotDataType = FinalDataType.Merged;
 
             BindProperty(txtMergeTestStartExp, x => x.Text, () => MergeTestExposureStartText);
             BindProperty(txtMergeTestStepExp, x => x.Text, () => MergeTestExposureStepText);
@@ -86,9 +86,9 @@ namespace ASCOM.LANVENO.Kepler
             BindProperty(txtMergeTestRoiH, x => x.Text, () => MergeTestRoiH);
             BindProperty(chkUseMergeTestROI, x => x.Checked, () => UseMergeTestROI);
 
-            AddRadioCheckedBinding(radioMergeTestLow, this, nameof(MergeTestPlotDataType), FinalDataType.Low);
-            AddRadioCheckedBinding(radioMergeTestHigh, this, nameof(MergeTestPlotDataType), FinalDataType.High);
-            AddRadioCheckedBinding(radioMergeTestMerged, this, nameof(MergeTestPlotDataType), FinalDataType.Merge);
+            AddRadioCheckedBinding(radioMergeTestLow, this, nameof(MergeTestPlotDataType), FinalDataType.LDR);
+            AddRadioCheckedBinding(radioMergeTestHigh, this, nameof(MergeTestPlotDataType), FinalDataType.HDR);
+            AddRadioCheckedBinding(radioMergeTestMerged, this, nameof(MergeTestPlotDataType), FinalDataType.Merged);
 
             // The list shows Display text, and each check state maps to MergeFrameStatistics.Use.
             chkListBoxMergeTestData.DataSource = MergeTestFramesStats;
@@ -270,13 +270,13 @@ namespace ASCOM.LANVENO.Kepler
                 double[] scales;
                 switch (mergeType)
                 {
-                    case MergeCoefficientsType.Native:
-                    case MergeCoefficientsType.Factors:
+                    case MergeCoefficientsType.UseNvData:
+                    case MergeCoefficientsType.UseDialog:
                         scales = WrapperPro.MergeFrames(lowBuffer, highBuffer, lowBuffer, cameraXsize,
                                                         cameraYsize, MergeThreshold, 0, mergeScaleHigh, mergeScaleLow);
                         break;
 
-                    case MergeCoefficientsType.DarkEstimation:
+                    case MergeCoefficientsType.UseAscomCalibration:
                         LogMessage($"Dark estimation for t={exposure}s: Low={darkEstimationLow}, High={darkEstimationHigh}", nameof(CollectMergeTestFrames));
                         scales = WrapperPro.MergeFrames(lowBuffer, highBuffer, lowBuffer, cameraXsize,
                                                         cameraYsize, MergeThreshold, darkEstimationLow, darkEstimationHigh, mergeScaleLow);
@@ -419,9 +419,9 @@ namespace ASCOM.LANVENO.Kepler
             {
                 switch (MergeTestPlotDataType)
                 {
-                    case FinalDataType.Low:
+                    case FinalDataType.LDR:
                         return GetMergeTestLow;
-                    case FinalDataType.High:
+                    case FinalDataType.HDR:
                         return GetMergeTestHigh;
                     default:
                         return GetMergeTestMerged;
@@ -569,15 +569,15 @@ namespace ASCOM.LANVENO.Kepler
 
                 plotX = frames.Where(f => f.Use).Select(f => f.Exposure).ToArray();
 
-                if (MergeTestPlotDataType == FinalDataType.Low)
+                if (MergeTestPlotDataType == FinalDataType.LDR)
                 {
                     plotY = frames.Where(f => f.Use).Select(f => f.AvgLow).ToArray();
                 }
-                else if (FinalDataType.High == MergeTestPlotDataType)
+                else if (FinalDataType.HDR == MergeTestPlotDataType)
                 {
                     plotY = frames.Where(f => f.Use).Select(f => f.AvgHigh).ToArray();
                 }
-                else if (FinalDataType.Merge == MergeTestPlotDataType)
+                else if (FinalDataType.Merged == MergeTestPlotDataType)
                 {
                     plotY = frames.Where(f => f.Use).Select(f => f.AvgMerged).ToArray();
                 }

@@ -90,7 +90,7 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
             FileSaveFolder = @"C:\TEMP\";
             FileSaveName = @"Kepler";
             FramePassChannel = FinalDataType.Merged;
-            MergeCoefficientsType = MergeCoefficientsType.EightE;
+            MergeCoefficientsType = MergeCoefficientsType.UseNvData;
             CurrentWheelName = "none";
 
             mainWindow.CommandBindings.Add(new CommandBinding(MinimizeCommand, HandleMinimizeCommand));
@@ -280,13 +280,13 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
         public bool IsSaveLdr
         {
             get => _isSaveLdr;
-            set => SetCameraProperty(ref _isSaveLdr, value, c => c.SetSaveChannel(FinalDataType.LowDynamicRange, value));
+            set => SetCameraProperty(ref _isSaveLdr, value, c => c.SetSaveChannel(FinalDataType.LDR, value));
         }
 
         public bool IsSaveHdr
         {
             get => _isSaveHdr;
-            set => SetCameraProperty(ref _isSaveHdr, value, c => c.SetSaveChannel(FinalDataType.HighDynamicRange, value));
+            set => SetCameraProperty(ref _isSaveHdr, value, c => c.SetSaveChannel(FinalDataType.HDR, value));
         }
 
         public bool IsSaveMerged
@@ -1017,10 +1017,10 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
             {
                 switch (channel)
                 {
-                    case FinalDataType.LowDynamicRange:
+                    case FinalDataType.LDR:
                         IsSaveLdr = value;
                         break;
-                    case FinalDataType.HighDynamicRange:
+                    case FinalDataType.HDR:
                         IsSaveHdr = value;
                         break;
                     case FinalDataType.Merged:

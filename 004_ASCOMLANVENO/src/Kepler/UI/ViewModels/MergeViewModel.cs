@@ -189,12 +189,12 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
             switch (mergeType)
             {
-                case MergeCoefficientsType.Driver:
+                case MergeCoefficientsType.UseNvData:
                     (mergeScale, nvOffset, valid) = CurrentCamera.GetNvGainOffset(lowGainIndex,
                         highGainIndex);
                     break;
 
-                case MergeCoefficientsType.Automatic:
+                case MergeCoefficientsType.UseAscomCalibration:
                     var mergeCalcItem = Calibrations.Find<MergeCalcItem>(CurrentCamera.Calibrations.MergeCalcItems,
                         currentTemperature, modeIndex, lowGainIndex, highGainIndex);
 
@@ -219,7 +219,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
                     break;
 
-                case MergeCoefficientsType.Manual:
+                case MergeCoefficientsType.UseDialog:
                     var item = Calibrations.Find<ManualMergeCalcItem>(
                         CurrentCamera.Calibrations.ManualMergeItems,
                         currentTemperature, modeIndex, lowGainIndex, highGainIndex);

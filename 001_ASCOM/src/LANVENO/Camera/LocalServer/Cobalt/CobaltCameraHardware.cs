@@ -169,7 +169,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         internal static bool IsFileNameExact { get; private set; }
         internal static bool StartCamServerOnCameraConnected { get; private set; } = true;
         internal static bool IsLogEnabled { get; private set; } = true;
-        internal static global::LANVENO.Server.Contracts.LanvenoLogLevel LogLevel { get; private set; } = global::LANVENO.Server.Contracts.LanvenoLogLevel.Info;
+        internal static global::LANVENO.Server.Contracts.LanvenoLogLevel LogLevel { get; private set; } = global::LANVENO.Server.Contracts.LanvenoLogLevel.Information;
 
         internal static bool FilterWheelConnected { get; private set; }
         internal static bool FilterWheelAvailable { get; private set; }
@@ -1734,7 +1734,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
                 ApplyDeviceProfileName(deviceProfileName);
                 IsLogEnabled = ReadBoolProfile(profile, TraceStateProfileName, bool.Parse(TraceStateDefault));
                 TraceLogger.Enabled = IsLogEnabled;
-                LogLevel = ReadEnumProfile(profile, LogLevelProfileName, global::LANVENO.Server.Contracts.LanvenoLogLevel.Info);
+                LogLevel = ReadEnumProfile(profile, LogLevelProfileName, global::LANVENO.Server.Contracts.LanvenoLogLevel.Information);
                 AscomControlsShutter = ReadBoolProfile(profile, UseAscomShutterProfileName, true);
                 preferredModeIndex = ReadIntProfile(profile, DeviceModeProfileName, 0);
                 FramePassChannel = ReadEnumProfile(profile, FramePassChannelProfileName, global::LANVENO.Server.Contracts.FinalDataType.Merged);
@@ -1869,14 +1869,14 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
                 {
                     profile.DeviceType = "Camera";
                     IsLogEnabled = ReadBoolProfile(profile, TraceStateProfileName, bool.Parse(TraceStateDefault));
-                    LogLevel = ReadEnumProfile(profile, LogLevelProfileName, global::LANVENO.Server.Contracts.LanvenoLogLevel.Info);
+                    LogLevel = ReadEnumProfile(profile, LogLevelProfileName, global::LANVENO.Server.Contracts.LanvenoLogLevel.Information);
                     TraceLogger.Enabled = IsLogEnabled;
                 }
             }
             catch
             {
                 IsLogEnabled = false;
-                LogLevel = global::LANVENO.Server.Contracts.LanvenoLogLevel.Info;
+                LogLevel = global::LANVENO.Server.Contracts.LanvenoLogLevel.Information;
                 TraceLogger.Enabled = false;
             }
         }

@@ -40,7 +40,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
 
         public bool IsLogEnabled { get; set; } = true;
 
-        public LanvenoLogLevel LogLevel { get; set; } = LanvenoLogLevel.Info;
+        public LanvenoLogLevel LogLevel { get; set; } = LanvenoLogLevel.Information;
 
         public bool StartCamServerOnCameraConnected { get; set; } = true;
 

@@ -69,7 +69,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             UseRoi = true;
             LedStart = 100;
             LedStep = 100;
-            PlotDataType = FinalDataType.Ldr;
+            PlotDataType = FinalDataType.LDR;
             CalibrationDataType = CalibrationDataType.Dark;
             AcquireFramesTitle = AcquireFramesText;
         }
@@ -85,7 +85,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             UseRoi = false;
             LedStart = 100;
             LedStep = 100;
-            PlotDataType = FinalDataType.Ldr;
+            PlotDataType = FinalDataType.LDR;
             CalibrationDataType = CalibrationDataType.Dark;
 
             ExposureValues = new ChartValues<ObservablePoint>();
@@ -362,7 +362,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         /// </summary>
         private Func<KeplerFrameStatistics, double> GetAvgFunc()
         {
-            if (PlotDataType == FinalDataType.Ldr)
+            if (PlotDataType == FinalDataType.LDR)
             {
                 return GetLow;
             }
@@ -372,7 +372,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
         private Func<KeplerFrameStatistics, bool> GetCheckFunc()
         {
-            if (PlotDataType == FinalDataType.Ldr)
+            if (PlotDataType == FinalDataType.LDR)
             {
                 return CheckLow;
             }
@@ -886,7 +886,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 }
 
                 CurrentCamera.AscomControlsShutter = false;
-                CurrentCamera.FramePassChannel = FinalDataType.Ldr;
+                CurrentCamera.FramePassChannel = FinalDataType.LDR;
 
                 if (SaveCalibrationFrames)
                 {

@@ -1,6 +1,4 @@
-using LANVENO.Server.Contracts;
-
-namespace ASCOM.LANVENO.Kepler
+namespace LANVENO.Server.Contracts
 {
     /// <summary>
     /// Plain settings bag for the imaging profile. Every property is a public get/set pair with no
@@ -71,7 +69,7 @@ namespace ASCOM.LANVENO.Kepler
         /// Filled once per AppDomain by the static constructor and read-only afterwards, so every
         /// instance shares the same array.
         /// </summary>
-        internal static StorePropertyAttribute[] Properties { get; }
+        public static StorePropertyAttribute[] Properties { get; }
 
         static LanvenoProProfile()
         {
