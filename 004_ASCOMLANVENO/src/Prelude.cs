@@ -2,6 +2,9 @@ using System;
 using System.Runtime.CompilerServices;
 using LANVENO.Server.Contracts;
 
+// The focuser driver sets the log delegates and uses Ext.
+[assembly: InternalsVisibleTo("ASCOM.LANVENO.Focuser")]
+
 namespace ASCOM.LANVENO
 {
     /// <summary>

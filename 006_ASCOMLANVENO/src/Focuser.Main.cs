@@ -37,7 +37,7 @@ namespace ASCOM.LANVENO
 		private Task _moveTask;
 		private readonly string _libVersion;
 		private bool _connectionChanged;
-		public TemperatureType TemperatureSensor { get; private set; } = TemperatureType.LANVENO_TEMPERATURE_INTERNAL1;
+		public TemperatureType TemperatureSensor { get; private set; } = TemperatureType.Internal;
 		private bool Homed { get; set; }
 		private long MoveSteps { get; set; }
 		internal long MoveBacklash { get; private set; }
@@ -87,7 +87,7 @@ namespace ASCOM.LANVENO
 		private const string TraceStateDefault = "false";
 
 		private const string TempSensorProfileName = "TemperatureSensor";
-		private static readonly string TempSensorDefault = TemperatureType.LANVENO_TEMPERATURE_INTERNAL1.ToString();
+		private static readonly string TempSensorDefault = TemperatureType.Internal.ToString();
 
 		private const string LastKnownPositionProfileName = "LastKnownPosition";
 
@@ -126,6 +126,7 @@ namespace ASCOM.LANVENO
 				setupForm.Backlash = Backlash;
 				setupForm.DefaultPort = Port;
 				setupForm.PortName = Port;
+				setupForm.IsLogEnabled = IsLogEnabled;
 				if (setupForm.ShowDialog() != DialogResult.OK)
 					return;
 				IsLogEnabled = setupForm.IsLogEnabled;
@@ -486,7 +487,7 @@ namespace ASCOM.LANVENO
                 // result from the wrapper also ends the wait.
                 while (done == 0 && hr == 0)
                 {
-                    hr = RendaRix.Wrapper.GetStepsRemaining(_dev, ref remaining);
+                    hr = RendaRix.Wrapper.GetStepsRemaining(_dev, out remaining);
                     if (remaining == 0)
                         done = 1;
                     else
@@ -510,7 +511,7 @@ namespace ASCOM.LANVENO
 
                 if (hr != 0)
                     throw new Exception("Cannot determine if focuser is moving");
-                var moving = (status & LanvenoFocuserStatus.LANVENO_FOCUSER_STATUS_MOVING_MASK) != 0;
+                var moving = (status & LanvenoFocuserStatus.MovingMask) != 0;
                 return moving;
             }
         }
@@ -530,7 +531,7 @@ namespace ASCOM.LANVENO
 
 			// Check if another move is in progress
 			RendaRix.Wrapper.HandleError(getDeviceStatus);
-			if ((status & LanvenoFocuserStatus.LANVENO_FOCUSER_STATUS_MOVING_MASK) != 0)
+			if ((status & LanvenoFocuserStatus.MovingMask) != 0)
 				throw new Exception("Focuser is currently moving");
 
 			// Check the current stepper position
@@ -685,9 +686,7 @@ namespace ASCOM.LANVENO
 				LogMessage("Homing the focuser...", nameof(ConnectFocuser));
 				try
 				{
-					// Uses MoveBacklash from the last Move call, not the Backlash setting. This is
-					// zero on a fresh instance, so the return leg does nothing.
-					new LongOperationForm<Focuser>((report, token) => Homing(report, (int) MoveBacklash, PosAfterHome, token), LogMessage)
+					new LongOperationForm<Focuser>((report, token) => Homing(report, Backlash, PosAfterHome, token), LogMessage)
 						{ Text = "LANVENO Focuser Homing", MainText = "Please wait while the focuser homes...." }.ShowDialog();
 				}
 				catch (Exception ex)
@@ -702,7 +701,7 @@ namespace ASCOM.LANVENO
 			{
 				// When the bit is clear, the device is treated as already homed and outward moves
 				// are allowed.
-				if ((getDeviceStatus & LanvenoFocuserStatus.LANVENO_FOCUSER_STATUS_UNKNOWN_HOMING) == 0)
+				if ((getDeviceStatus & LanvenoFocuserStatus.UnknownHoming) == 0)
 				{
 					Homed = true; // Device will change to HOMED at power up - no homing needed
 				}
@@ -780,7 +779,7 @@ namespace ASCOM.LANVENO
                 (status, ret) = CheckStatus(nameof(Homing));
                 // Homing counts as done once the moving bits clear. A status error or cancellation
                 // also ends the wait.
-                if ((status & LanvenoFocuserStatus.LANVENO_FOCUSER_STATUS_MOVING_MASK) == 0)
+                if ((status & LanvenoFocuserStatus.MovingMask) == 0)
                 {
                     isHomed = true; // Now device is at home (0)
                 }
@@ -818,7 +817,7 @@ namespace ASCOM.LANVENO
 				// wait.
 				while (!done && hr == 0 && !ct.IsCancellationRequested)
                 {
-                    hr = RendaRix.Wrapper.GetStepsRemaining(_dev, ref remaining);
+                    hr = RendaRix.Wrapper.GetStepsRemaining(_dev, out remaining);
                     if (remaining != 0)
                     {
                         report?.Invoke(moveString + ", " + remaining + " steps remaining");

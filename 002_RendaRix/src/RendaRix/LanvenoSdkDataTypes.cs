@@ -167,6 +167,11 @@ namespace RendaRix
         Homing = 0x00000004L,
 
         /// <summary>
+        /// Device has not been homed since power-up, so its home state is unknown.
+        /// </summary>
+        UnknownHoming = 0x00000008L,
+
+        /// <summary>
         /// Denotes how increasing position reported reflects movement of the reflector is defined.
         /// </summary>
         Right = 0x00000040L,

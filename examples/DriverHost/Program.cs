@@ -1,0 +1,71 @@
+// Example host: plays the ASCOM client of a driver, which it creates by ProgId the way COM would.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using ASCOM.DeviceInterface;
+
+static class Program
+{
+    // DriverHost <ProgId> <assembly file or name> setup
+    // DriverHost <ProgId> <assembly file or name> <focuser: positions to move to; "halt" before one halts that move>
+    static int Main(string[] args)
+    {
+        if (args.Length < 3)
+        {
+            Console.WriteLine("usage: DriverHost <ProgId> <assembly file or name> setup | <focuser positions, halt>");
+            return 2;
+        }
+        var progId = args[0];
+        var assembly = File.Exists(args[1]) ? Assembly.LoadFrom(args[1]) : Assembly.Load(args[1]);
+        var rest = args.Skip(2).ToArray();
+        var type = assembly.GetTypes().FirstOrDefault(t => (t.GetCustomAttribute<ProgIdAttribute>()?.Value ?? t.FullName) == progId);
+        if (type == null)
+        {
+            Console.WriteLine($"No class {progId} in {assembly.GetName().Name}");
+            return 1;
+        }
+        var driver = (IAscomDevice) Activator.CreateInstance(type);
+        try
+        {
+            if (rest[0] == "setup")
+            {
+                driver.SetupDialog();
+                return 0;
+            }
+            driver.Connected = true;
+            Console.WriteLine($"{driver.Description}, {driver.DriverInfo}: connected {driver.Connected}");
+            if (!driver.Connected)
+                return 1;
+            switch (driver)
+            {
+                case IFocuserV3 focuser:
+                    Console.WriteLine($"Position {focuser.Position}, MaxStep {focuser.MaxStep}, Temperature {focuser.Temperature:0.00} C");
+                    for (var i = 0; i < rest.Length; i++)
+                    {
+                        var halt = rest[i] == "halt";
+                        var target = int.Parse(rest[halt ? ++i : i]);
+                        focuser.Move(target);
+                        if (halt)
+                        {
+                            Thread.Sleep(300);
+                            focuser.Halt();
+                        }
+                        while (focuser.IsMoving)
+                            Thread.Sleep(100);
+                        Console.WriteLine($"Move to {target}{(halt ? " halted" : "")}: Position {focuser.Position}, Temperature {focuser.Temperature:0.00} C");
+                    }
+                    break;
+            }
+            driver.Connected = false;
+            Console.WriteLine($"connected {driver.Connected}");
+            return 0;
+        }
+        finally
+        {
+            driver.Dispose();
+        }
+    }
+}
