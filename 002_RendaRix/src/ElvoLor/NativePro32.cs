@@ -211,6 +211,8 @@ namespace ElvoLor
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROSensor_GetCapabilities(int iHandle, out CAMERACAP cap, ref uint uiCapLength);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern int FPROSensor_GetCapabilityList(int iHandle, [Out] uint[] pCapList, ref uint uiNumCaps);
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROFrame_ComputeFrameSize(int iHandle);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROFrame_ComputeFrameSizePixels(int iHandle, out uint uiPixelWidth, out uint uiPixelHeight);

@@ -578,6 +578,12 @@ namespace ElvoLor
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROSensor_GetCapabilities(int iHandle, out CAMERACAP Cap, ref uint uiCapLength);
 
+        /// <summary>
+        /// Fills pCapList, indexed by FPROCAPS, with at most uiNumCaps entries.
+        /// </summary>
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        internal static extern int FPROSensor_GetCapabilityList(int iHandle, [Out] uint[] pCapList, ref uint uiNumCaps);
+
 
         /// <summary>
         ///  Retrieves in scanlines the frame size of the currently configured image area.

@@ -344,6 +344,21 @@ namespace ElvoLor
             return Environment.Is64BitProcess ? NativePro64.FPROSensor_GetCapabilities(dev, out cap, ref size) : NativePro32.FPROSensor_GetCapabilities(dev, out cap, ref size);
         }
 
+        /// <summary>
+        /// Gets the capability list of the camera, indexed by <see cref="FPROCAPS" />.
+        /// </summary>
+        /// <param name="dev">zero-based index from the <see cref="GetCameraList" /> list</param>
+        /// <param name="capList">filled with the capabilities</param>
+        /// <param name="numCaps">in: the length of capList; out: the count the camera filled</param>
+        /// <returns>0 = no error; less than 0 = error</returns>
+        public static Int32 GetCapsList(Int32 dev, UInt32[] capList, ref UInt32 numCaps)
+        {
+            if (dev < 0)
+                return -1;
+
+            return Environment.Is64BitProcess ? NativePro64.FPROSensor_GetCapabilityList(dev, capList, ref numCaps) : NativePro32.FPROSensor_GetCapabilityList(dev, capList, ref numCaps);
+        }
+
 
         /// <summary>
         /// This function reports the computed byte capacity of a frame buffer.

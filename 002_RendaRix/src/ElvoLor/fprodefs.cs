@@ -81,7 +81,19 @@ namespace ElvoLor
 
     public enum FProConnection : int   { USB = 0, Fibre = 1 }
     public enum FProUSBSpeed : int   { FULLSPEED = 0, HIGHSPEED = 1, SUPERSPEED = 2 }
-    public enum LanvenoGPSState : int   { NOT_DETECTED = 0, DETECTED_NO_SAT_LOCK = 1, DETECTED_AND_SAT_LOCK = 2 }
+    /// <summary>
+    /// DETECTED_INTERPOLATING is set by the drivers, not reported by the camera: no satellite lock
+    /// after an earlier detection.
+    /// </summary>
+    public enum LanvenoGPSState : int   { NOT_DETECTED = 0, DETECTED_NO_SAT_LOCK = 1, DETECTED_AND_SAT_LOCK = 2, DETECTED_INTERPOLATING = 3 }
+
+    /// <summary>
+    /// Result code of the SDK calls; below zero is an error.
+    /// </summary>
+    public static class MessageResponseProSharp
+    {
+        public const int NoError = 0;
+    }
     /// <summary>
     /// Members take implicit values counting up from zero, so inserting a member shifts every later
     /// value.

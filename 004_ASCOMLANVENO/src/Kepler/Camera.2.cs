@@ -76,25 +76,25 @@ namespace ASCOM.LANVENO.Kepler
         public uint BlackLevelLo
         {
             get => _blackLevelLo;
-            set => SetBlackLevel(ref _blackLevelLo, value, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
+            set => SetBlackLevel(ref _blackLevelLo, value, FPROBLACKADJUSTCHAN.LDR);
         }
 
         public uint BlackLevelHi
         {
             get => _blackLevelHi;
-            set => SetBlackLevel(ref _blackLevelHi, value, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR);
+            set => SetBlackLevel(ref _blackLevelHi, value, FPROBLACKADJUSTCHAN.HDR);
         }
 
         public uint BlackSunLo
         {
             get => _blackSunLo;
-            set => SetBlackSun(ref _blackSunLo, value, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
+            set => SetBlackSun(ref _blackSunLo, value, FPROBLACKADJUSTCHAN.LDR);
         }
 
         public uint BlackSunHi
         {
             get => _blackSunHi;
-            set => SetBlackSun(ref _blackSunHi, value, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR);
+            set => SetBlackSun(ref _blackSunHi, value, FPROBLACKADJUSTCHAN.HDR);
         }
 
         public uint MergeThreshold
@@ -270,7 +270,7 @@ namespace ASCOM.LANVENO.Kepler
                     continue;
                 }
 
-                Prelude.Try(MeasureTemperature);
+                Prelude.Try(UpdateTempSlow);
 
                 var lastTemp = LastTemperature;
                 LastTemperature = _temperature;
@@ -278,18 +278,18 @@ namespace ASCOM.LANVENO.Kepler
                 // temperature updates.
                 if (Math.Abs(_temperature - lastTemp) > 0.01)
                 {
-                    SendMessageToServer(c => c.TemperatureUpdate(), true);
+                    SendMessageToServer(c => UpdateTemp(c), true);
                     LogMessage(
                         "Temperature=" + _temperature.ToString(CultureInfo.InvariantCulture) +
                         ", cooler=" + _coolerPower, nameof(MeasureTemperatureLoop));
 
-                    Prelude.Try(() => OnChanged?.Invoke(this, nameof(LastTemperature)));
+                    Prelude.Try(() => OnTemperatureChanged());
                 }
 
                 Prelude.Try(TrainSensor);
                 _firstTraining = false;
 
-                Prelude.Try(RefreshInfo);
+                Prelude.Try(UpdateGps);
 
                 // Five second loop
                 for (var i = 0; i < 5; i++)
@@ -427,7 +427,7 @@ namespace ASCOM.LANVENO.Kepler
 
             // Open can report success yet leave a handle of zero or below, so both the result and
             // the handle are checked before the connection counts as made.
-            if (WrapperPro.Open(ref _dev, ref deviceInfo) < 0 || _dev <= 0)
+            if (WrapperPro.Open(out _dev, ref deviceInfo) < 0 || _dev <= 0)
             {
                 _connectedState = false;
                 LogMessage($"Connecting to device '{Device}' failed!", nameof(ConnectCamera));
@@ -460,8 +460,8 @@ namespace ASCOM.LANVENO.Kepler
             }
             else
             {
-                LowGainTable = GetGainTable(GainTable.LowChannel);
-                HighGainTable = GetGainTable(GainTable.HighChannel);
+                LowGainTable = GetGainTable(GainTable.LDR);
+                HighGainTable = GetGainTable(GainTable.HDR);
                 ReadCalibrations();
                 BdfMasterFiles = ReadMastersInfo(Path.Combine(GetCalibrationFolder(), BdfMastersDataFileName));
             }
@@ -504,14 +504,14 @@ namespace ASCOM.LANVENO.Kepler
                     // stored gain; otherwise the stored indices are applied.
                     if (resetDevice || !_hasLdrGain)
                     {
-                        CheckResult(WrapperPro.GetGainIndex(_dev, GainTable.LowChannel, out var lowGain),
+                        CheckResult(WrapperPro.GetGainIndex(_dev, GainTable.LDR, out var lowGain),
                             $"LDR, gain = {lowGain}", "GetGainIndex");
                         _lowGainIndex = (int)lowGain;
                     }
 
                     if (resetDevice || !_hasHdrGain)
                     {
-                        CheckResult(WrapperPro.GetGainIndex(_dev, GainTable.HighChannel, out var highGain),
+                        CheckResult(WrapperPro.GetGainIndex(_dev, GainTable.HDR, out var highGain),
                             $"HDR, gain = {highGain}", "GetGainIndex");
                         _highGainIndex = (int)highGain;
                     }
@@ -551,8 +551,8 @@ namespace ASCOM.LANVENO.Kepler
             StopServerFilterWheel();
 
             // A locked GPS falls back to detected, since lock cannot be kept without a connection.
-            if (CurrentGPSState == LanvenoGPSState.Locked)
-                CurrentGPSState = LanvenoGPSState.Detected;
+            if (CurrentGPSState == LanvenoGPSState.DETECTED_AND_SAT_LOCK)
+                CurrentGPSState = LanvenoGPSState.DETECTED_NO_SAT_LOCK;
 
             if (_temperatureTask != null)
                 _temperatureCancelToken.Cancel();
@@ -594,21 +594,21 @@ namespace ASCOM.LANVENO.Kepler
                 // other device types read nothing before the defaults below are taken.
                 switch (DeviceType)
                 {
-                    case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400:
-                        WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR, out _blackLevelLo);
+                    case FPRODEVICETYPE.GSENSE400:
+                        WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.LDR, out _blackLevelLo);
                         _blackLevelHi = _blackLevelLo;
-                        WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR, out _blackSunLo);
+                        WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.LDR, out _blackSunLo);
                         _blackSunHi = _blackSunLo;
                         break;
-                    case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020:
-                    case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040:
-                    case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060:
-                        WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR, out _blackLevelLo);
-                        WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR, out _blackLevelHi);
-                        if (DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060)
+                    case FPRODEVICETYPE.GSENSE2020:
+                    case FPRODEVICETYPE.GSENSE4040:
+                    case FPRODEVICETYPE.GSENSE6060:
+                        WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.LDR, out _blackLevelLo);
+                        WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.HDR, out _blackLevelHi);
+                        if (DeviceType != FPRODEVICETYPE.GSENSE6060)
                         {
-                            WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR, out _blackSunLo);
-                            WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR, out _blackSunHi);
+                            WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.LDR, out _blackSunLo);
+                            WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.HDR, out _blackSunHi);
                         }
 
                         break;
@@ -658,25 +658,25 @@ namespace ASCOM.LANVENO.Kepler
 
             switch (DeviceType)
             {
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400:
+                case FPRODEVICETYPE.GSENSE400:
                     modeIndex = 0;
                     lowGainIndex = 1;
                     highGainIndex = 7;
                     break;
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040:
+                case FPRODEVICETYPE.GSENSE4040:
                     lowGainIndex = 14;
                     highGainIndex = 57;
                     break;
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060:
+                case FPRODEVICETYPE.GSENSE6060:
                     lowGainIndex = 5;
                     highGainIndex = 37;
                     break;
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020:
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM:
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_BSI:
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320:
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42:
-                case FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84:
+                case FPRODEVICETYPE.GSENSE2020:
+                case FPRODEVICETYPE.FTM:
+                case FPRODEVICETYPE.SONYIMX183:
+                case FPRODEVICETYPE.DC4320:
+                case FPRODEVICETYPE.DC230_42:
+                case FPRODEVICETYPE.DC230_84:
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

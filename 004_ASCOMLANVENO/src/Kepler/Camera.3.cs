@@ -40,10 +40,10 @@ namespace ASCOM.LANVENO.Kepler
             Prelude.Try(() =>
             {
                 if (!readBlacks) return;
-                WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.ADC_OFFSET, out _blackLevelLo);
-                WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.ADC_OFFSET2, out _blackLevelHi);
-                WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.ADC_OFFSET, out _blackSunLo);
-                WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.ADC_OFFSET2, out _blackSunHi);
+                WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.LDR, out _blackLevelLo);
+                WrapperPro.GetBlackLevel(_dev, FPROBLACKADJUSTCHAN.HDR, out _blackLevelHi);
+                WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.LDR, out _blackSunLo);
+                WrapperPro.GetBlackSun(_dev, FPROBLACKADJUSTCHAN.HDR, out _blackSunHi);
             }, nameof(ReadDefaultsFromCamera));
         }
 
@@ -60,7 +60,7 @@ namespace ASCOM.LANVENO.Kepler
                 Thread.Sleep(200);
                 OpenShutter(false, true);
                 Thread.Sleep(200);
-            }, nameof(PrepareShutter), handleFault : _ => _hasShutter = false);
+            }, nameof(PrepareShutter), onError : _ => _hasShutter = false);
 
             // After the close pulse the shutter is recorded as closed, whatever the outcome of the
             // pulses.
@@ -79,7 +79,7 @@ namespace ASCOM.LANVENO.Kepler
             {
                 // The buffer is sized to the full enumeration of capabilities. capsLength goes in
                 // as that size and comes back by reference from the wrapper.
-                uint capsLength = (uint)FPROCAPS.LAST;
+                uint capsLength = (uint)FPROCAPS.FPROCAP_NUM;
                 _capList = new uint[capsLength];
                 CheckResult(WrapperPro.GetCapsList(_dev, _capList, ref capsLength), "List", nameof(WrapperPro.GetCapsList));
                 return true;
@@ -100,69 +100,69 @@ namespace ASCOM.LANVENO.Kepler
 
             switch (DeviceType)
             {
-                case FPRODEVICETYPE.MAX400:
+                case FPRODEVICETYPE.GSENSE400:
                     PixelSize = new LanvenoPixelSize(11, 11);
                     _lowGainIndex = 1;
                     _highGainIndex = 7;
                     break;
 
-                case FPRODEVICETYPE.MAX4240:
+                case FPRODEVICETYPE.GSENSE2020:
                     PixelSize = new LanvenoPixelSize(6.5, 6.5);
                     break;
 
-                case FPRODEVICETYPE.MAX16803:
+                case FPRODEVICETYPE.GSENSE4040:
                     PixelSize = new LanvenoPixelSize(9, 9);
                     _lowGainIndex = 14;
                     _highGainIndex = 57;
                     break;
 
-                case FPRODEVICETYPE.MAX50:
+                case FPRODEVICETYPE.GSENSE6060:
                     PixelSize = new LanvenoPixelSize(10, 10);
-                    _preDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
-                    _postDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
+                    _preDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
+                    _postDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
                     break;
 
-                case FPRODEVICETYPE.MAXCCD4240:
+                case FPRODEVICETYPE.KODAK47051:
                     PixelSize = new LanvenoPixelSize(5.5, 5.5);
                     break;
 
-                case FPRODEVICETYPE.MAXCCD8300:
+                case FPRODEVICETYPE.KODAK29050:
                     PixelSize = new LanvenoPixelSize(5.5, 5.5);
                     break;
 
                 // Cobalt
-                case FPRODEVICETYPE.MAX16062:
+                case FPRODEVICETYPE.DC230_42:
                     PixelSize = new LanvenoPixelSize(15, 15);
-                    _preDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
-                    _postDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
+                    _preDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
+                    _postDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
                     break;
 
-                case FPRODEVICETYPE.MAX16200:
+                case FPRODEVICETYPE.DC230_84:
                     PixelSize = new LanvenoPixelSize(15, 15);
-                    _preDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
-                    _postDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
+                    _preDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
+                    _postDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
                     break;
 
-                case FPRODEVICETYPE.MAXC2Q3:
+                case FPRODEVICETYPE.DC4320:
                     PixelSize = new LanvenoPixelSize(24, 24);
-                    _preDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
-                    _postDummyPixels = (int)_capList[(int)FPROCAPS.GETSENSORDUMMYPIXELS];
+                    _preDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
+                    _postDummyPixels = (int)_capList[(int)FPROCAPS.FPROCAP_ROW_REFERENCE_PIXELS];
                     break;
             }
 
             Prelude.Try(() =>
             {
                 LogMessage("Capabilities:", nameof(InitCapabilities));
-                for (int i = 0; i < (int)FPROCAPS.LAST; i++)
+                for (int i = 0; i < (int)FPROCAPS.FPROCAP_NUM; i++)
                     LogMessage($"{((FPROCAPS)i)} = {_capList[i]}", nameof(InitCapabilities));
             }, nameof(InitCapabilities));
 
             // The readout region starts as the whole sensor width and height.
-            _cameraNumX = _ccdWidth = _capList[(int)FPROCAPS.WIDTH];
-            _cameraNumY = _ccdHeight = _capList[(int)FPROCAPS.HEIGHT];
+            _cameraNumX = _ccdWidth = _capList[(int)FPROCAPS.FPROCAP_MAX_PIXEL_WIDTH];
+            _cameraNumY = _ccdHeight = _capList[(int)FPROCAPS.FPROCAP_MAX_PIXEL_HEIGHT];
 
-            MaxBlackLevel = _capList[(int)FPROCAPS.BLACK_LEVEL_MAX];
-            MaxBlackSun = _capList[(int)FPROCAPS.BLACK_SUN_MAX];
+            MaxBlackLevel = _capList[(int)FPROCAPS.FPROCAP_BLACK_LEVEL_MAX];
+            MaxBlackSun = _capList[(int)FPROCAPS.FPROCAP_BLACK_SUN_MAX];
 
             // Pixel depth and binning are parsed in separate Try blocks, so a failure in one does
             // not stop the other.
@@ -174,10 +174,10 @@ namespace ASCOM.LANVENO.Kepler
         {
             // A partial fix is reported as interpolating unless the previous state was FPRONOFF.
             // Coming straight from "off", the partial state is kept as reported.
-            if (WrapperPro.GetGpsState(_dev, out var gpsState, out _) == 0 &&
-                gpsState == LanvenoGPSState.FPROPARTIAL && CurrentGPSState != LanvenoGPSState.FPRONOFF)
+            if (WrapperPro.GetGpsState(_dev, out var gpsState) == 0 &&
+                gpsState == LanvenoGPSState.DETECTED_NO_SAT_LOCK && CurrentGPSState != LanvenoGPSState.NOT_DETECTED)
             {
-                gpsState = LanvenoGPSState.FPROINTERPOLATING;
+                gpsState = LanvenoGPSState.DETECTED_INTERPOLATING;
             }
 
             // The stored state is updated on every call. The return value tells the caller only
@@ -194,7 +194,7 @@ namespace ASCOM.LANVENO.Kepler
             // This starts at 1 so that a capability word of zero still reports a usable depth.
             MaxPixelDepth = 1; // Pixel depth of 1; all cameras support 1 bit.
 
-            uint caps = _capList[(int)FPROCAPS.PIXELDEPTH];
+            uint caps = _capList[(int)FPROCAPS.FPROCAP_PIXEL_BIT_DEPTHS];
             // Bit b-1 of the PIXELDEPTH capability marks support for a depth of b bits. For
             // example, caps 0x0800 gives MaxPixelDepth 12. Bits above the twelfth are never
             // examined.
@@ -215,7 +215,7 @@ namespace ASCOM.LANVENO.Kepler
         {
             _maxBinX = 1;
             _maxBinY = 1;
-            var tablesSizeBytes = _capList[(int)FPROCAPS.BINGGING];
+            var tablesSizeBytes = _capList[(int)FPROCAPS.FPROCAP_BINNING_TABLE_SIZE];
 
             // Determine binning modes supported.
             BinRatioCount = tablesSizeBytes / 2;
@@ -233,7 +233,7 @@ namespace ASCOM.LANVENO.Kepler
                     SupportedBinRatios.Add(new BinRatio(0, 1, 1));
                     LogMessage("Binning = 1", nameof(ParseBinning));
                 }
-                else if (DeviceType == FPRODEVICETYPE.MAX16803)
+                else if (DeviceType == FPRODEVICETYPE.GSENSE4040)
                 {
                     foreach (var bin in SupportedBinRatios)
                     {
@@ -262,7 +262,7 @@ namespace ASCOM.LANVENO.Kepler
             var result = new List<BinRatio>();
             Prelude.Try(() =>
             {
-                var errcode = WrapperPro.GetBinningTable(_dev, tableSizeBytes, out uint[] r);
+                var errcode = WrapperPro.GetBinningTable(_dev, tableSizeBytes, out ushort[] r);
                 // A non-zero status leaves the list empty, and ParseBinning then falls back to
                 // 1x1.
                 if (errcode != 0)
@@ -278,7 +278,7 @@ namespace ASCOM.LANVENO.Kepler
             return result;
         }
 
-        SenseMode[] GetModes() => Prelude.Try(GetModesFast, nameof(GetModes));
+        SenseMode[] GetModes() => Prelude.Try(GetModeNames, nameof(GetModes));
 
         private SensorGain[] GetGainTable(GainTable table)
         {
@@ -854,7 +854,7 @@ namespace ASCOM.LANVENO.Kepler
         /// <summary>
         /// These three device types are the ones treated as Cobalt throughout this class.
         /// </summary>
-        internal bool IsCobalt => DeviceType == FPRODEVICETYPE.MAXC2Q3 || DeviceType == FPRODEVICETYPE.MAX16062 || DeviceType == FPRODEVICETYPE.MAX16200;
+        internal bool IsCobalt => DeviceType == FPRODEVICETYPE.DC4320 || DeviceType == FPRODEVICETYPE.DC230_42 || DeviceType == FPRODEVICETYPE.DC230_84;
 
         public short PercentCompleted
         {

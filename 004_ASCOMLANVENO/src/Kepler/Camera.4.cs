@@ -10,12 +10,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
 using ASCOM;
-using ASCOM.Astrometry;
-using ASCOM.Astrometry.AstroUtils;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
-using ASCOM.Utilities.Exceptions;
-using ASCOM.Controls;
 using System.Windows.Controls;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System.ServiceModel;
@@ -23,7 +19,6 @@ using LANVENO.Server.Contracts;
 using Camera = ASCOM.LANVENO.Kepler.Camera;
 using Microsoft.Win32;
 using System.Windows.Threading;
-using FITSUtilities;
 using ElvoLor;
 
 namespace ASCOM.LANVENO.Kepler
@@ -292,13 +287,13 @@ namespace ASCOM.LANVENO.Kepler
         {
             if (isLight)
             {
-                _currentFrameType = FPRO_FRAME_TYPE.FPRO_NORMAL_FRAME;
+                _currentFrameType = FPRO_FRAME_TYPE.Normal;
             }
             else
             {
                 // A non-light frame with a positive duration is a dark frame. A duration of zero
                 // or less is a bias frame.
-                _currentFrameType = duration > 0 ? FPRO_FRAME_TYPE.FPRO_DARK_FRAME : FPRO_FRAME_TYPE.FPRO_BIAS_FRAME;
+                _currentFrameType = duration > 0 ? FPRO_FRAME_TYPE.Dark : FPRO_FRAME_TYPE.Bias;
             }
 
             WrapperPro.SetFrameType(_dev, _currentFrameType);
@@ -362,7 +357,7 @@ namespace ASCOM.LANVENO.Kepler
                 _unbinnedAcqAreaH += (uint)BinY;
             }
 
-            if (DeviceType == FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER2C)
+            if (DeviceType == FPRODEVICETYPE.GSENSE2020)
             {
                 // On the Kepler2C the height is rounded up to a multiple of 8. For example, H=10
                 // becomes (10+7)>>3<<3 = 16, and H=8 stays 8.
@@ -473,7 +468,7 @@ namespace ASCOM.LANVENO.Kepler
         {
             // Only a bias frame may have zero exposure. Any other frame with duration 0 or less is
             // raised to the minimum resolution.
-            if (_currentFrameType != FPRO_FRAME_TYPE.FPRO_BIAS_FRAME && exposureTimeSec <= 0)
+            if (_currentFrameType != FPRO_FRAME_TYPE.Bias && exposureTimeSec <= 0)
             {
                 exposureTimeSec = MinExposureResolution;
             }
@@ -495,23 +490,17 @@ namespace ASCOM.LANVENO.Kepler
 
                 switch (DeviceType)
                 {
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER400C:
+                    case FPRODEVICETYPE.GSENSE400:
                         break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER400M:
+                    case FPRODEVICETYPE.GSENSE2020:
                         break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER2C:
+                    case FPRODEVICETYPE.DC230_42:
                         break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER2M:
+                    case FPRODEVICETYPE.DC230_84:
                         break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER4040M:
+                    case FPRODEVICETYPE.DC4320:
                         break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_CFW1COBALT:
-                        break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_CFW3COBALT:
-                        break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_CFW3COBALT60C:
-                        break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER4040C:
+                    case FPRODEVICETYPE.GSENSE4040:
                         // For the Kepler4040C the inter-frame delay makes each frame period at
                         // least 50 ms. For example, a 20 ms frame gets a 30 ms delay, and a frame
                         // of 50 ms or longer gets none.
@@ -529,17 +518,17 @@ namespace ASCOM.LANVENO.Kepler
 
         internal double GetGainValue(GainTable table)
         {
-            var idx = table == GainTable.GAIN_TABLE_LOW ? _lowGainIndex : _highGainIndex;
-            var gainTable = table == GainTable.GAIN_TABLE_LOW ? LowGainTable : HighGainTable;
+            var idx = table == GainTable.LDR ? _lowGainIndex : _highGainIndex;
+            var gainTable = table == GainTable.LDR ? LowGainTable : HighGainTable;
             // An out-of-range index returns -1 instead of throwing.
             return idx >= 0 && idx < gainTable.Length ? gainTable[idx].Gain : -1;
         }
 
         private void SetGainIndices()
         {
-            SetCameraGain(GainTable.GAIN_TABLE_LOW,  _lowGainIndex);
+            SetCameraGain(GainTable.LDR,  _lowGainIndex);
             // Without HDR, both channels use the low-gain index.
-            SetCameraGain(GainTable.GAIN_TABLE_HIGH, IsHDR ? _highGainIndex : _lowGainIndex);
+            SetCameraGain(GainTable.HDR, IsHDR ? _highGainIndex : _lowGainIndex);
         }
 
         private void FinalizeShutter()
@@ -548,7 +537,7 @@ namespace ASCOM.LANVENO.Kepler
             // frame.
             if (_hasShutter && !AscomControlsShutter)
             {
-                if (_currentFrameType == FPRO_FRAME_TYPE.FPRO_BIAS_FRAME || _currentFrameType == FPRO_FRAME_TYPE.FPRO_DARK_FRAME)
+                if (_currentFrameType == FPRO_FRAME_TYPE.Bias || _currentFrameType == FPRO_FRAME_TYPE.Dark)
                 {
                     OpenShutter(_lastShutterState, true);
                     LogMessage("Manual shutter restored after BIAS/DARK frame", nameof(FinalizeShutter), LanvenoLogLevel.Verbose);
@@ -690,10 +679,10 @@ namespace ASCOM.LANVENO.Kepler
 
                 switch (DeviceType)
                 {
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER400C:
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER4040C:
+                    case FPRODEVICETYPE.GSENSE400:
+                    case FPRODEVICETYPE.GSENSE4040:
                         break;
-                    case FPRODEVICETYPE.FPRODEVICE_TYPE_KEPLER2C:
+                    case FPRODEVICETYPE.GSENSE2020:
                         
                         // Only the Kepler2C has dummy pixels to strip around each row. The 400C
                         // and 4040C leave them at 0.

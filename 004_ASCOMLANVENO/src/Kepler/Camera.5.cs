@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Windows.Forms;
 using ASCOM.DeviceInterface;
-using ASCOM.LANVENO.Kepler.Modes;
 using ASCOM.LANVENO.Kepler.UI.ViewModels;
 using FitsUtilities;
 using ElvoLor;
@@ -104,11 +103,11 @@ namespace ASCOM.LANVENO.Kepler
                 // device type throws here.
                 switch (DeviceType)
                 {
-                    case FPRODEVICETYPE.FPRODEVICETYPE_FPCAM:
-                    case FPRODEVICETYPE.FPRODEVICETYPE_CENTAURI:
+                    case FPRODEVICETYPE.GSENSE400:
+                    case FPRODEVICETYPE.GSENSE4040:
                         break;
 
-                    case FPRODEVICETYPE.FPRODEVICETYPE_BASECAM:
+                    case FPRODEVICETYPE.GSENSE2020:
                         preDummyRows = _preDummyPixels;
                         postDummyRows = _postDummyPixels;
                         break;
@@ -180,9 +179,9 @@ namespace ASCOM.LANVENO.Kepler
 
             switch (DeviceType)
             {
-                case FPRODEVICETYPE.FPRODEVICETYPE_COBALT:
-                case FPRODEVICETYPE.FPRODEVICETYPE_PROPUS_PCLE:
-                case FPRODEVICETYPE.FPRODEVICETYPE_PROPUS_USB3:
+                case FPRODEVICETYPE.DC230_42:
+                case FPRODEVICETYPE.DC230_84:
+                case FPRODEVICETYPE.DC4320:
                     // Cropping to the requested rectangle divided by binning stops the copy from
                     // reading beyond the area the camera was set to.
                     var newCameraW = (int) (requiredRect.W / _binX); //cam settings
@@ -267,7 +266,7 @@ namespace ASCOM.LANVENO.Kepler
                             // FrameMergeType is changed on the shared metadata before each FITS
                             // write, so it is always set right before the call that uses it.
                             _currentMetadata.FrameMergeType = 0;
-                            SaveAsFits(Path.Combine(folder, fileName + @"-low.fits"), _lowGainBuffer, GetGainValue(GainTable.LowGain));
+                            SaveAsFits(Path.Combine(folder, fileName + @"-low.fits"), _lowGainBuffer, GetGainValue(GainTable.LDR));
                         }
                     }
 
@@ -278,7 +277,7 @@ namespace ASCOM.LANVENO.Kepler
                         if (IsSaveAsFits)
                         {
                             _currentMetadata.FrameMergeType = 1;
-                            SaveAsFits(Path.Combine(folder, fileName + @"-high.fits"), _highGainBuffer, GetGainValue(GainTable.HighGain));
+                            SaveAsFits(Path.Combine(folder, fileName + @"-high.fits"), _highGainBuffer, GetGainValue(GainTable.HDR));
                         }
                     }
                 }
@@ -312,7 +311,7 @@ namespace ASCOM.LANVENO.Kepler
         private void SaveAsFits(string filePath, float[] image, double gain)
         {
             if (IsSaveFitsAsFloat) //if was in float
-                FitsUtils.Write(filePath, image, (int) _cameraNumX, (int) _cameraNumY, _currentMetadata, gain, _exposureStartTime, FilterWheelName, GetType().Assembly.GetName().Version,
+                FitsUtils.Write(filePath, image, (int) _cameraNumX, (int) _cameraNumY, _currentMetadata, gain, _exposureStartTime, FilterWheelName, GetType().Assembly.GetName().Version.ToString(),
                     GetSpeed());
             else //save as 16 bit?
             {
@@ -342,7 +341,7 @@ namespace ASCOM.LANVENO.Kepler
                 }
 
                 FitsUtils.Write(filePath, arr16, (int) _cameraNumX, (int) _cameraNumY, _currentMetadata, gain, _exposureStartTime, FilterWheelName,
-                    GetType().Assembly.GetName().Version, GetSpeed(), offset);
+                    GetType().Assembly.GetName().Version.ToString(), GetSpeed(), offset);
             }
         }
 
@@ -637,6 +636,17 @@ namespace ASCOM.LANVENO.Kepler
                 // pixels get the median itself to avoid dividing by zero.
                 masterFlat[i] = (float) (tmp != 0 ? med / tmp : med);
             }
+        }
+
+        // The camera sends full-width rows from the read window's first row: the requested
+        // columns are cut out, one row later when the window had to start a row early.
+        private void CopyFrameData(float[] source, int[,] result)
+        {
+            var rowWidth = _ccdWidth / (uint)_binX;
+            var firstRow = _skipFirstRow ? 1u : 0u;
+            for (uint y = 0; y < _cameraNumY; y++)
+                for (uint x = 0; x < _cameraNumX; x++)
+                    result[x, y] = (int)Math.Round(source[(y + firstRow) * rowWidth + _cameraStartX + x]);
         }
 
         private void CopyFinalFrame(float[] source, int[,] result)

@@ -183,7 +183,7 @@ namespace ASCOM.LANVENO.Kepler
             Action<uint> cmd;
             switch (channel)
             {
-                case FPROBLACKADJUSTCHAN.ADJUSTCHAN0:
+                case FPROBLACKADJUSTCHAN.LDR:
                     if (isLevel)
                     {
                         cmd = x => BlackLevelLo = x;
@@ -195,7 +195,7 @@ namespace ASCOM.LANVENO.Kepler
 
                     break;
 
-                case FPROBLACKADJUSTCHAN.ADJUSTCHAN1:
+                case FPROBLACKADJUSTCHAN.HDR:
                     if (isLevel)
                     {
                         cmd = x => BlackLevelHi = x;
@@ -214,12 +214,18 @@ namespace ASCOM.LANVENO.Kepler
             RunCommand(cmd, value);
         }
 
+        // The sensor with one black channel, the sensor without black sun, and the sliders' unit
+        // per device unit.
+        private const FPRODEVICETYPE LanvenoProKepler = FPRODEVICETYPE.GSENSE400;
+        private const FPRODEVICETYPE LanvenoProProKAI2020 = FPRODEVICETYPE.GSENSE6060;
+        private const uint SliderCoeff = 1;
+
         private void SetBlackLevel(ref uint blackLevelVar, uint value, FPROBLACKADJUSTCHAN channel)
         {
             // On Kepler only channel 0 exists; channel 1 requests return before touching the
             // device or the server, so the stored value is left unchanged.
-            if ((int) LanvenoProKepler == DeviceType &&
-                FPROBLACKADJUSTCHAN.ADJUSTCHAN1 == channel)
+            if (LanvenoProKepler == DeviceType &&
+                FPROBLACKADJUSTCHAN.HDR == channel)
             {
                 // Kepler sensor doesn't support 2 channels
                 return;
@@ -241,14 +247,14 @@ namespace ASCOM.LANVENO.Kepler
         private void SetBlackSun(ref uint blackSunVar, uint value, FPROBLACKADJUSTCHAN channel)
         {
             // Returns before the Kepler check, so this device type ignores both channels.
-            if ((int) LanvenoProProKAI2020 == DeviceType)
+            if (LanvenoProProKAI2020 == DeviceType)
             {
                 // LanvenoProKAI2020 sensor doesn't support BlackSun levels
                 return;
             }
 
-            if ((int) LanvenoProKepler == DeviceType &&
-                FPROBLACKADJUSTCHAN.ADJUSTCHAN1 == channel)
+            if (LanvenoProKepler == DeviceType &&
+                FPROBLACKADJUSTCHAN.HDR == channel)
             {
                 // Kepler sensor doesn't support 2 channels
                 return;
@@ -342,11 +348,11 @@ namespace ASCOM.LANVENO.Kepler
             {
                 switch (tbl)
                 {
-                    case GainTable.Low:
+                    case GainTable.LDR:
                         LdrGainIndex = gainIndex;
                         break;
 
-                    case GainTable.High:
+                    case GainTable.HDR:
                         HdrGainIndex = gainIndex;
                         break;
 
@@ -365,11 +371,11 @@ namespace ASCOM.LANVENO.Kepler
             SensorGain[] list;
             switch (table)
             {
-                case GainTable.Low:
+                case GainTable.LDR:
                     list = LowGainTable;
                     break;
 
-                case GainTable.High:
+                case GainTable.HDR:
                     list = HighGainTable;
                     break;
 
@@ -380,7 +386,7 @@ namespace ASCOM.LANVENO.Kepler
 
             // Outside HDR modes the high gain table is not driven independently, so the high
             // channel is set to the current low gain index instead of the requested one.
-            if (!IsHDR && GainTable.High == table)
+            if (!IsHDR && GainTable.HDR == table)
             {
                 gainIndex = _lowGainIndex;
             }
@@ -537,15 +543,15 @@ namespace ASCOM.LANVENO.Kepler
                 // can resolve each index on arrival.
                 client.SetModes(Modes.Select(x => x.Name).ToArray());
                 client.SetMode(ModeIndex);
-                client.SetGainTable(GainTable.Low, LowGainTable.Select(x => x.Gain).ToArray());
-                client.SetGainTable(GainTable.High, HighGainTable.Select(x => x.Gain).ToArray());
-                client.SetGain(GainTable.Low, LdrGainIndex);
-                client.SetGain(GainTable.High, HdrGainIndex);
+                client.SetGainTable(GainTable.LDR, LowGainTable.Select(x => x.Gain).ToArray());
+                client.SetGainTable(GainTable.HDR, HighGainTable.Select(x => x.Gain).ToArray());
+                client.SetGain(GainTable.LDR, LdrGainIndex);
+                client.SetGain(GainTable.HDR, HdrGainIndex);
                 client.SetMergeThreshold(MergeThreshold);
-                client.SetBlackLevel(BlackLevelLo, FPROBLACKADJUSTCHAN.ADJUSTCHAN0);
-                client.SetBlackLevel(BlackLevelHi, FPROBLACKADJUSTCHAN.ADJUSTCHAN1);
-                client.SetBlackSun(BlackSunLo, FPROBLACKADJUSTCHAN.ADJUSTCHAN0);
-                client.SetBlackSun(BlackSunHi, FPROBLACKADJUSTCHAN.ADJUSTCHAN1);
+                client.SetBlackLevel(BlackLevelLo, FPROBLACKADJUSTCHAN.LDR);
+                client.SetBlackLevel(BlackLevelHi, FPROBLACKADJUSTCHAN.HDR);
+                client.SetBlackSun(BlackSunLo, FPROBLACKADJUSTCHAN.LDR);
+                client.SetBlackSun(BlackSunHi, FPROBLACKADJUSTCHAN.HDR);
                 client.SetRootFolder(FileSaveFolder);
                 client.SetFileNameBase(FileSaveName);
                 client.SetIsSaveAsBin(IsSaveAsBin);

@@ -13,16 +13,10 @@ using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.LANVENO.Kepler.UI;
 using ASCOM.Utilities;
-using ASCOM.Utilities.Exceptions;
 using FitsUtilities;
 using LANVENO.Server.Contracts;
 using LANVENO.Server.Contracts.Communication;
-using LANVENO.Server.Contracts.Communication.ScsServices.Client;
 using LANVENO.Server.Contracts.Communication.ScsServices.Service;
-using LANVENO.Server.Contracts.VelneVikupport;
-using LANVENO.Server.Contracts.LanvenoFilterWheelSupport;
-using LANVENO.Server.Contracts.LanvenoSupport;
-using LANVENO.Server.Contracts.LanvenoSupport.StdDeviations;
 using ElvoLor;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -256,8 +250,8 @@ namespace ASCOM.LANVENO.Kepler
         {
             // Reads the ambient, base and sensor temperatures into their fields by reference. The
             // cooler duty cycle read below goes into _coolerPower the same way.
-            CheckResult(WrapperPro.ReadTemperatures(_dev, TemperatureType.Focus, ref _ambientTemperature, ref _baseTemperature, ref _temperature), "", "");
-            CheckResult(WrapperPro.GetCoolerDutyCycle(_dev, ref _coolerPower), "", "");
+            CheckResult(WrapperPro.ReadTemperatures(_dev, WrapperPro.TemperatureType.Cooler, out _ambientTemperature, out _baseTemperature, out _temperature), "", "");
+            CheckResult(WrapperPro.GetCoolerDutyCycle(_dev, out _coolerPower), "", "");
         }
 
         private void UpdateTemp(ILanvenoCallback c)
@@ -291,7 +285,7 @@ namespace ASCOM.LANVENO.Kepler
             var fpSenseMode = default(SENSEMODE);
             for (uint i = 0; i < count; i++)
             {
-                var r = WrapperPro.GetMode(_dev, i, ref fpSenseMode);
+                var r = WrapperPro.GetMode(_dev, i, out fpSenseMode);
                 // The result is checked before the mode is wrapped, so the name passed in the
                 // message is the one just read.
                 CheckResult(r, "mode = " + fpSenseMode.Name, "GetMode");

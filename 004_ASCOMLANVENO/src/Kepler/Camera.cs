@@ -11,11 +11,8 @@ using ASCOM.LANVENO.Kepler.LanvenoServer;
 using ASCOM.Utilities;
 using FitsUtilities;
 using LANVENO.Server.Contracts;
-using LANVENO.Server.Contracts.Client;
 using LANVENO.Server.Contracts.Communication;
 using LANVENO.Server.Contracts.Communication.ScsServices.Service;
-using LANVENO.Server.Contracts.Server.Service;
-using LANVENO.Server.Contracts.Utilities;
 using ElvoLor;
 using Newtonsoft.Json;
 using LogLevel = LANVENO.Server.Contracts.LanvenoLogLevel;
@@ -241,7 +238,7 @@ namespace ASCOM.LANVENO.Kepler
         internal bool IsFileNameExact { private get; set; }
         internal string LastFileName { get; private set; } = string.Empty;
 
-        internal static readonly string CamServerPath = ZwoHelper.GetPathToCamServer();
+        internal static readonly string CamServerPath;
         private uint[] _capList;
         public event EventHandler TemperatureChanged;
         /// <summary>
@@ -808,7 +805,7 @@ namespace ASCOM.LANVENO.Kepler
                 {
                     drvProfile.Register(DriverId, DriverDescription);
                     drvProfile.Register("ASCOM.LANVENO.Cobalt.Camera", "ASCOM Camera Driver for LANVENO Cobalt");
-                    drvProfile.Register(ASCOM.LANVENO.Camera.DriverId, ASCOM.LANVENO.Camera.DriverDescription);
+                    drvProfile.Register("ASCOM.LANVENO.Camera", "ASCOM Camera Driver for LANVENO");
                 }
 
                 try
@@ -942,13 +939,13 @@ namespace ASCOM.LANVENO.Kepler
         public int LdrGainIndex
         {
             get => _lowGainIndex;
-            set => SetGainValue(ref _hasLdrGain, value, ref _lowGainIndex, GainTable.Low);
+            set => SetGainValue(ref _hasLdrGain, value, ref _lowGainIndex, GainTable.LDR);
         }
 
         public int HdrGainIndex
         {
             get => _highGainIndex;
-            set => SetGainValue(ref _hasHdrGain, value, ref _highGainIndex, GainTable.High);
+            set => SetGainValue(ref _hasHdrGain, value, ref _highGainIndex, GainTable.HDR);
         }
 
         /// <summary>

@@ -11,12 +11,10 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ASCOM.LANVENO.Kepler.UI;
 using LANVENO.Server.Contracts;
-using PropertyChanged;
-using static ASCOM.LANVENO.Kepler.Prelude;
+using static ASCOM.LANVENO.Prelude;
 
 namespace ASCOM.LANVENO.Kepler
 {
-    [ComVisible(false)]
     public partial class SetupDialogForm : Form, INotifyPropertyChanged
     {
         private const int NoBlackSunDeviceType = 16801888;
@@ -301,7 +299,7 @@ namespace ASCOM.LANVENO.Kepler
                     (gainRatio, offset, isMergeCalculated) = this.CurrentCamera.GetNvGainOffset(this.LowGainIndex, this.HighGainIndex);
                     break;
                 case MergeCoefficientsType.UseAscomCalibration:
-                    var calcItem = this.Calibrations.Find(
+                    var calcItem = Calibrations.Find(
                             this.CurrentCamera.Calibrations.MergeCalcItems,
                             ccdTemp,
                             this.ModeIndex,
@@ -330,7 +328,7 @@ namespace ASCOM.LANVENO.Kepler
 
                     break;
                 case MergeCoefficientsType.UseDialog:
-                    var manualItem = this.Calibrations.Find(
+                    var manualItem = Calibrations.Find(
                             this.CurrentCamera.Calibrations.ManualMergeItems,
                             ccdTemp,
                             this.ModeIndex,
@@ -484,7 +482,7 @@ namespace ASCOM.LANVENO.Kepler
                               ModeIndex = this.CurrentCamera.ModeIndex,
                               LowGainIndex = this.CurrentCamera.LdrGainIndex, HighGainIndex = this.CurrentCamera.HdrGainIndex
                           };
-                          this.Calibrations.AddOrReplace(this.CurrentCamera.Calibrations.ManualMergeItems, manualItem);
+                          Calibrations.AddOrReplace(this.CurrentCamera.Calibrations.ManualMergeItems, manualItem);
                       }
                   }, "OnOk_Click", "Calibrations");
 
@@ -862,7 +860,7 @@ namespace ASCOM.LANVENO.Kepler
 
         private void StartCamServer_Click(object sender, EventArgs e)
         {
-            this.CurrentCamera.CreateAndConnectToServer();
+            this.CurrentCamera.CreateAndConnectToServer(true);
         }
 
         #endregion

@@ -1,9 +1,8 @@
-using Ascom.CCD.ImageUtils;
 using ASCOM.Utilities;
 using FitsUtilities;
+using ASCOM.LANVENO.Kepler.LanvenoServer;
 using LANVENO.Server.Contracts;
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Defaults;
 using LiveCharts.Wpf;
 using System;
@@ -19,8 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media;
-using static Ascom.CCD.ControlUtil.ControlUtilInterop;
-using Config = ASCOM.LANVENO.Kepler.Properties.Settings;
 using MessageBox = System.Windows.Forms.MessageBox;
 using Rectangle = System.Drawing.Rectangle;
 using WWin = System.Windows;
@@ -650,7 +647,7 @@ namespace ASCOM.LANVENO.Kepler
             });
 
             // The black-sun defaults are not read for Kepler4040 devices.
-            if ((int)DeviceTypes.Kepler4040 != (int) CurrentCamera.DeviceType)
+            if ((int)ElvoLor.FPRODEVICETYPE.GSENSE4040 != (int) CurrentCamera.DeviceType)
             {
                 Prelude.Try(() =>
                 {

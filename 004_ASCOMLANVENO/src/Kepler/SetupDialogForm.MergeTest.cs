@@ -146,7 +146,7 @@ namespace ASCOM.LANVENO.Kepler
         {
             switch (CurrentCamera.DeviceType)
             {
-                case FPRODEVICETYPE.FPRODEVICE_TYPE_GSENSE400:
+                case FPRODEVICETYPE.GSENSE400:
                     if (CurrentCamera.IsHDR)
                     {
                         break;

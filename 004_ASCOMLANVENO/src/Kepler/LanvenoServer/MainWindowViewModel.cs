@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using ASCOM.LANVENO.Utilities;
 using LANVENO.Server.Contracts;
 using ElvoLor;
 using Microsoft.WindowsAPICodePack.Dialogs;
@@ -185,10 +184,9 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
         }
 
         /// <summary>
-        /// Compares against the combined flag value exactly, so only that precise device type hides
-        /// the high black channel; any other combination of bits, including a superset, shows it.
+        /// Only the sensor with a single black channel hides the high one.
         /// </summary>
-        public bool IsBlackHighChannelAvailable => DeviceType != (FPRODEVICETYPE.CAMERAPRO | FPRODEVICETYPE.CONFIG102);
+        public bool IsBlackHighChannelAvailable => DeviceType != FPRODEVICETYPE.GSENSE400;
 
         public string CurrentWheelName
         {
@@ -199,25 +197,25 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
         public UInt32 BlackLevelLo
         {
             get => _blackLevelLo;
-            set => SetCameraProperty(ref _blackLevelLo, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_1, true));
+            set => SetCameraProperty(ref _blackLevelLo, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.LDR, true));
         }
 
         public UInt32 BlackLevelHi
         {
             get => _blackLevelHi;
-            set => SetCameraProperty(ref _blackLevelHi, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_2, true));
+            set => SetCameraProperty(ref _blackLevelHi, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.HDR, true));
         }
 
         public UInt32 BlackSunLo
         {
             get => _blackSunLo;
-            set => SetCameraProperty(ref _blackSunLo, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_1, false));
+            set => SetCameraProperty(ref _blackSunLo, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.LDR, false));
         }
 
         public UInt32 BlackSunHi
         {
             get => _blackSunHi;
-            set => SetCameraProperty(ref _blackSunHi, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_2, false));
+            set => SetCameraProperty(ref _blackSunHi, value, c => c.SetBlackValue(value, FPROBLACKADJUSTCHAN.HDR, false));
         }
 
         public bool ShutterOpen
@@ -933,10 +931,10 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
             Action x;
             switch (channel)
             {
-                case FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_1:
+                case FPROBLACKADJUSTCHAN.LDR:
                     x = () => { BlackLevelLo = blackLevel; };
                     break;
-                case FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_2:
+                case FPROBLACKADJUSTCHAN.HDR:
                     x = () => { BlackLevelHi = blackLevel; };
                     break;
                 default:
@@ -953,10 +951,10 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
             Action x;
             switch (channel)
             {
-                case FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_1:
+                case FPROBLACKADJUSTCHAN.LDR:
                     x = () => { BlackSunLo = blackSun; };
                     break;
-                case FPROBLACKADJUSTCHAN.BLACK_ADJUST_CHAN_2:
+                case FPROBLACKADJUSTCHAN.HDR:
                     x = () => { BlackSunHi = blackSun; };
                     break;
                 default:

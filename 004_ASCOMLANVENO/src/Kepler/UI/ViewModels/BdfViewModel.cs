@@ -8,8 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ASCOM.LANVENO.Kepler.Entities;
-using ASCOM.LANVENO.Kepler.Helpers;
 using FitsUtilities;
 using LANVENO.Server.Contracts;
 using ElvoLor;
@@ -480,7 +478,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                     FrameMergeType = 0 // High of Low
                 };
 
-                var lowGain = camera.GetGainValue(GainTable.LdrTable);
+                var lowGain = camera.GetGainValue(GainTable.LDR);
                 FitsUtils.Write( masterLowPath, _lgMaster, (int)width, (int)height,
                     infoLow, lowGain, timeStamp, string.Empty,
                     InternalVersion.Version, mode);
@@ -494,7 +492,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 // Distinguishes the high-gain file from the low-gain one, which keeps
                 // FrameMergeType 0.
                 infoHigh.FrameMergeType = 1;
-                var highGain = camera.GetGainValue(GainTable.HdrTable);
+                var highGain = camera.GetGainValue(GainTable.HDR);
 
                 FitsUtils.Write(masterHighPath, _hgMaster, (int)width, (int)height,
                     infoHigh, highGain, timeStamp, string.Empty,

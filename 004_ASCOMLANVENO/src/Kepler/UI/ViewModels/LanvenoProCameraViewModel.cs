@@ -258,10 +258,10 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             Prelude.Try(() =>
             {
                 var handle = CurrentCamera.Handle;
-                WrapperPro.GetBlackLevel(handle, FPROBLACKADJUSTCHAN.FPRO_ADJ_LO_CHAN, out var lo);
-                WrapperPro.GetBlackLevel(handle, FPROBLACKADJUSTCHAN.FPRO_ADJ_HI_CHAN, out var hi);
-                WrapperPro.GetBlackSun(handle, FPROBLACKADJUSTCHAN.FPRO_ADJ_LO_CHAN, out var sunLo);
-                WrapperPro.GetBlackSun(handle, FPROBLACKADJUSTCHAN.FPRO_ADJ_HI_CHAN, out var sunHi);
+                WrapperPro.GetBlackLevel(handle, FPROBLACKADJUSTCHAN.LDR, out var lo);
+                WrapperPro.GetBlackLevel(handle, FPROBLACKADJUSTCHAN.HDR, out var hi);
+                WrapperPro.GetBlackSun(handle, FPROBLACKADJUSTCHAN.LDR, out var sunLo);
+                WrapperPro.GetBlackSun(handle, FPROBLACKADJUSTCHAN.HDR, out var sunHi);
                 Prelude.Try(() =>
                 {
                     BlackLevelLo = lo;
@@ -269,7 +269,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 });
                 // The FPRO15502D does not use black sun, so its black sun values are never loaded
                 // here.
-                if (CurrentCamera.DeviceType != DeviceType.FPRO15502D)
+                if (CurrentCamera.DeviceType != FPRODEVICETYPE.GSENSE6060)
                 {
                     Prelude.Try(() =>
                     {
@@ -315,7 +315,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 }
                 // On the FPRO15502S the high channel always mirrors the low channel value, and
                 // BlackLevelHi is ignored.
-                if (CurrentCamera.DeviceType == DeviceType.FPRO15502S)
+                if (CurrentCamera.DeviceType == FPRODEVICETYPE.GSENSE400)
                 {
                     CurrentCamera.BlackLevelHi = BlackLevelLo;
                 }
@@ -332,7 +332,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             }, nameof(UpdateToCamera), "Black Level");
             // The FPRO15502D has no black sun controls, matching the collapsed section in
             // UpdateFromCamera.
-            if (CurrentCamera.DeviceType != DeviceType.FPRO15502D)
+            if (CurrentCamera.DeviceType != FPRODEVICETYPE.GSENSE6060)
             {
                 Prelude.Try(() =>
                 {
@@ -346,7 +346,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                     {
                         CurrentCamera.BlackSunLo = BlackSunLo;
                     }
-                    if (CurrentCamera.DeviceType == DeviceType.FPRO15502S)
+                    if (CurrentCamera.DeviceType == FPRODEVICETYPE.GSENSE400)
                     {
                         CurrentCamera.BlackSunHi = BlackSunLo;
                     }
@@ -427,11 +427,11 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             // Everything is made visible first; then the FPRO15502S hides the high-channel
             // controls, which it mirrors from low, and the FPRO15502D hides black sun entirely.
             BlackSunVisibility = BlackSunHighChannelVisibility = BlackLevelHighChannelVisibility = Visibility.Visible;
-            if (CurrentCamera.DeviceType == DeviceType.FPRO15502S)
+            if (CurrentCamera.DeviceType == FPRODEVICETYPE.GSENSE400)
             {
                 BlackSunHighChannelVisibility = BlackLevelHighChannelVisibility = Visibility.Collapsed;
             }
-            else if (CurrentCamera.DeviceType == DeviceType.FPRO15502D)
+            else if (CurrentCamera.DeviceType == FPRODEVICETYPE.GSENSE6060)
             {
                 BlackSunVisibility = Visibility.Collapsed;
             }

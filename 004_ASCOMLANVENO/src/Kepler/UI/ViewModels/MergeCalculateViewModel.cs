@@ -13,10 +13,8 @@ using ElvoLor;
 using RendaRix;
 using LANVENO.Server.Contracts;
 using ASCOM.DeviceInterface;
-using ASCOM.LANVENO.Camera.LocalServer.Kepler;
 using LiveCharts;
 using LiveCharts.Defaults;
-using LiveCharts.Helpers;
 
 namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 {
@@ -75,7 +73,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         }
 #pragma warning restore RECS0185 // Obsolete call is made.
 
-        public MergeCalculateViewModel(KeplerCamera camera, LanvenoProCameraViewModel parentModel) : base(camera, parentModel)
+        public MergeCalculateViewModel(Camera camera, LanvenoProCameraViewModel parentModel) : base(camera, parentModel)
         {
             ExposureStart = 0.1;
             ExposureStep = 0.1;
@@ -129,7 +127,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         }
 
 
-        private KeplerMergeCalcItem MergeCalcItem => ParentModel.MergeCalcItem;
+        private MergeCalcItem MergeCalcItem => ParentModel.MergeCalcItem;
 
         /// <summary>
         /// Two frames are the minimum the line fit accepts.
@@ -173,7 +171,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             set => SetProperty(ref _stopOnOverExposure, value);
         }
 
-        public ObservableCollection<KeplerFrameStatistics> FramesStats { get; } = new ObservableCollection<KeplerFrameStatistics>();
+        public ObservableCollection<FrameStatistics> FramesStats { get; } = new ObservableCollection<FrameStatistics>();
 
         public FinalDataType PlotDataType
         {
@@ -352,15 +350,15 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
         public ChartValues<ObservablePoint> LineFit { get; set; }
 
-        private static readonly Func<KeplerFrameStatistics, double> GetLow = f => f.AvgLow;
-        private static readonly Func<KeplerFrameStatistics, double> GetHigh = f => f.AvgHigh;
-        private static readonly Func<KeplerFrameStatistics, bool> CheckLow = f => f.UseLow;
-        private static readonly Func<KeplerFrameStatistics, bool> CheckHigh = f => f.UseHigh;
+        private static readonly Func<FrameStatistics, double> GetLow = f => f.AvgLow;
+        private static readonly Func<FrameStatistics, double> GetHigh = f => f.AvgHigh;
+        private static readonly Func<FrameStatistics, bool> CheckLow = f => f.UseLow;
+        private static readonly Func<FrameStatistics, bool> CheckHigh = f => f.UseHigh;
 
         /// <summary>
         /// Ldr plots the low-gain averages. Any other channel plots the high-gain ones.
         /// </summary>
-        private Func<KeplerFrameStatistics, double> GetAvgFunc()
+        private Func<FrameStatistics, double> GetAvgFunc()
         {
             if (PlotDataType == FinalDataType.LDR)
             {
@@ -370,7 +368,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             return GetHigh;
         }
 
-        private Func<KeplerFrameStatistics, bool> GetCheckFunc()
+        private Func<FrameStatistics, bool> GetCheckFunc()
         {
             if (PlotDataType == FinalDataType.LDR)
             {
@@ -473,8 +471,8 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
         private void CameraOnTemperatureChanged(object sender, EventArgs e)
         {
-            // Falls back to 0 when the sender is not a KeplerCamera.
-            MergeCalcTemperature = (sender as KeplerCamera)?.LastTemperature ?? 0d;
+            // Falls back to 0 when the sender is not a Camera.
+            MergeCalcTemperature = (sender as Camera)?.LastTemperature ?? 0d;
         }
 
         private void InitializeMergeCalculateUi()
@@ -532,7 +530,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 {
                     // The edited item replaces any existing entry in the camera's calibration
                     // list.
-                    KeplerCalibrations.AddOrReplace(CurrentCamera.Calibrations.MergeCalcItems, MergeCalcItem);
+                    Calibrations.AddOrReplace(CurrentCamera.Calibrations.MergeCalcItems, MergeCalcItem);
                 }
             }, nameof(GetMergeCalcDataFromDialog), "Merge Calculation");
         }
@@ -662,7 +660,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
             var type = "FLAT";
             var isLight = true;
-            List<KeplerFrameStatistics> frames = MergeCalcItem.FlatFrames;
+            List<FrameStatistics> frames = MergeCalcItem.FlatFrames;
 
             if (CalibrationDataType.Dark == CalibrationDataType)
             {
@@ -763,7 +761,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                                     $"avgLow={avgLow}+/-{stdDevLow}, " +
                                     $"avgHigh={avgHigh}+/-{stdDevHigh}");
 
-                var frame = new KeplerFrameStatistics
+                var frame = new FrameStatistics
                 {
                     Exposure = exposure,
                     AvgLow = avgLow,
@@ -1118,7 +1116,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         /// </summary>
         private void CalculateMergeCoefficients()
         {
-            List<KeplerFrameStatistics> frames = MergeCalcItem.DarkFrames;
+            List<FrameStatistics> frames = MergeCalcItem.DarkFrames;
             // Low and high keep separate X arrays because each channel has its own include flag,
             // so the two series can differ in length.
             var valuesX = frames.Where(f => f.UseLow).Select(f => f.Exposure).ToArray();
@@ -1190,7 +1188,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         /// <summary>
         /// Any type other than Flat selects the dark series. MergeCalcItem must not be null here.
         /// </summary>
-        private List<KeplerFrameStatistics> GetCurrentFrames()
+        private List<FrameStatistics> GetCurrentFrames()
         {
             if (CalibrationDataType.Flat != CalibrationDataType)
             {
@@ -1203,7 +1201,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         /// The stored lines are overwritten only when both channels fit. Otherwise the previous
         /// values are kept.
         /// </summary>
-        private void UpdateStatistics(List<KeplerFrameStatistics> frames, double[] lineLow, double[] lineHigh)
+        private void UpdateStatistics(List<FrameStatistics> frames, double[] lineLow, double[] lineHigh)
         {
             var valuesX = frames.Where(f => f.UseLow).Select(f => f.Exposure).ToArray();
             var valuesYLow = frames.Where(f => f.UseLow).Select(f => f.AvgLow).ToArray();
