@@ -11,7 +11,7 @@ namespace LANVENO.Server.Contracts
 
     public enum AscomDriver
     {
-        None, Focuser, LanvenoProGen3
+        None, Focuser, LanvenoProGen3, FilterWheel
     }
 
     /// <summary>

@@ -2,8 +2,8 @@ using System;
 using System.Runtime.CompilerServices;
 using LANVENO.Server.Contracts;
 
-// The focuser driver sets the log delegates and uses Ext.
-[assembly: InternalsVisibleTo("ASCOM.LANVENO.Focuser")]
+// The focuser and filter wheel drivers set the log delegates and use Ext.
+[assembly: InternalsVisibleTo("ASCOM.LANVENO.Focuser"), InternalsVisibleTo("ASCOM.LANVENO.FilterWheel")]
 
 namespace ASCOM.LANVENO
 {

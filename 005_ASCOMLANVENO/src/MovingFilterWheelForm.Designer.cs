@@ -54,7 +54,7 @@ namespace ASCOM.LANVENO
             this.label1.Name = "label1";
             this.label1.Size = new System.Drawing.Size(404, 35);
             this.label1.TabIndex = 2;
-            this.label1.Text = "Please wait while the focuser homes....";
+            this.label1.Text = "Please wait while the filter wheel homes....";
             this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // MovingFilterWheelForm

@@ -30,7 +30,8 @@ namespace ASCOM.LANVENO
             base.OnLoad(e);
 
             _homingCts = new CancellationTokenSource();
-            // _homeTask is never assigned in this form, so it must be set before the form loads.
+            var ct = _homingCts.Token;
+            _homeTask = Task.Run(() => _filterWheel.Homing(Report, ct));
             _homeTask.ContinueWith(_ =>
                                    {
                                        _homeTask = null;

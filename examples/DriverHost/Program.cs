@@ -11,6 +11,7 @@ static class Program
 {
     // DriverHost <ProgId> <assembly file or name> setup
     // DriverHost <ProgId> <assembly file or name> <focuser: positions to move to; "halt" before one halts that move>
+    // DriverHost <ProgId> <assembly file or name> <filter wheel: positions to set>
     static int Main(string[] args)
     {
         if (args.Length < 3)
@@ -21,7 +22,16 @@ static class Program
         var progId = args[0];
         var assembly = File.Exists(args[1]) ? Assembly.LoadFrom(args[1]) : Assembly.Load(args[1]);
         var rest = args.Skip(2).ToArray();
-        var type = assembly.GetTypes().FirstOrDefault(t => (t.GetCustomAttribute<ProgIdAttribute>()?.Value ?? t.FullName) == progId);
+        Type[] types;
+        try
+        {
+            types = assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            types = e.Types; // classes that need a part Mono lacks (WPF views) are left out
+        }
+        var type = types.FirstOrDefault(t => t != null && (t.GetCustomAttribute<ProgIdAttribute>()?.Value ?? t.FullName) == progId);
         if (type == null)
         {
             Console.WriteLine($"No class {progId} in {assembly.GetName().Name}");
@@ -56,6 +66,17 @@ static class Program
                         while (focuser.IsMoving)
                             Thread.Sleep(100);
                         Console.WriteLine($"Move to {target}{(halt ? " halted" : "")}: Position {focuser.Position}, Temperature {focuser.Temperature:0.00} C");
+                    }
+                    break;
+                case IFilterWheelV2 wheel:
+                    Console.WriteLine($"Names {string.Join(", ", wheel.Names)}; Position {wheel.Position}");
+                    foreach (var position in rest.Select(short.Parse))
+                    {
+                        wheel.Position = position;
+                        // The position reads -1 until the wheel has turned to the filter.
+                        while (wheel.Position == -1)
+                            Thread.Sleep(100);
+                        Console.WriteLine($"Position set to {position}: Position {wheel.Position}");
                     }
                     break;
             }

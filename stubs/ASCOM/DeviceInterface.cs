@@ -109,6 +109,7 @@ namespace ASCOM.DeviceInterface
 
     public interface IFilterWheelV2 : IAscomDevice
     {
+        int[] FocusOffsets { get; }
         string[] Names { get; }
         short Position { get; set; }
     }

@@ -1,18 +1,24 @@
-/* Stand-in for the older LANVENO device library (focuser and legacy camera devices): only the functions this project calls. */
+/* Stand-in for the older LANVENO device library (focuser, filter wheel and legacy camera devices): only the functions this project calls. */
 /*
  * Built into bin/libfli.x64.so, the file Mono loads for DllImport "libfli.x64.dll"; strings are
- * ANSI. It reports two USB devices; the list and Open take only those whose device type (domain
+ * ANSI. It reports three USB devices; the list and Open take only those whose device type (domain
  * bits 0x0F00) and interface (low byte) match the domain asked for:
  *   flifoc0  "LANVENO USB Focuser"             domain 0x302 (Usb | Focuser)
  *   flicam0  "LANVENO Legacy Camera KAF-1600"  domain 0x102 (Usb | Camera)
+ *   flifw0   "LANVENO USB Filter Wheel"        domain 0x202 (Usb | FilterWheel)
  * Calls return 0 or a negated errno value, as Wrapper.HandleError reads them; a handle that is not
- * open, or is of the other device, fails with -EBADF. Both devices keep their state while the
+ * open, or is of another device, fails with -EBADF. The devices keep their state while the
  * library is loaded. Ambient temperature: 21.5 C, falling 0.5 C an hour.
  * Focuser: an extent of LANVENO_FOCUSER_EXTENT steps (default 7000), read at each Open, which
  * stops the motor. It moves 5000 steps a second toward the target of the last step or home
  * command, so a move lasts a few status polls. At power-up it stands at half the extent and its
  * status carries 0x08 (homing state unknown) until it has been homed once. Its internal sensor
  * (channel 0) reads 1.5 C above ambient, the external one (channel 1) ambient.
+ * Filter wheel: five named filters (0 Luminance, 1 Red, 2 Green, 3 Blue, 4 H-alpha) on the physical
+ * wheel (active wheel 0x100; there is no wheel on a camera's port). It turns one way only, a
+ * quarter second from one filter to the next, so a change lasts a few status polls; its position
+ * is the filter in the light path, passing ones included. At power-up it stands at filter 2, not
+ * homed; homing turns it on to filter 0, and from then on its status carries 0x08 (homed).
  * Camera: 1544 x 1028 pixels of 9 um, visible from (8, 4); an image area is its upper left sensor
  * pixel and that corner plus the binned size, as LegacyCamera sends it. Each binned pixel is bias
  * 1000 ADU, plus for each sensor pixel it sums a dark current (by CCD temperature) and, for a
@@ -32,6 +38,8 @@
 #define TYPES 0x0F00
 #define NH 16       /* open handles at most */
 #define SPEED 5000. /* focuser steps a second */
+#define NF 5        /* filters on the wheel */
+#define SLOT .25    /* seconds from one filter to the next */
 #define W 1544      /* camera array; columns below X0 and rows below Y0 are masked */
 #define H 1028
 #define X0 8
@@ -40,11 +48,13 @@
 #define GAIN 1.5    /* electrons per ADU */
 #define FULL 89000. /* full well, electrons */
 
-enum { FOC, CAM, NDEV };
+enum { FOC, CAM, WHL, NDEV };
 static const struct { const char *file, *model, *serial; int domain; } devs[NDEV] = {
 	{ "flifoc0", "LANVENO USB Focuser", "LVF-0107", USB | 0x300 },
 	{ "flicam0", "LANVENO Legacy Camera KAF-1600", "LVC-0042", USB | 0x100 },
+	{ "flifw0", "LANVENO USB Filter Wheel", "LVW-0031", USB | 0x200 },
 };
+static const char *filters[NF] = { "Luminance", "Red", "Green", "Blue", "H-alpha" };
 static const char *modes[] = { "1 MHz low noise", "8 MHz fast" };
 static const double noise[] = { 9, 16 }; /* read noise by mode, electrons */
 
@@ -53,6 +63,7 @@ static int lock[NDEV], on[NDEV]; /* handle that holds the lock; powered up */
 static int list[NDEV], nlist, next;
 
 static struct { int ext, pos, p0, target, homing, homed; double t0; } f;
+static struct { int pos, p0, n, homing, homed; double t0; } w; /* wheel: n filters to pass from p0 */
 
 typedef struct { int x, y, w, h, hb, vb, exp, type; } Set;
 static struct {
@@ -100,6 +111,25 @@ static void go(int target)
 	f.t0 = secs();
 	f.target = target < 0 ? 0 : target > f.ext ? f.ext : target;
 	f.homing = 0;
+}
+
+/* Brings the wheel position up to now; returns whether it still turns. Homing ends on arrival. */
+static int turning(void)
+{
+	int d = (int)((secs() - w.t0) / SLOT);
+	w.pos = (w.p0 + (d < w.n ? d : w.n)) % NF;
+	if (d < w.n) return 1;
+	if (w.homing) w.homing = 0, w.homed = 1;
+	return 0;
+}
+
+static void turn(int filter)
+{
+	turning();
+	w.p0 = w.pos;
+	w.n = (filter - w.pos + NF) % NF;
+	w.t0 = secs();
+	w.homing = 0;
 }
 
 static double coolto(void)
@@ -203,6 +233,8 @@ int LANVENOOpen(int *h, const char *name, int domain)
 		f.pos = f.pos < 0 ? 0 : f.pos > f.ext ? f.ext : f.pos;
 		f.p0 = f.target = f.pos;
 		f.homing = 0;
+	} else if (i == WHL) {
+		if (!on[i]) w.pos = w.p0 = 2;
 	} else if (!on[i]) {
 		c.s = (Set){ X0, Y0, W - X0, H - Y0, 1, 1, 0, 0 };
 		c.ccd = ambient();
@@ -249,7 +281,7 @@ int LANVENOGetSerialString(int h, char *serial, int len)
 int LANVENOReadTemperature(int h, int channel, double *t)
 {
 	int d = dev(h);
-	if (d < 0) return -EBADF;
+	if (d < 0 || d == WHL) return -EBADF;
 	if (channel != 0 && channel != 1) return -EINVAL;
 	if (d == FOC) *t = ambient() + (channel ? 0 : 1.5);
 	else *t = channel ? ambient() + power() / 20 : (cool(), c.ccd);
@@ -257,6 +289,7 @@ int LANVENOReadTemperature(int h, int channel, double *t)
 }
 
 /* Focuser: MovingIn 0x01, MovingOut 0x02, Homing 0x04, homing state unknown 0x08, at home 0x80.
+ * Filter wheel: MovingCw 0x02, Homing 0x04, HomeSucceeded 0x08, at home (filter 0, homed) 0x80.
  * Camera: Exposing 0x02, then ReadingCcd 0x03 with DataReady 0x80000000 until the last row is read. */
 int LANVENOGetDeviceStatus(int h, int *status)
 {
@@ -266,6 +299,9 @@ int LANVENOGetDeviceStatus(int h, int *status)
 	if (d == FOC) {
 		step();
 		*status = (f.pos < f.target ? 2 : f.pos > f.target ? 1 : 0) | (f.homing ? 4 : 0) | (!f.homed ? 8 : !f.pos ? 0x80 : 0);
+	} else if (d == WHL) {
+		int moving = turning();
+		*status = (moving ? 2 : 0) | (w.homing ? 4 : 0) | (w.homed ? 8 : 0) | (w.homed && !moving && !w.pos ? 0x80 : 0);
 	} else {
 		poll();
 		*status = c.state == 1 ? 2 : c.state == 2 ? (int)(0x80000000u | 3) : 0;
@@ -293,6 +329,11 @@ int LANVENOStepMotorAsync(int h, int steps)
 
 int LANVENOHomeDevice(int h)
 {
+	if (dev(h) == WHL) {
+		turn(0);
+		w.homing = 1;
+		return 0;
+	}
 	if (dev(h) != FOC) return -EBADF;
 	go(0);
 	f.homing = 1;
@@ -314,6 +355,48 @@ int LANVENOGetStepsRemaining(int h, int *steps)
 	if (dev(h) != FOC) return -EBADF;
 	step();
 	*steps = abs(f.target - f.pos);
+	return 0;
+}
+
+/* Filter wheel */
+
+int LANVENOSetActiveWheel(int h, int wheel)
+{
+	if (dev(h) != WHL) return -EBADF;
+	return wheel == 0x100 ? 0 : -ENODEV;
+}
+
+int LANVENOGetFilterCount(int h, int *n)
+{
+	*n = 0;
+	if (dev(h) != WHL) return -EBADF;
+	*n = NF;
+	return 0;
+}
+
+int LANVENOGetFilterName(int h, int filter, char *name, int len)
+{
+	if (dev(h) != WHL) return -EBADF;
+	if (filter < 0 || filter >= NF) return -EINVAL;
+	snprintf(name, len, "%s", filters[filter]);
+	return 0;
+}
+
+/* Starts the wheel turning to the filter and returns at once. */
+int LANVENOSetFilterPos(int h, int filter)
+{
+	if (dev(h) != WHL) return -EBADF;
+	if (filter < 0 || filter >= NF) return -EINVAL;
+	turn(filter);
+	return 0;
+}
+
+int LANVENOGetFilterPos(int h, int *filter)
+{
+	*filter = 0;
+	if (dev(h) != WHL) return -EBADF;
+	turning();
+	*filter = w.pos;
 	return 0;
 }
 

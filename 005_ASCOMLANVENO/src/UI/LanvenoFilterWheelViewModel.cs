@@ -118,6 +118,7 @@ namespace ASCOM.LANVENO.UI
                 if (!CurrentFilterWheel.Connected)
                 {
                     LogMessage("Connecting current camera");
+                    CurrentFilterWheel.DeviceName = device;
                     task = Task.Factory.StartNew(() =>
                                                  {
                                                      try

@@ -182,8 +182,8 @@ namespace ASCOM.LANVENO.UI
         {
             Prelude.Try(
                 () => IsLogEnabled = EnableTrace,
-                funcName: nameof(OnOkCommand),
-                tag: "Log Enable");
+                caller: nameof(OnOkCommand),
+                message: "Log Enable");
         }
 
         protected virtual bool OnOkCommandCanExecute()
