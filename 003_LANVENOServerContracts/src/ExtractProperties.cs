@@ -47,9 +47,9 @@ namespace LANVENO.Server.Contracts
                                 if (Enum.TryParse(words[0], true, out Environment.SpecialFolder folder))
                                 {
                                     val = Environment.GetFolderPath(folder);
-                                    // Words after the folder name are rejoined with backslashes.
-                                    // Empty segments were already dropped by the split.
-                                    val = Path.Combine(val, string.Join("\\", words.Skip(1)));
+                                    // Words after the folder name become folders below it. Empty
+                                    // segments were already dropped by the split.
+                                    val = Path.Combine(new[] { val }.Concat(words.Skip(1)).ToArray());
                                 }
                             }
                             catch (Exception)

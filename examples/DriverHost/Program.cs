@@ -1,5 +1,6 @@
 // Example host: plays the ASCOM client of a driver, which it creates by ProgId the way COM would.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,6 +13,7 @@ static class Program
     // DriverHost <ProgId> <assembly file or name> setup
     // DriverHost <ProgId> <assembly file or name> <focuser: positions to move to; "halt" before one halts that move>
     // DriverHost <ProgId> <assembly file or name> <filter wheel: positions to set>
+    // DriverHost <ProgId> <assembly file or name> <camera: exposure in seconds> [light | dark]
     static int Main(string[] args)
     {
         if (args.Length < 3)
@@ -78,6 +80,20 @@ static class Program
                             Thread.Sleep(100);
                         Console.WriteLine($"Position set to {position}: Position {wheel.Position}");
                     }
+                    break;
+                case ICameraV2 camera:
+                    var duration = double.Parse(rest[0], CultureInfo.InvariantCulture);
+                    var light = rest.Length < 2 || rest[1] != "dark";
+                    camera.StartExposure(duration, light);
+                    // A driver may start its exposure on a task of its own (the legacy camera): idle
+                    // means done only once the exposure time has passed.
+                    Thread.Sleep(TimeSpan.FromSeconds(duration));
+                    while (!camera.ImageReady && camera.CameraState != CameraStates.cameraIdle)
+                        Thread.Sleep(100);
+                    var image = (int[,]) camera.ImageArray;
+                    var pixels = image.Cast<int>().ToArray();
+                    Console.WriteLine($"{(light ? "Light" : "Dark")} {duration} s: image {image.GetLength(0)} x {image.GetLength(1)}, " +
+                                      $"min {pixels.Min()}, max {pixels.Max()}, mean {pixels.Average():0.0}, CCD {camera.CCDTemperature:0.0} C");
                     break;
             }
             driver.Connected = false;

@@ -5,11 +5,14 @@
  *   4040 (default)  Kepler GSENSE4040, 4096 x 4096, modes HDR, LDR
  *   2020            Kepler GSENSE2020, 2048 x 2048, modes HDR, LDR
  *   400             Kepler GSENSE400,  2048 x 2048, modes LDR, LDR Low Noise, HDR
+ *   DC230           Cobalt DC230-42,   1024 x 1024, modes LDR, LDR Low Noise (frame layout: cobaltframe)
  *   other values    no camera connected
- * A frame is computed from the image area, binning, exposure, gains, shutter and a frame counter:
- * a metadata block (version 3, big-endian, as LanvenoProFrameMetadata parses it), then each binned
- * row packed 12 bits a pixel (2 pixels in 3 bytes); in an HDR mode every row comes twice, low gain
- * then high gain. WrapperPro.UnpackVideoFrame reads this layout.
+ * A frame is computed from the image area, binning, exposure, gains, shutter, frame type, LED and a
+ * frame counter: a metadata block (version 3, big-endian, as LanvenoProFrameMetadata parses it), then
+ * each binned row packed 12 bits a pixel (2 pixels in 3 bytes); in an HDR mode every row comes twice,
+ * low gain then high gain. WrapperPro.UnpackVideoFrame reads this layout.
+ * The camera has a shutter (without the override it opens by itself for light frames), an LED, no
+ * GPS receiver, and 1 KB of NV storage that holds its calibration block (see nvinit).
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -19,6 +22,7 @@
 
 #define META 384
 #define AMBIENT 20.0
+#define BIAS 100
 
 typedef uint16_t wch;
 typedef struct { wch name[256], serial[256], path[1024]; int32_t conn; uint32_t vid, pid; int32_t speed; } DevInfo;
@@ -50,18 +54,21 @@ static const Model models[] = {
 	{ "4040", "LANVENO Kepler KL4040", 0x01004040, 14, 4096, 4096, 90, 10320, 10320, 4, { "HDR", "LDR" }, 0, 64 },
 	{ "2020", "LANVENO Kepler KL2020", 0x01002020, 14, 2048, 2048, 65, 10260, 10260, 4, { "HDR", "LDR" }, 0, 64 },
 	{ "400", "LANVENO Kepler KL400", 0x01000400, 14, 2048, 2048, 110, 10260, 20520, 4, { "LDR", "LDR Low Noise", "HDR" }, gains400, 8 },
+	{ "DC230", "LANVENO Cobalt DC230-42", 0x03023042, 14, 1024, 1024, 150, 10000, 10000, 4, { "LDR", "LDR Low Noise" }, 0, 64 },
 };
 
 static struct {
 	const Model *m;
-	int h, mode, shutter, setpoint, run;
-	uint32_t gain[2], x, y, w, hgt, bin, frames, sent, count, ng, nmodes;
+	int h, mode, shutter, setpoint, run, type, override, led, lit;
+	uint32_t gain[2], x, y, w, hgt, bin, frames, sent, count, ng, nmodes, black[2], sun[2], track[2], ledus;
 	uint64_t exp;
 	int64_t t0, tt;
 	double cool, sp;
 	GainValue gt[64];
 } c;
 static int lasthandle;
+static uint8_t nv[1024];
+static const Model *nvmodel;
 
 static int bad(int h) { return h <= 0 || h != c.h; }
 
@@ -127,9 +134,40 @@ static uint32_t gainvalue(uint32_t dev)
 
 static int hdr(void) { return strstr(c.m->modes[c.mode], "HDR") != 0; }
 
+static uint32_t bintable(void)
+{
+	uint32_t n = 0;
+	for (uint32_t b = 1; b <= c.m->maxbin; b *= 2) n += 4;
+	return n;
+}
+
 static uint32_t rowbytes(void) { return (c.w / c.bin + 1) / 2 * 3; }
 
-static uint32_t framesize(void) { return META + c.hgt / c.bin * (hdr() + 1) * rowbytes(); }
+static int cobalt(void) { return c.m->type >> 24 == 3; }
+
+/* Cobalt: a line holds a whole sensor row, binned. */
+static uint32_t cobaltline(void) { return (c.m->width / 2 + c.bin - 1) / c.bin * 2; }
+
+/* Cobalt: the binned rows its two channels read, m each: from row *r0 down and from row
+ * *r0 + 2m - 1 up, around the image area as GetUnscrambledCobaltImageData takes them apart. */
+static uint32_t cobaltrows(int32_t *r0)
+{
+	int32_t v = c.m->height, b = c.bin, y = c.y, e = c.y + c.hgt - 1, half = v / 2, m;
+	if (e + 1 < half || y >= half) {
+		m = (c.hgt + b - 1) / b;
+		*r0 = y / b - (y >= half ? m : 0);
+	} else {
+		m = b > 1 ? ((v - e < y ? e - (v + 1) / 2 : half - y) + b - 1) / b : half - y > e - half + 1 ? half - y : e - half + 1;
+		*r0 = half / b - m;
+	}
+	return m;
+}
+
+static uint32_t framesize(void)
+{
+	int32_t r0;
+	return META + (cobalt() ? 4 * cobaltrows(&r0) * cobaltline() : c.hgt / c.bin * (hdr() + 1) * rowbytes());
+}
 
 static void be(uint8_t *p, uint32_t v, int n)
 {
@@ -158,6 +196,10 @@ static void metadata(uint8_t *p)
 	p[95] = c.gain[1];
 	p[98] = (hd ? 0x20 : 0) | (strstr(c.m->modes[c.mode], "Low Noise") ? 0x10 : 0);
 	be(p + 99, c.bin, 2);
+	be(p + 101, c.black[0], 3);
+	be(p + 104, c.sun[0], 2);
+	be(p + 114, c.track[0], 2);
+	be(p + 118, c.track[1], 2);
 	be(p + 122, c.y, 2);
 	be(p + 124, c.x, 2);
 	be(p + 126, c.y + c.hgt - 1, 2);
@@ -168,15 +210,63 @@ static void metadata(uint8_t *p)
 	be(p + 145, c.bin, 2);
 	p[147] = 0xFF;
 	p[214] = p[215] = c.m->pixel10;
+	be(p + 216, c.black[1], 3);
+	be(p + 219, c.sun[1], 2);
 }
 
-/* Bias 100 plus a dark signal and, with the shutter open, a diagonal ramp that moves with the
- * frame counter; in ADU a second at gain 1 for each sensor pixel the binned pixel sums. */
+/* Bias 100 plus a dark signal and, with the shutter open on a light frame, a diagonal ramp that
+ * moves with the frame counter; in ADU a second at gain 1 for each sensor pixel the binned pixel
+ * sums. The LED adds 2000 ADU a second while it shines: its duration in us, or the whole exposure. */
 static uint32_t pixel(uint32_t x, uint32_t y, uint64_t gain)
 {
-	uint64_t flux = 20 + (c.shutter ? (x + y + 97 * c.count) & 4095 : 0);
-	uint64_t v = 100 + flux * c.bin * c.bin * gain * (c.exp / 1000) / 1000000000;
+	uint64_t us = c.exp / 1000;
+	uint64_t flux = (20 + (c.lit ? (x + y + 97 * c.count) & 4095 : 0)) * us + (c.led ? 2000 * (c.ledus && c.ledus < us ? c.ledus : us) : 0);
+	uint64_t v = BIAS + flux * c.bin * c.bin * gain / 1000000000;
 	return v > 4095 ? 4095 : (uint32_t)v;
+}
+
+static uint8_t *put(uint8_t *p, uint32_t v, int n)
+{
+	be(p, v, n);
+	return p + n;
+}
+
+/* The calibration block of a calibrated camera, in NvStorage's version 4 layout: electrons per count
+ * (50 e- at gain 1) for the top gain and for up to 8 low gains spread over the table, and for each
+ * of these low gains with the top gain a merge line (user and factory alike) that fits the frames
+ * above: high - BIAS = ratio * (low - BIAS), so the line offset is BIAS * (ratio - 1). */
+static void nvinit(void)
+{
+	uint32_t n = c.ng < 8 ? c.ng : 8, top = c.gt[c.ng - 1].value, k, j;
+	uint8_t *p = nv + 32;
+	memset(nv, 0xFF, sizeof nv);
+	p = put(p, c.gt[c.ng - 1].dev, 2);
+	p = put(p, 500000000 / top, 4);
+	for (k = 0; k < n; k++) {
+		p = put(p, c.gt[k * c.ng / n].dev, 2);
+		p = put(p, 500000000 / c.gt[k * c.ng / n].value, 4);
+	}
+	for (j = 0; j < 2; j++)
+		for (k = 0; k < n; k++) {
+			const GainValue *g = &c.gt[k * c.ng / n];
+			p = put(p, 3800, 2);
+			p = put(p, c.black[1], 2);
+			p = put(p, c.black[0], 2);
+			p = put(p, c.gt[c.ng - 1].dev, 2);
+			p = put(p, g->dev, 2);
+			p = put(p, (top * 1000 + g->value / 2) / g->value, 4);
+			for (int t = 0; t < 3; t++) {
+				p = put(p, (uint32_t)(int)(-1000 + 1500 * t), 2);
+				p = put(p, (BIAS * (top - g->value) + g->value / 2) / g->value, 2);
+			}
+		}
+	/* header: magic, length, version, ADU per electron (x 1000, top gain) and gain ratio (x 1000,
+	 * first line), user and factory, then the counts of the four lists */
+	k = (top * 1000 + c.gt[0].value / 2) / c.gt[0].value;
+	p = put(put(put(nv, 0x4D657461, 4), (uint32_t)(p - nv), 2), 4, 2);
+	p = put(put(put(put(p, top / 50, 4), top / 50, 4), k, 4), k, 4);
+	put(put(put(put(p, 1, 2), n, 2), n, 2), n, 2);
+	nvmodel = c.m;
 }
 
 static uint8_t *row(uint8_t *p, uint32_t y, uint32_t gain)
@@ -189,6 +279,24 @@ static uint8_t *row(uint8_t *p, uint32_t y, uint32_t gain)
 		p[2] = b;
 	}
 	return p;
+}
+
+/* A Cobalt frame: after the metadata (which gives the whole sensor as the line, 16 bits a pixel),
+ * line 2k holds binned row r0 + k and line 2k + 1 binned row r0 + 2m - 1 - k, big-endian: the
+ * row's left half from the left, then its right half from the right. */
+static void cobaltframe(uint8_t *buffer, uint32_t gain)
+{
+	int32_t r0;
+	uint32_t m = cobaltrows(&r0), n = cobaltline(), b = c.bin;
+	uint8_t *p = buffer + META;
+	be(buffer + 81, c.m->width, 2);
+	be(buffer + 83, c.m->height, 2);
+	buffer[80] = 15;
+	for (uint32_t k = 0; k < 2 * m; k++) {
+		uint32_t y = (uint32_t)(k & 1 ? r0 + 2 * (int32_t)m - 1 - (int32_t)(k / 2) : r0 + (int32_t)(k / 2)) * b;
+		for (uint32_t i = 0; i < n; i++, p += 2)
+			be(p, pixel((i < n / 2 ? i : n / 2 + n - 1 - i) * b, y, gain), 2);
+	}
 }
 
 int FPROCam_GetAPIVersion(wch *version, uint32_t length)
@@ -207,8 +315,7 @@ int FPROCam_GetCameraList(DevInfo *list, uint32_t *count)
 		return 0;
 	}
 	info(list, m);
-	*count = 1;
-	return 0;
+	return *count = 1; /* the callers take the result as the number of cameras */
 }
 
 int FPROCam_Open(DevInfo *dev, int32_t *handle)
@@ -227,6 +334,8 @@ int FPROCam_Open(DevInfo *dev, int32_t *handle)
 	c.bin = 1;
 	c.cool = AMBIENT;
 	c.tt = now();
+	c.black[0] = c.black[1] = 1024;
+	c.sun[0] = c.sun[1] = 28;
 	while (c.nmodes < 4 && m->modes[c.nmodes]) c.nmodes++;
 	for (uint32_t i = 0; i < m->ngains; i++) {
 		uint32_t v = m->gains ? m->gains[i] : i & 1 ? 200 * ((i + 1) / 2 + 1) : 1000 + 500 * (i / 2), k = 0, j;
@@ -235,6 +344,8 @@ int FPROCam_Open(DevInfo *dev, int32_t *handle)
 		for (j = c.ng++; j && c.gt[j - 1].value > v; j--) c.gt[j] = c.gt[j - 1];
 		c.gt[j] = (GainValue){ v, i };
 	}
+	if (nvmodel != m)
+		nvinit();
 	return 0;
 }
 
@@ -255,7 +366,7 @@ int FPROSensor_GetCapabilities(int h, Caps *cap, uint32_t *length)
 	k.width = c.m->width;
 	k.height = c.m->height;
 	k.depths = 1 << 11;
-	for (uint32_t b = 1; b <= c.m->maxbin; b *= 2) k.bintable += 4;
+	k.bintable = bintable();
 	k.blackmax = 16383;
 	k.sunmax = 63;
 	k.lowgain = k.highgain = c.ng;
@@ -317,10 +428,12 @@ int FPROSensor_GetGainTable(int h, int table, GainValue *values, uint32_t *count
 	return 0;
 }
 
+/* The position in the gain table of the current setting; FPROSensor_SetGainIndex takes the setting. */
 int FPROSensor_GetGainIndex(int h, int table, uint32_t *index)
 {
 	if (bad(h) || (uint32_t)table > 1) return -1;
-	*index = c.gain[table];
+	for (*index = 0; *index + 1 < c.ng && c.gt[*index].dev != c.gain[table]; ++*index)
+		;
 	return 0;
 }
 
@@ -366,11 +479,17 @@ int FPROSensor_SetBinning(int h, uint32_t vertical, uint32_t horizontal)
 	return 0;
 }
 
-/* The storage is erased (all 0xFF), as on a camera that holds no calibration yet. */
 int FPRONV_ReadNVStorage(int h, uint32_t offset, void *data, uint32_t length)
 {
-	if (bad(h) || offset > 1024 || length > 1024 - offset) return -1;
-	memset(data, 0xFF, length);
+	if (bad(h) || offset > sizeof nv || length > sizeof nv - offset) return -1;
+	memcpy(data, nv + offset, length);
+	return 0;
+}
+
+int FPRONV_WriteNVStorage(int h, uint32_t offset, const void *data, uint32_t length)
+{
+	if (bad(h) || offset > sizeof nv || length > sizeof nv - offset) return -1;
+	memcpy(nv + offset, data, length);
 	return 0;
 }
 
@@ -428,14 +547,118 @@ int FPROFrame_GetVideoFrame(int h, uint8_t *buffer, uint32_t *size, uint32_t tim
 	}
 	c.sent++;
 	c.count++;
+	c.lit = (c.type == 0 || c.type == 3) && (!c.override || c.shutter); /* normal or light flash frame */
 	temps();
 	metadata(buffer);
 	gl = gainvalue(c.gain[0]);
 	gh = gainvalue(c.gain[1]);
-	for (uint32_t j = 0; j < c.hgt / c.bin; j++) {
+	if (cobalt())
+		cobaltframe(buffer, gl);
+	for (uint32_t j = 0; !cobalt() && j < c.hgt / c.bin; j++) {
 		p = row(p, c.y + j * c.bin, gl);
 		if (hd) p = row(p, c.y + j * c.bin, gh);
 	}
 	*size = n;
 	return (int)n;
+}
+
+/* Entries by FPROCAPS code. */
+int FPROSensor_GetCapabilityList(int h, uint32_t *list, uint32_t *count)
+{
+	uint32_t k[] = { c.m->type, META, c.m->width, c.m->height, 1 << 11, bintable(), 16383, 63, c.ng, c.ng, c.m->per, 0, 0, 0, 1, 0, 1 };
+	if (bad(h)) return -1;
+	if (*count > sizeof k / sizeof *k) *count = sizeof k / sizeof *k;
+	memcpy(list, k, *count * sizeof *k);
+	return 0;
+}
+
+int FPROFrame_CaptureAbort(int h) { return FPROFrame_CaptureStop(h); }
+
+/* 0 normal, 1 dark, 2 bias, 3 light flash, 4 dark flash: only normal and light flash frames see light. */
+int FPROFrame_SetFrameType(int h, int type)
+{
+	if (bad(h) || type < 0 || type > 4) return -1;
+	c.type = type;
+	return 0;
+}
+
+int FPROFrame_SetTrackingArea(int h, uint32_t start, uint32_t end)
+{
+	if (bad(h) || start > end || end >= c.m->height) return -1;
+	c.track[0] = start;
+	c.track[1] = end;
+	return 0;
+}
+
+int FPROSensor_GetBlackLevelAdjustEx(int h, int chan, uint32_t *value)
+{
+	if (bad(h) || (uint32_t)chan > 1) return -1;
+	*value = c.black[chan];
+	return 0;
+}
+
+int FPROSensor_SetBlackLevelAdjustEx(int h, int chan, uint32_t value)
+{
+	if (bad(h) || (uint32_t)chan > 1 || value > 16383) return -1;
+	c.black[chan] = value;
+	return 0;
+}
+
+int FPROSensor_GetBlackSunAdjustEx(int h, int chan, uint32_t *value)
+{
+	if (bad(h) || (uint32_t)chan > 1) return -1;
+	*value = c.sun[chan];
+	return 0;
+}
+
+int FPROSensor_SetBlackSunAdjustEx(int h, int chan, uint32_t value)
+{
+	if (bad(h) || (uint32_t)chan > 1 || value > 63) return -1;
+	c.sun[chan] = value;
+	return 0;
+}
+
+/* Percent: full power holds the sensor 40 C below ambient. */
+int FPROCtrl_GetCoolerDutyCycle(int h, uint32_t *duty)
+{
+	if (bad(h)) return -1;
+	temps();
+	*duty = (uint32_t)((AMBIENT - c.cool) * 100 / 40 + 0.5);
+	return 0;
+}
+
+int FPROCtrl_GetGPSState(int h, int32_t *state)
+{
+	if (bad(h)) return -1;
+	*state = 0; /* no receiver attached */
+	return 0;
+}
+
+int FPROCtrl_SetLED(int h, uint8_t on)
+{
+	if (bad(h)) return -1;
+	c.led = on;
+	return 0;
+}
+
+int FPROCtrl_SetLEDDuration(int h, uint32_t us)
+{
+	if (bad(h)) return -1;
+	c.ledus = us;
+	return 0;
+}
+
+int FPROCtrl_GetShutterOpen(int h, uint8_t *open)
+{
+	if (bad(h)) return -1;
+	*open = c.shutter;
+	return 0;
+}
+
+/* With the override on, the shutter follows FPROCtrl_SetShutterOpen. */
+int FPROCtrl_SetShutterOverride(int h, uint8_t on)
+{
+	if (bad(h)) return -1;
+	c.override = on;
+	return 0;
 }

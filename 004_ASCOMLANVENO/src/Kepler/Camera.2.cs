@@ -444,8 +444,12 @@ namespace ASCOM.LANVENO.Kepler
             if (!IsCobalt && StartCamServerOnCameraConnected)
             {
                 LogMessage($"Starting the LANVENO Camera Server at '{CamServerPath}'", nameof(ConnectCamera));
-                CreateAndConnectToServer(true);
-                ConnectCamServer();
+                // A window that cannot open (no WPF under Mono) does not stop the connect.
+                Prelude.Try(() =>
+                {
+                    CreateAndConnectToServer(true);
+                    ConnectCamServer();
+                }, nameof(ConnectCamera));
             }
 
             InitBlackLevels();
@@ -517,6 +521,8 @@ namespace ASCOM.LANVENO.Kepler
                     }
 
                     SetGainIndices();
+                    // The merge data follow the gains now applied, as a gain setter does.
+                    GetCurrentMergeCalc();
                 });
             }
 

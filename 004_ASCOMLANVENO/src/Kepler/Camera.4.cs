@@ -447,7 +447,7 @@ namespace ASCOM.LANVENO.Kepler
         /// </summary>
         private bool DownloadFrame(int numFrames, uint binWidth, uint binHeight)
         {
-            if (IsCobalt || numFrames == 1)
+            if (IsCobalt || numFrames <= 1)
             {
                 return DownloadSingleFrame(binWidth, binHeight);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -311,8 +312,14 @@ namespace ASCOM.LANVENO.Kepler
         private void SaveAsFits(string filePath, float[] image, double gain)
         {
             if (IsSaveFitsAsFloat) //if was in float
-                FitsUtils.Write(filePath, image, (int) _cameraNumX, (int) _cameraNumY, _currentMetadata, gain, _exposureStartTime, FilterWheelName, GetType().Assembly.GetName().Version.ToString(),
+            {
+                // As below, only the sub-frame of the full binned width rows is written.
+                var subFrame = new float[_cameraNumX * _cameraNumY];
+                for (uint y = 0; y < _cameraNumY; y++)
+                    Array.Copy(image, y * (_ccdWidth / (uint) _binX) + _cameraStartX, subFrame, y * _cameraNumX, _cameraNumX);
+                FitsUtils.Write(filePath, subFrame, (int) _cameraNumX, (int) _cameraNumY, _currentMetadata, gain, _exposureStartTime, FilterWheelName, GetType().Assembly.GetName().Version.ToString(),
                     GetSpeed());
+            }
             else //save as 16 bit?
             {
                 const int offset = 1 << 15;
@@ -626,7 +633,7 @@ namespace ASCOM.LANVENO.Kepler
                 for (var i = 0; i < masterFlat.Length; i++)
                     masterFlat[i] -= masterDark[i];
 
-            var stats = LanvenoProCameraViewModel.GetFrameStats(masterFlat, width, height);
+            var stats = GetFrameStats(masterFlat, width, height);
             var med = stats.Item1;
             for (var i = 0; i < masterFlat.Length; i++)
             {
@@ -636,6 +643,53 @@ namespace ASCOM.LANVENO.Kepler
                 // pixels get the median itself to avoid dividing by zero.
                 masterFlat[i] = (float) (tmp != 0 ? med / tmp : med);
             }
+        }
+
+        /// <summary>
+        /// Both a default Rectangle and Rectangle.Empty mean "use the whole frame".
+        /// </summary>
+        internal static bool IsDefaultRoi(Rectangle rect = default(Rectangle)) =>
+            rect == default(Rectangle) || rect.Equals(Rectangle.Empty);
+
+        /// <summary>
+        /// Same two-pass statistics as LanvenoProCameraViewModel's ushort overload, for float frames
+        /// with signed sizes, so N &lt;= 0 also catches a negative width or height.
+        /// </summary>
+        internal static (double mean, double sigma) GetFrameStats(float[] frame, int frameWidth, int frameHeight, Rectangle roi = default(Rectangle))
+        {
+            var useFrameSize = IsDefaultRoi(roi);
+            var left = useFrameSize ? 0 : roi.Left;
+            var top = useFrameSize ? 0 : roi.Top;
+            var roiWidth = useFrameSize ? frameWidth : roi.Width;
+            var roiHeight = useFrameSize ? frameHeight : roi.Height;
+            var N = roiWidth * roiHeight;
+            if (N <= 0)
+            {
+                return (0, 0);
+            }
+            var mean = 0.0;
+            var index = top * frameWidth + left;
+            for (int i = 0; i < roiHeight; i++)
+            {
+                for (int j = 0; j < roiWidth; j++)
+                {
+                    mean += frame[index + j];
+                }
+                index += frameWidth;
+            }
+            mean /= N;
+            var sigma = 0.0;
+            index = top * frameWidth + left;
+            for (int i = 0; i < roiHeight; i++)
+            {
+                for (int j = 0; j < roiWidth; j++)
+                {
+                    var x = frame[index + j] - mean;
+                    sigma += x * x;
+                }
+                index += frameWidth;
+            }
+            return (mean, Math.Sqrt(sigma / N));
         }
 
         // The camera sends full-width rows from the read window's first row: the requested

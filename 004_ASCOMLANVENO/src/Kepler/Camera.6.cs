@@ -743,7 +743,8 @@ namespace ASCOM.LANVENO.Kepler
 
         internal (double gainRatio, double offset, bool haveData) GetNvGainOffset(int lowGainIndex, int highGainIndex)
         {
-            if (_gainTables is null)
+            // GainTables builds no pair grid for some models (GSENSE2020): no NV data then either.
+            if (_gainTables?.GainOffsetPairArray is null)
             {
                 return (1.0, 0.0, false);
             }

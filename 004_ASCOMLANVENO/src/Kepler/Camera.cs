@@ -261,7 +261,14 @@ namespace ASCOM.LANVENO.Kepler
 
         private static ILanvenoCallback _camClient;
 
-        private static LanvenoServer.MainWindow _serverWindow;
+        // The window is held as an object, so that the driver loads where WPF does not (Mono).
+        private static object _serverWindowObject;
+
+        private static LanvenoServer.MainWindow _serverWindow
+        {
+            get => (LanvenoServer.MainWindow)_serverWindowObject;
+            set => _serverWindowObject = value;
+        }
 
         private static Thread _windowThread;
 

@@ -508,19 +508,13 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         }
 
         /// <summary>
-        /// Both a default Rectangle and Rectangle.Empty mean "use the whole frame".
-        /// </summary>
-        private static bool IsDefaultRoi(Rectangle rect = default(Rectangle)) =>
-            rect == default(Rectangle) || rect.Equals(Rectangle.Empty);
-
-        /// <summary>
         /// Population mean and standard deviation (divides by N, not N - 1) over the ROI, or over
         /// the whole frame when the ROI is empty or default. Two passes: the mean first, then
         /// squared deviations from it.
         /// </summary>
         internal static (double mean, double sigma) GetFrameStats(ushort[] frame, uint frameWidth, uint frameHeight, Rectangle roi = default(Rectangle))
         {
-            bool useFrameSize = IsDefaultRoi(roi);
+            bool useFrameSize = Camera.IsDefaultRoi(roi);
             var left = useFrameSize ? 0 : roi.Left;
             var top = useFrameSize ? 0 : roi.Top;
             var roiWidth = useFrameSize ? frameWidth : (uint)roi.Width;
@@ -560,54 +554,13 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         }
 
         /// <summary>
-        /// Same two-pass statistics as the ushort overload, for float frames with signed sizes, so
-        /// N &lt;= 0 also catches a negative width or height.
-        /// </summary>
-        internal static (double mean, double sigma) GetFrameStats(float[] frame, int frameWidth, int frameHeight, Rectangle roi = default(Rectangle))
-        {
-            var useFrameSize = IsDefaultRoi(roi);
-            var left = useFrameSize ? 0 : roi.Left;
-            var top = useFrameSize ? 0 : roi.Top;
-            var roiWidth = useFrameSize ? frameWidth : roi.Width;
-            var roiHeight = useFrameSize ? frameHeight : roi.Height;
-            var N = roiWidth * roiHeight;
-            if (N <= 0)
-            {
-                return (0, 0);
-            }
-            var mean = 0.0;
-            var index = top * frameWidth + left;
-            for (int i = 0; i < roiHeight; i++)
-            {
-                for (int j = 0; j < roiWidth; j++)
-                {
-                    mean += frame[index + j];
-                }
-                index += frameWidth;
-            }
-            mean /= N;
-            var sigma = 0.0;
-            index = top * frameWidth + left;
-            for (int i = 0; i < roiHeight; i++)
-            {
-                for (int j = 0; j < roiWidth; j++)
-                {
-                    var x = frame[index + j] - mean;
-                    sigma += x * x;
-                }
-                index += frameWidth;
-            }
-            return (mean, Math.Sqrt(sigma / N));
-        }
-
-        /// <summary>
         /// Computes both channels in one sweep over the same ROI, so low and high must have the
         /// same size and layout.
         /// </summary>
         internal static (double meanLow, double meanHigh, double sigLow, double sigHigh) GetFrameStats(ushort[] low, ushort[] high,
             uint frameWidth, uint frameHeight, Rectangle roi = default(Rectangle))
         {
-            bool useFrameSize = IsDefaultRoi(roi);
+            bool useFrameSize = Camera.IsDefaultRoi(roi);
             var left = useFrameSize ? 0 : roi.Left;
             var top = useFrameSize ? 0 : roi.Top;
             var roiWidth = useFrameSize ? frameWidth : (uint)roi.Width;
@@ -651,7 +604,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         internal static (double meanLow, double meanHigh, double sigLow, double sigHigh) GetFrameStats(float[] low, float[] high,
             uint frameWidth, uint frameHeight, Rectangle roi = default(Rectangle))
         {
-            bool useFrameSize = IsDefaultRoi(roi);
+            bool useFrameSize = Camera.IsDefaultRoi(roi);
             var left = useFrameSize ? 0 : roi.Left;
             var top = useFrameSize ? 0 : roi.Top;
             var roiWidth = useFrameSize ? frameWidth : (uint)roi.Width;
@@ -707,7 +660,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             var limitLow = sigLow * acceptance;
             var limitHigh = sigHigh * acceptance;
 
-            bool useFrameSize = IsDefaultRoi(roi);
+            bool useFrameSize = Camera.IsDefaultRoi(roi);
             var left = useFrameSize ? 0 : roi.Left;
             var top = useFrameSize ? 0 : roi.Top;
             var roiWidth = useFrameSize ? frameWidth : (uint)roi.Width;
