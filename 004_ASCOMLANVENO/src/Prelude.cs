@@ -2,8 +2,8 @@ using System;
 using System.Runtime.CompilerServices;
 using LANVENO.Server.Contracts;
 
-// The focuser and filter wheel drivers set the log delegates and use Ext; the tests reach the Kepler driver's.
-[assembly: InternalsVisibleTo("ASCOM.LANVENO.Focuser"), InternalsVisibleTo("ASCOM.LANVENO.FilterWheel"), InternalsVisibleTo("Tests")]
+// The focuser and filter wheel drivers set the log delegates and use Ext; the local server's setup view models override internal members; the tests reach the Kepler driver's.
+[assembly: InternalsVisibleTo("ASCOM.LANVENO.Focuser"), InternalsVisibleTo("ASCOM.LANVENO.FilterWheel"), InternalsVisibleTo("ASCOM.LANVENO.LocalServer"), InternalsVisibleTo("Tests")]
 
 namespace ASCOM.LANVENO
 {

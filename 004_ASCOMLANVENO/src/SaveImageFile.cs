@@ -9,10 +9,19 @@ namespace ASCOM.LANVENO
     internal static class SaveImageFile {
         /// <summary>
         /// The source is indexed as image[x, y]. Columns startX to startX+sizeX-1 of each row are
-        /// written.
+        /// written, as 16-bit pixels or, with asFloat, as floats.
         /// </summary>
-        public static void SaveAsFits(string filePath, int[,] image, uint sizeX, uint sizeY, uint startX, LanvenoProFrameMetadata metadata, DateTime exposureStartTime, string filterWheelName, string cameraSpeed, double gain)
+        public static void SaveAsFits(string filePath, int[,] image, uint sizeX, uint sizeY, uint startX, LanvenoProFrameMetadata metadata, DateTime exposureStartTime, string filterWheelName, string cameraSpeed, double gain, bool asFloat = false)
         {
+            if (asFloat)
+            {
+                var pixels = new float[sizeX * sizeY];
+                for (uint row = 0; row < sizeY; row++)
+                    for (uint x = 0; x < sizeX; x++)
+                        pixels[row * sizeX + x] = image[startX + x, row];
+                FitsUtils.Write(filePath, pixels, (int)sizeX, (int)sizeY, metadata, gain, exposureStartTime, filterWheelName, InternalVersion.Version, cameraSpeed);
+                return;
+            }
             // Offset of 32768, which is also passed to the FITS writer as the zero point.
             int zero = short.MaxValue+1;
             var exposure = new ushort[sizeY, sizeX];

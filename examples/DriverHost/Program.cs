@@ -10,6 +10,21 @@ using ASCOM.DeviceInterface;
 
 static class Program
 {
+    static Thread _client;
+
+    // A local server (an exe) is started as COM starts one, on a thread of its own. The client's part
+    // runs on another thread, which asks COM for the object by ProgId; once that thread has ended,
+    // nothing holds the object, and the server ends by itself when its GC watch has collected it.
+    static int Serve(Assembly server, string[] args)
+    {
+        new Thread(() => Console.WriteLine($"local server ended by itself: {server.EntryPoint.Invoke(null, new object[] { new[] { "-Embedding" } })}")).Start();
+        var code = 1;
+        _client = new Thread(() => code = Main(args));
+        _client.Start();
+        _client.Join();
+        return code;
+    }
+
     // DriverHost <ProgId> <assembly file or name> setup
     // DriverHost <ProgId> <assembly file or name> <focuser: positions to move to; "halt" before one halts that move>
     // DriverHost <ProgId> <assembly file or name> <filter wheel: positions to set>
@@ -39,7 +54,9 @@ static class Program
             Console.WriteLine($"No class {progId} in {assembly.GetName().Name}");
             return 1;
         }
-        var driver = (IAscomDevice) Activator.CreateInstance(type);
+        if (assembly.EntryPoint != null && Thread.CurrentThread != _client)
+            return Serve(assembly, args);
+        var driver = (IAscomDevice) (assembly.EntryPoint == null ? Activator.CreateInstance(type) : Com.ComRuntime.CreateInstance(progId));
         try
         {
             if (rest[0] == "setup")

@@ -37,7 +37,7 @@ class LanvenoCobaltCameraViewModel : LanvenoCameraViewModelBase<CobaltCamera>
 	{
 	}
 
-	protected override bool IsSimilarCamera(in FPRODEVICEINFO deviceInfo)
+	protected bool IsSimilarCamera(in FPRODEVICEINFO deviceInfo)
 	{
 		// Lowercasing makes "cobalt" match in any case.
 		return deviceInfo.cFriendlyName.ToLower().Contains("cobalt");

@@ -44,7 +44,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         /// Guards the connection, exposure and image state. Profile-only setters run without it.
         /// </summary>
         private static readonly object LockObject = new object();
-        private static readonly ASCOM.Utilities.TraceLogger TraceLogger = new ASCOM.Utilities.TraceLogger("", "LANVENO.LocalServer.Cobalt.Hardware");
+        internal static readonly ASCOM.Utilities.TraceLogger TraceLogger = new ASCOM.Utilities.TraceLogger("", "LANVENO.LocalServer.Cobalt.Hardware");
         private static int deviceHandle = -1;
         private static int connectedClients = 0;
         private static ElvoLor.FPRODEVICEINFO? selectedDevice = null;
@@ -72,7 +72,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         private static object[,] imageArrayVariant = null;
         private static byte[] frameBuffer = Array.Empty<byte>();
         private static uint lastKnownBufferSize = 0;
-        private static ElvoLor.FPRO_FRAME_TYPE currentFrameType = ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_NORMAL;
+        private static ElvoLor.FPRO_FRAME_TYPE currentFrameType = ElvoLor.FPRO_FRAME_TYPE.Normal;
         private static ElvoLor.LanvenoProFrameMetadata currentMetadata = null;
         private static int preferredModeIndex = 0;
         private static double frameExposureDelay = 0.0;
@@ -475,7 +475,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
                 double baseTemp = 0.0;
                 double cooler = 0.0;
                 // The value read into "cooler" is what CcdTemperature reports.
-                CheckResult(() => ElvoLor.WrapperPro.ReadTemperatures(deviceHandle, ElvoLor.TemperatureType.FPRO_TEMPERATURE_TYPE_ALL, ref ambient, ref baseTemp, ref cooler), "ReadTemperatures");
+                CheckResult(() => ElvoLor.WrapperPro.ReadTemperatures(deviceHandle, ElvoLor.WrapperPro.TemperatureType.Cooler, out ambient, out baseTemp, out cooler), "ReadTemperatures");
                 AmbientTemperature = ambient;
                 BaseTemperature = baseTemp;
                 CcdTemperature = cooler;
@@ -784,8 +784,8 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
             {
                 CheckConnected();
                 ValidateExposure(duration, light);
-                currentFrameType = light ? ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_NORMAL :
-                    duration <= 0.0 ? ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_BIAS : ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_DARK;
+                currentFrameType = light ? ElvoLor.FPRO_FRAME_TYPE.Normal :
+                    duration <= 0.0 ? ElvoLor.FPRO_FRAME_TYPE.Bias : ElvoLor.FPRO_FRAME_TYPE.Dark;
                 double effectiveDuration = GetEffectiveExposureDuration(duration);
                 exposureDuration = effectiveDuration;
                 lastExposureDuration = effectiveDuration;
@@ -898,8 +898,8 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
                 // The frame type must be set before GetEffectiveExposureDuration, which reads
                 // currentFrameType. A zero-length bias stays at 0 s. A zero-length dark or light
                 // becomes 0.001 s.
-                currentFrameType = light ? ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_NORMAL :
-                    duration <= 0.0 ? ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_BIAS : ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_DARK;
+                currentFrameType = light ? ElvoLor.FPRO_FRAME_TYPE.Normal :
+                    duration <= 0.0 ? ElvoLor.FPRO_FRAME_TYPE.Bias : ElvoLor.FPRO_FRAME_TYPE.Dark;
                 double effectiveDuration = GetEffectiveExposureDuration(duration);
                 exposureDuration = effectiveDuration;
                 lastExposureDuration = effectiveDuration;
@@ -1009,7 +1009,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
             }
 
             ElvoLor.FPRODEVICEINFO selection = selectedDevice.Value;
-            int result = ElvoLor.WrapperPro.Open(ref deviceHandle, ref selection);
+            int result = ElvoLor.WrapperPro.Open(out deviceHandle, ref selection);
             // The handle is forced back to -1 on failure, because Connected and CheckConnected
             // judge the connection only by its sign.
             if (result < 0 || deviceHandle < 0)
@@ -1074,15 +1074,15 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
             capList = new uint[numCaps];
             CheckResult(() => ElvoLor.WrapperPro.GetCapsList(deviceHandle, capList, ref numCaps), "GetCapsList");
 
-            DeviceType = (ElvoLor.FPRODEVICETYPE)capList[(int)ElvoLor.FPRO_CAPABILITIES_INDEX.FPRO_CAPABILITIES_INDEX_DEVICE_TYPE];
+            DeviceType = (ElvoLor.FPRODEVICETYPE)capList[(int)ElvoLor.FPROCAPS.FPROCAP_DEVICE_TYPE];
             if (!IsCobaltDeviceType(DeviceType))
             {
                 throw new NotConnectedException($"Connected LANVENOPro device '{DeviceType}' is not a Cobalt camera.");
             }
 
-            CameraXSize = (int)capList[(int)ElvoLor.FPRO_CAPABILITIES_INDEX.FPRO_CAPABILITIES_INDEX_COLS];
-            CameraYSize = (int)capList[(int)ElvoLor.FPRO_CAPABILITIES_INDEX.FPRO_CAPABILITIES_INDEX_ROWS];
-            MetadataSize = (int)capList[(int)ElvoLor.FPRO_CAPABILITIES_INDEX.FPRO_CAPABILITIES_INDEX_METADATA_BYTES];
+            CameraXSize = (int)capList[(int)ElvoLor.FPROCAPS.FPROCAP_MAX_PIXEL_WIDTH];
+            CameraYSize = (int)capList[(int)ElvoLor.FPROCAPS.FPROCAP_MAX_PIXEL_HEIGHT];
+            MetadataSize = (int)capList[(int)ElvoLor.FPROCAPS.FPROCAP_META_DATA_SIZE];
             // 12 bits gives 4095, the same as the disconnected default.
             MaxADU = (1 << (int)GetMaxPixelDepth()) - 1;
 
@@ -1120,7 +1120,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         private static uint GetMaxPixelDepth()
         {
             uint maxDepth = 12;
-            uint depthFlags = capList[(int)ElvoLor.FPRO_CAPABILITIES_INDEX.FPRO_CAPABILITIES_INDEX_ADU_WIDTH_FLAGS];
+            uint depthFlags = capList[(int)ElvoLor.FPROCAPS.FPROCAP_PIXEL_BIT_DEPTHS];
             for (uint depth = 1; depth <= 31; depth++)
             {
                 if ((depthFlags & (1u << (int)(depth - 1))) != 0)
@@ -1141,7 +1141,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
             MaxBinX = 1;
             MaxBinY = 1;
             supportedBinRatios = new System.Collections.Generic.List<ElvoLor.BinRatio> { new ElvoLor.BinRatio(0, 1, 1) };
-            int tableBytes = (int)capList[(int)ElvoLor.FPRO_CAPABILITIES_INDEX.FPRO_CAPABILITIES_INDEX_BINNING_TABLE_BYTES];
+            int tableBytes = (int)capList[(int)ElvoLor.FPROCAPS.FPROCAP_BINNING_TABLE_SIZE];
             if (tableBytes <= 0)
             {
                 return;
@@ -1183,8 +1183,8 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         {
             startX = 0;
             startY = 0;
-            numX = CameraXSize;
-            numY = CameraYSize;
+            numX = CameraXSize / binX;
+            numY = CameraYSize / binY;
         }
 
         private static void ReadModes()
@@ -1211,17 +1211,17 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         {
             switch (deviceType)
             {
-                case ElvoLor.FPRODEVICETYPE.DEVICE_TYPE_COBALT_1000:
+                case ElvoLor.FPRODEVICETYPE.DC230_42:
                     PixelSizeX = PixelSizeY = 15.0;
                     FullWellCapacity = 150000.0;
                     ElectronsPerADU = 1.5;
                     break;
-                case ElvoLor.FPRODEVICETYPE.DEVICE_TYPE_COBALT_1000_330:
+                case ElvoLor.FPRODEVICETYPE.DC230_84:
                     PixelSizeX = PixelSizeY = 15.0;
                     FullWellCapacity = 150000.0;
                     ElectronsPerADU = 1.85;
                     break;
-                case ElvoLor.FPRODEVICETYPE.DEVICE_TYPE_COBALT_2048:
+                case ElvoLor.FPRODEVICETYPE.DC4320:
                     PixelSizeX = PixelSizeY = 24.0;
                     FullWellCapacity = 500000.0;
                     ElectronsPerADU = 4.0;
@@ -1276,7 +1276,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
             finalImageArray = null;
             imageArrayVariant = null;
             lastKnownBufferSize = 0;
-            currentFrameType = ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_NORMAL;
+            currentFrameType = ElvoLor.FPRO_FRAME_TYPE.Normal;
             currentMetadata = null;
             frameExposureDelay = 0.0;
             binX = 1;
@@ -1347,7 +1347,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         /// </summary>
         private static double GetEffectiveExposureDuration(double duration)
         {
-            if (currentFrameType == ElvoLor.FPRO_FRAME_TYPE.FPRO_FRAME_TYPE_BIAS || duration > 0.0)
+            if (currentFrameType == ElvoLor.FPRO_FRAME_TYPE.Bias || duration > 0.0)
             {
                 return duration;
             }
@@ -1584,17 +1584,17 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
             {
                 // The raw file is the whole frame buffer, metadata header included. The .bin and
                 // .fits files hold the unpacked pixels.
-                ASCOM.LocalServer.SaveImageFile.SaveAsRaw(Path.Combine(folder, baseName + ".raw"), frameBuffer);
+                ASCOM.LANVENO.SaveImageFile.SaveAsRaw(Path.Combine(folder, baseName + ".raw"), frameBuffer);
             }
 
             if (IsSaveAsBin)
             {
-                ASCOM.LocalServer.SaveImageFile.SaveAsBinary(Path.Combine(folder, baseName + ".bin"), finalImageArray, numX, numY);
+                ASCOM.LANVENO.SaveImageFile.SaveAsBinary(Path.Combine(folder, baseName + ".bin"), finalImageArray, (uint)numX, (uint)numY, 0);
             }
 
             if (IsSaveAsFits)
             {
-                ASCOM.LocalServer.SaveImageFile.SaveAsFits(Path.Combine(folder, baseName + ".fits"), finalImageArray, numX, numY,
+                ASCOM.LANVENO.SaveImageFile.SaveAsFits(Path.Combine(folder, baseName + ".fits"), finalImageArray, (uint)numX, (uint)numY, 0,
                     CreateMetadata(FramePassChannel), exposureStartTime, FilterWheelName, "UNKNOWN", 0.0, IsSaveFitsAsFloat);
             }
         }
@@ -1710,9 +1710,9 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
 
         private static bool IsCobaltDeviceType(ElvoLor.FPRODEVICETYPE deviceType)
         {
-            return deviceType == ElvoLor.FPRODEVICETYPE.DEVICE_TYPE_COBALT_1000
-                || deviceType == ElvoLor.FPRODEVICETYPE.DEVICE_TYPE_COBALT_1000_330
-                || deviceType == ElvoLor.FPRODEVICETYPE.DEVICE_TYPE_COBALT_2048;
+            return deviceType == ElvoLor.FPRODEVICETYPE.DC230_42
+                || deviceType == ElvoLor.FPRODEVICETYPE.DC230_84
+                || deviceType == ElvoLor.FPRODEVICETYPE.DC4320;
         }
 
         /// <summary>

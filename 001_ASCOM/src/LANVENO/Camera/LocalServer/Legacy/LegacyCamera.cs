@@ -374,10 +374,10 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             switch (actionParameters.ToLower(CultureInfo.CurrentCulture))
             {
                 case "open":
-                    shutter = Shutter.LANVENO_SHUTTER_OPEN;
+                    shutter = Shutter.Open;
                     break;
                 case "close":
-                    shutter = Shutter.LANVENO_SHUTTER_CLOSE;
+                    shutter = Shutter.Close;
                     break;
                 default:
                     LogMessage($"Action SetShutter, parameters {actionParameters} is not implemented", "FuncSetShutter", LanvenoLogLevel.Information);
@@ -477,14 +477,14 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                         // Success needs both a non-negative return and a non-negative handle. The
                         // flags match those passed to EnumerateCameras, and DeviceName is an entry
                         // from ListName.
-                        if (RendaRix.Wrapper.Open(ref _dev, DeviceName, 0x100 | 0x2) >= 0 && _dev >= 0)
+                        if (RendaRix.Wrapper.Open(out _dev, DeviceName, 0x100 | 0x2) >= 0 && _dev >= 0)
                         {
                             // _connectedState must be true before the calls below, since
                             // CCDTemperature checks IsConnected.
                             _connectedState = true;
 
                             string serialNumber = default;
-                            RendaRix.Wrapper.GetSerialString(_dev, ref serialNumber);
+                            RendaRix.Wrapper.GetSerialString(_dev, out serialNumber);
                             DeviceSerialNo = serialNumber;
 
                             LogMessage($"Connecting to Device '{DeviceName}', s/n={serialNumber}", "Connected", LanvenoLogLevel.Information);
@@ -495,7 +495,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                             _readoutMode = -1;
 
                             // Set the pixel size property 
-                            CheckResult(RendaRix.Wrapper.GetPixelSize(_dev, ref _pixelSizeX, ref _pixelSizeY), "GetPixelSize");
+                            CheckResult(RendaRix.Wrapper.GetPixelSize(_dev, out _pixelSizeX, out _pixelSizeY), "GetPixelSize");
                             // Size is in meters, convert to microns
                             _pixelSizeX = Math.Round(_pixelSizeX * 1e6, 2);
                             _pixelSizeY = Math.Round(_pixelSizeY * 1e6, 2);
@@ -507,7 +507,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                             LogMessage($"Shutter: {_hasShutter}", "Connected", LanvenoLogLevel.Information);
                             if (_hasShutter && _keepShutterOpened)
                             {
-                                RendaRix.Wrapper.ControlShutter(_dev, Shutter.LANVENO_SHUTTER_OPEN);
+                                RendaRix.Wrapper.ControlShutter(_dev, Shutter.Open);
                             }
                         }
                         else
@@ -541,7 +541,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
 
                         // The shutter is closed through the copied handle while the device is
                         // still open; Close comes last.
-                        CheckResult(RendaRix.Wrapper.ControlShutter(dev, Shutter.LANVENO_SHUTTER_CLOSE), "ControlShutter");
+                        CheckResult(RendaRix.Wrapper.ControlShutter(dev, Shutter.Close), "ControlShutter");
 
                         if (RendaRix.Wrapper.Close(dev) >= 0)
                         {
@@ -812,7 +812,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             get
             {
                 CheckConnected("read the CCD temperature", nameof(CCDTemperature));
-                CheckResult(RendaRix.Wrapper.ReadTemperature(_dev, TemperatureType.LANVENO_TEMPERATURE_CCD, out double ccdTemperature), "ReadTemperature");
+                CheckResult(RendaRix.Wrapper.ReadTemperature(_dev, TemperatureType.CCD, out double ccdTemperature), "ReadTemperature");
                 return ccdTemperature;
             }
         }
@@ -954,7 +954,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             {
                 CheckConnected(nameof(CoolerPower), nameof(CoolerPower));
                 CheckCapability(nameof(CoolerPower), HasCooler);
-                CheckResult(RendaRix.Wrapper.GetCoolerPower(_dev, ref _coolerPower), "GetCoolerPower");
+                CheckResult(RendaRix.Wrapper.GetCoolerPower(_dev, out _coolerPower), "GetCoolerPower");
                 LogMessage(ToRetString(_coolerPower), nameof(CoolerPower), LanvenoLogLevel.Information);
                 return _coolerPower;
             }
@@ -1060,7 +1060,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                 _binX = _binY = 2; //bin as much as possible with software
             }
 
-            ExposeFrame(FrameType.LANVENO_FRAME_TYPE_NORMAL, 100, false);
+            ExposeFrame(FrameType.Normal, 100, false);
 
             _binX = prevBinX;
             _binY = prevBinY;
@@ -1146,7 +1146,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             {
                 CheckConnected("read HeatSinkTemperature", nameof(HeatSinkTemperature));
                 CheckCapability(nameof(HeatSinkTemperature), CanSetCCDTemperature);
-                CheckResult(RendaRix.Wrapper.ReadTemperature(_dev, TemperatureType.LANVENO_TEMPERATURE_EXTERNAL, out double externalTemperature), "ReadTemperature");
+                CheckResult(RendaRix.Wrapper.ReadTemperature(_dev, TemperatureType.External, out double externalTemperature), "ReadTemperature");
 
                 LogMessage(ToRetString(externalTemperature), nameof(HeatSinkTemperature), LanvenoLogLevel.Information);
 
@@ -1597,7 +1597,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                 _darkFrame = !isLight;
             }
 
-            var ft = isLight ? FrameType.LANVENO_FRAME_TYPE_NORMAL : FrameType.LANVENO_FRAME_TYPE_DARK;
+            var ft = isLight ? FrameType.Normal : FrameType.Dark;
 
             // Recorded just before the frame starts, for PercentCompleted and
             // LastExposureStartTime.
@@ -1648,7 +1648,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                 if (UseRbi && RbiFlushes > 0) // RBI flush control
                 {
                     rbiFlushes = RbiFlushes;
-                    state = frameType == FrameType.LANVENO_FRAME_TYPE_RBI_FLUSH ? AcquisitionState.RbiFlush : AcquisitionState.Flood;
+                    state = frameType == FrameType.RbiFlush ? AcquisitionState.RbiFlush : AcquisitionState.Flood;
                     LogMessage($"UseRbi={UseRbi}, RbiFlushes={RbiFlushes}", nameof(ExposeFrame), LanvenoLogLevel.Information);
                 }
 
@@ -1678,7 +1678,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                             // milliseconds.
                             RendaRix.Wrapper.SetTDI(_dev, 0, 0);
                             CheckResult(RendaRix.Wrapper.SetExposureTime(_dev, RbiExposure), $"RbiExposure={RbiExposure}ms");
-                            CheckResult(RendaRix.Wrapper.SetFrameType(_dev, FrameType.LANVENO_FRAME_TYPE_RBI_FLUSH), "FrameType=RbiFlush");
+                            CheckResult(RendaRix.Wrapper.SetFrameType(_dev, FrameType.RbiFlush), "FrameType=RbiFlush");
                             RendaRix.Wrapper.HandleError(RendaRix.Wrapper.ExposeFrame(_dev), false);
                             state = AcquisitionState.Exposing;
                             break;
@@ -1687,7 +1687,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                         case AcquisitionState.RbiFlush:
                             RendaRix.Wrapper.SetTDI(_dev, 0, 0);
                             CheckResult(RendaRix.Wrapper.SetExposureTime(_dev, 0), "RbiExposure=0ms");
-                            CheckResult(RendaRix.Wrapper.SetFrameType(_dev, FrameType.LANVENO_FRAME_TYPE_DARK),"FrameType=Dark");
+                            CheckResult(RendaRix.Wrapper.SetFrameType(_dev, FrameType.Dark),"FrameType=Dark");
                             RendaRix.Wrapper.HandleError(RendaRix.Wrapper.ExposeFrame(_dev), false);
                             state = AcquisitionState.Exposing;
                             break;
@@ -1712,7 +1712,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                             // If either status query returns a negative code, polling stops and
                             // isGood goes false, so the final download does not read rows into the
                             // image array.
-                            if (RendaRix.Wrapper.GetDeviceStatus(_dev, ref deviceStatus) < 0 || RendaRix.Wrapper.GetExposureStatus(_dev, ref remainTime) < 0)
+                            if (RendaRix.Wrapper.GetDeviceStatus(_dev, out deviceStatus) < 0 || RendaRix.Wrapper.GetExposureStatus(_dev, out remainTime) < 0)
                             {
                                 LogMessage("Either GetDeviceStatus or GetExposureStatus failed!", nameof(ExposeFrame), LanvenoLogLevel.Information);
                                 isGood = false;
@@ -1965,7 +1965,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                     // ListName entries to Open as DeviceName.
                     ListName.Add(fileName);
                     ListDomain.Add(domain);
-                } while (RendaRix.Wrapper.ListNext(ref domain, ref fileName, ref name) == 0);
+                } while (RendaRix.Wrapper.ListNext(out domain, out fileName, out name) == 0);
             },
             ex => throw new Exception("EnumerateCameras -> exception " + ex.Message),
             () => RendaRix.Wrapper.DeleteList());

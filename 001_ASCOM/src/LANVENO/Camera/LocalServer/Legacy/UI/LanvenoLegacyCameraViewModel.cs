@@ -209,7 +209,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy.UI
                         {
                             LogError($"Initializing camera, {deviceName}", ex);
                         }
-                    }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                    }, System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
                 }
             }
             catch (Exception ex)

@@ -1,0 +1,58 @@
+using System.Diagnostics;
+using System.Linq;
+using ASCOM.LANVENO.Camera.LocalServer.Legacy;
+using Xunit;
+
+// The legacy camera on the older device library's stand-in: 1536 x 1024 visible pixels, bias
+// 1000 ADU, light rising to the right and down; flood and flush frames fill every pixel.
+public class LegacyCameraTests : LocalServerTest
+{
+    // The host's job: light and dark frames on a binned subframe, whose rows the camera reads as
+    // the area and binning ask.
+    [Fact]
+    public void TakesLightAndDarkFramesOnABinnedSubframe()
+    {
+        AsClient(() =>
+        {
+            var camera = new LegacyCamera { Connected = true };
+            Assert.True(camera.Connected);
+            Assert.Equal((1536, 1024), (camera.CameraXSize, camera.CameraYSize));
+            camera.BinX = 2;
+            camera.BinY = 2;
+            Assert.Equal((768, 512), (camera.NumX, camera.NumY));
+            camera.StartX = 100;
+            camera.StartY = 50;
+            camera.NumX = 200;
+            camera.NumY = 100;
+            var light = (int[,]) Expose(camera, 0.2).Clone();
+            var dark = Expose(camera, 0.2, false);
+            camera.Connected = false;
+            camera.Dispose();
+
+            Assert.Equal((200, 100), (light.GetLength(0), light.GetLength(1)));
+            Assert.All(dark.Cast<int>(), v => Assert.InRange(v, 985, 1015));
+            Assert.InRange(light.Cast<int>().Average(), 1250, 1450);
+            Assert.True(Enumerable.Range(0, 100).Average(y => light[199, y]) > Enumerable.Range(0, 100).Average(y => light[0, y]) + 20);
+            Assert.True(Enumerable.Range(0, 200).Average(x => light[x, 99]) > Enumerable.Range(0, 200).Average(x => light[x, 0]) + 20);
+        });
+    }
+
+    // With RBI on, a flood frame and flush frames (RbiFlushes in all) run before the exposure and
+    // are read off and dropped: the image is the exposure's own.
+    [Fact]
+    public void RbiFloodAndFlushesRunBeforeTheExposure()
+    {
+        AsClient(() =>
+        {
+            var camera = new LegacyCamera { UseRbi = true, RbiFlushes = 2, RbiExposure = 500, Connected = true };
+            camera.NumX = 64;
+            camera.NumY = 32;
+            var watch = Stopwatch.StartNew();
+            var image = Expose(camera, 0.1);
+            Assert.InRange(watch.ElapsedMilliseconds, 600, 10000);
+            Assert.InRange(image.Cast<int>().Max(), 1000, 1100);
+            camera.Connected = false;
+            camera.Dispose();
+        });
+    }
+}
