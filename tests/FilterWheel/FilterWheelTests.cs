@@ -1,45 +1,24 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.LANVENO;
-using ASCOM.Utilities;
 using RendaRix;
 using Xunit;
 
 // The filter wheel driver against the device library stand-in (stubs/native/libfli.c: flifw0, five
-// filters, a quarter second from one to the next). Each test keeps its profile in a folder of its own
-// (Mono takes application data from XDG_CONFIG_HOME), away from the user's and other test runs'.
+// filters, a quarter second from one to the next). Each test keeps its profile in a folder of its own.
 public class FilterWheelTests : IDisposable
 {
     const string DriverId = "ASCOM.LANVENO.FilterWheel";
     const int WheelDomain = (int) Domain.Usb | (int) Device.FilterWheel;
-    readonly string _config = Path.Combine(Path.GetTempPath(), "FilterWheelTests." + Guid.NewGuid().ToString("N"));
-    readonly string _savedConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    readonly TestEnvironment _environment = new TestEnvironment(TestEnvironment.NewRoot("FilterWheelTests"));
 
-    public FilterWheelTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+    public void Dispose() => _environment.Dispose();
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfig);
-        if (Directory.Exists(_config))
-            Directory.Delete(_config, true);
-    }
-
-    static void SetProfile(string name, string value)
-    {
-        using var profile = new Profile { DeviceType = "FilterWheel" };
-        profile.WriteValue(DriverId, name, value);
-    }
-
-    static string GetProfile(string name)
-    {
-        using var profile = new Profile { DeviceType = "FilterWheel" };
-        return profile.GetValue(DriverId, name, string.Empty, null);
-    }
+    static string GetProfile(string name) => TestEnvironment.GetProfile("FilterWheel", DriverId, name);
 
     static void WaitForPosition(IFilterWheelV2 wheel)
     {
@@ -110,7 +89,7 @@ public class FilterWheelTests : IDisposable
         Assert.Equal(new[] { ("flifw0", "LANVENO USB Filter Wheel") }, FilterWheel.ListNames);
         foreach (var device in new[] { "flifw1", "flifoc0" })
         {
-            SetProfile("DeviceName", device);
+            TestEnvironment.SetProfile("FilterWheel", DriverId, ("DeviceName", device));
             using var wheel = new FilterWheel { Connected = true };
             Assert.False(wheel.Connected);
         }

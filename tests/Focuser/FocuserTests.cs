@@ -1,47 +1,25 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using ASCOM;
 using ASCOM.DeviceInterface;
 using ASCOM.LANVENO;
-using ASCOM.Utilities;
 using RendaRix;
 using Xunit;
 
 // The focuser driver against the device library stand-in (stubs/native/libfli.c: extent from
-// LANVENO_FOCUSER_EXTENT, 5000 steps a second). Each test keeps its profile in a folder of its own
-// (Mono takes application data from XDG_CONFIG_HOME), away from the user's and other test runs'.
+// LANVENO_FOCUSER_EXTENT, 5000 steps a second). Each test keeps its profile in a folder of its own.
 public class FocuserTests : IDisposable
 {
     const string DriverId = "ASCOM.LANVENO.Focuser";
-    readonly string _config = Path.Combine(Path.GetTempPath(), "FocuserTests." + Guid.NewGuid().ToString("N"));
-    readonly string _savedConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    readonly string _savedExtent = Environment.GetEnvironmentVariable("LANVENO_FOCUSER_EXTENT");
+    readonly TestEnvironment _environment = new TestEnvironment(TestEnvironment.NewRoot("FocuserTests"), "LANVENO_FOCUSER_EXTENT");
 
-    public FocuserTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+    public void Dispose() => _environment.Dispose();
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfig);
-        Environment.SetEnvironmentVariable("LANVENO_FOCUSER_EXTENT", _savedExtent);
-        if (Directory.Exists(_config))
-            Directory.Delete(_config, true);
-    }
+    static void SetProfile(params (string name, object value)[] values) => TestEnvironment.SetProfile("Focuser", DriverId, values);
 
-    static void SetProfile(params (string name, object value)[] values)
-    {
-        using var profile = new Profile { DeviceType = "Focuser" };
-        foreach (var (name, value) in values)
-            profile.WriteValue(DriverId, name, value.ToString());
-    }
-
-    static string GetProfile(string name)
-    {
-        using var profile = new Profile { DeviceType = "Focuser" };
-        return profile.GetValue(DriverId, name, string.Empty, null);
-    }
+    static string GetProfile(string name) => TestEnvironment.GetProfile("Focuser", DriverId, name);
 
     static Focuser Connect(int extent)
     {
