@@ -558,6 +558,13 @@ namespace FitsUtilities
 						dict[key] = new FitsStringCard(key, cmt, val);
 						Console.WriteLine($"key={key}, value='{val}', comment='{cmt}'");
 					}
+					// A card without a value (FILTER when no filter wheel is named) is kept as a
+					// string card without one.
+					else if (string.IsNullOrEmpty(val))
+					{
+						dict[key] = new FitsStringCard(key, cmt, null);
+						Console.WriteLine($"key={key}, no value, comment='{cmt}'");
+					}
 					else if (long.TryParse(val, out var lngVal))
 					{
 						dict[key] = new FitsLongCard(key, cmt, lngVal);
@@ -773,10 +780,10 @@ namespace FitsUtilities
 			h.AddValue(Constants.EXPOSURE_TIME, expTime, Comments.EXPOSURE_TIME);
 			h.AddValue(Constants.BINNING_X, frameMetaData.HorizontalBinning, Comments.BINNING_X);
 			h.AddValue(Constants.BINNING_Y, frameMetaData.VerticalBinning, Comments.BINNING_Y);
-			h.AddValue(Constants.SUBFRAME_ORIGIN_X, frameMetaData.ImageStartRow, Comments.SUBFRAME_ORIGIN_X);
-			h.AddValue(Constants.SUBFRAME_ORIGIN_Y, frameMetaData.ImageStartColumn, Comments.SUBFRAME_ORIGIN_Y);
-			h.AddValue(Constants.CCD_TEMPERATURE, frameMetaData.SensorColdTemp / 10, Comments.CCD_TEMPERATURE);
-			h.AddValue(Constants.SENSOR_TEMPERATURE, frameMetaData.SensorColdTemp / 10, Comments.SENSOR_TEMPERATURE);
+			h.AddValue(Constants.SUBFRAME_ORIGIN_X, frameMetaData.ImageStartColumn, Comments.SUBFRAME_ORIGIN_X);
+			h.AddValue(Constants.SUBFRAME_ORIGIN_Y, frameMetaData.ImageStartRow, Comments.SUBFRAME_ORIGIN_Y);
+			h.AddValue(Constants.CCD_TEMPERATURE, frameMetaData.SensorColdTemp / 10.0, Comments.CCD_TEMPERATURE);
+			h.AddValue(Constants.SENSOR_TEMPERATURE, frameMetaData.SensorColdTemp / 10.0, Comments.SENSOR_TEMPERATURE);
 			h.AddValue(Constants.PIXEL_SIZE_X, frameMetaData.PixelSizeX, Comments.PIXEL_SIZE_X);
 			h.AddValue(Constants.PIXEL_SIZE_Y, frameMetaData.PixelSizeY, Comments.PIXEL_SIZE_Y);
 			h.AddValue(Constants.SERIAL_NUMBER, frameMetaData.CameraSerialNumber, Comments.SERIAL_NUMBER);

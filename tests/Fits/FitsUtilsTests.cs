@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ElvoLor;
 using FitsUtilities;
 using Xunit;
 
@@ -54,5 +55,20 @@ public class FitsUtilsTests : IDisposable
         var cards = FitsUtils.GetCards(_path);
         Assert.Equal("2", cards["NAXIS1"].ValueStr);
         Assert.Equal("Blue", cards["FILTER"].ValueStr);
+    }
+
+    // The header takes the subframe origin (column on X, row on Y) and the temperature in tenths
+    // of a degree; a blank filter name makes a card without a value, and the cards after it read
+    // back too.
+    [Fact]
+    public void HeaderCardsFollowTheMetadataAndABlankFilter()
+    {
+        var metadata = new LanvenoProFrameMetadata(FPRODEVICETYPE.GSENSE4040, new byte[384]) { ImageStartColumn = 10, ImageStartRow = 4, SensorColdTemp = -155 };
+        Assert.True(FitsUtils.Write(_path, new float[6], 2, 3, metadata, 2.0, Start, " ", "1.2.3", "Normal"));
+        var cards = FitsUtils.GetCards(_path);
+        Assert.Equal(("10", "4"), (cards["XORGSUBF"].ValueStr, cards["YORGSUBF"].ValueStr));
+        Assert.Equal(("-15.5", "-15.5"), (cards["CCD-TEMP"].ValueStr, cards["SENSTEMP"].ValueStr));
+        Assert.Null(cards["FILTER"].ValueStr);
+        Assert.True(cards.ContainsKey("DATE"));
     }
 }

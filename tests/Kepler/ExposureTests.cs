@@ -38,6 +38,22 @@ public class ExposureTests : KeplerTest
         Assert.Equal(5380, DarkValue(camera, 1));
     }
 
+    // A mode switch gives the new mode's channels their gains: back in HDR, the high gain channel
+    // takes the high gain again, not the low gain that stood on it in LDR.
+    [Fact]
+    public void ModeSwitchGivesTheHdrChannelItsGain()
+    {
+        var camera = Connect();
+        camera.FramePassChannel = FinalDataType.HDR;
+        camera.Action("SetHighGain", "5");
+        var expected = DarkValue(camera, 0.1);
+        camera.Action("SetMode", "1");
+        camera.Action("SetLowGain", "57");
+        camera.Action("SetHighGain", "5");
+        camera.Action("SetMode", "0");
+        Assert.Equal(expected, DarkValue(camera, 0.1));
+    }
+
     // A saturated high gain frame is rebuilt from low gain with the coefficients of the chosen
     // source: the camera's NV data (above), the calibration, the dialog's values, or none.
     [Fact]

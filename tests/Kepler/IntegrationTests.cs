@@ -10,7 +10,8 @@ using Xunit;
 public class IntegrationTests : KeplerTest
 {
     // The host's job with integration on: the exposure is split over N frames whose sum comes
-    // back (not x16); Merged, like HDR, returns the high gain sum.
+    // back (not x16); in an HDR mode Merged, like HDR, returns the high gain sum, in an LDR mode
+    // the low gain sum.
     [Fact]
     public void SumsTheFramesOfOneExposure()
     {
@@ -21,6 +22,8 @@ public class IntegrationTests : KeplerTest
         Assert.Equal(4 * 324, DarkValue(camera, 1));
         camera.FramePassChannel = FinalDataType.Merged;
         Assert.Equal(4 * 1420, DarkValue(camera, 1));
+        camera.Action("SetMode", "1");
+        Assert.Equal(4 * 324, DarkValue(camera, 1));
     }
 
     // Fast readout captures with a frame count of 0: still one frame, downloaded as one.

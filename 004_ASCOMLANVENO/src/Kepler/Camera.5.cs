@@ -153,10 +153,10 @@ namespace ASCOM.LANVENO.Kepler
             // to the client.
             SaveMerged(folder, fileName, FinalDataType.HDR);
 
-            // Merged and HDR deliver the high gain sum; every other channel delivers the
-            // low gain sum.
+            // In an HDR mode Merged and HDR deliver the high gain sum; every other channel, and
+            // every channel of an LDR mode, delivers the low gain sum.
             var finalGain = _lowGainBuffer;
-            if (FramePassChannel is FinalDataType.Merged or FinalDataType.HDR)
+            if (IsHDR && FramePassChannel is FinalDataType.Merged or FinalDataType.HDR)
             {
                 finalGain = _highGainBuffer;
                 LogMessage("Copy HGC sum frame data");

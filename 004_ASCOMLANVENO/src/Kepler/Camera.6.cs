@@ -337,8 +337,10 @@ namespace ASCOM.LANVENO.Kepler
             IsHDR = modeObj.Name.ToLowerInvariant().Contains("hdr");
             LogMessage($"{modeObj.Name} (#{modeObj.Index}), HDR = {IsHDR}");
             CheckResult(() => WrapperPro.SetMode(_dev, (uint) mode), $"Index = {mode}");
-            // Black levels are reapplied after every mode switch, after SetMode.
+            // Black levels and gains are reapplied after every mode switch, after SetMode, so the
+            // HDR channel takes the gain that the new mode gives it.
             InitBlackLevels();
+            SetGainIndices();
 
             return mode;
         }

@@ -694,7 +694,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                     return false;
 
                 // Splits the raw frame into separate low-gain and high-gain pixel arrays.
-                WrapperPro.UnpackVideoFrame(CurrentCamera.MetaDataSize, _buffer, _lgBuffer, _hgBuffer, (uint)CurrentCamera.CameraXSize, (uint)CurrentCamera.CameraYSize, true);
+                WrapperPro.UnpackVideoFrame(CurrentCamera.MetaDataSize, _buffer, _lgBuffer, _hgBuffer, (uint)CurrentCamera.CameraXSize, (uint)CurrentCamera.CameraYSize, ParentModel.IsHDR);
 
                 // A nonzero stop result counts as a failed frame even if the data was read.
                 return WrapperPro.CaptureStop(handle) == 0;
