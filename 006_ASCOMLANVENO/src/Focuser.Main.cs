@@ -737,6 +737,7 @@ namespace ASCOM.LANVENO
 					PosAfterHome += Backlash;
 					return;
                 case 1:
+                    PosAfterHome = Backlash;
                     break;
                 case (int)HomeModes.NoHoming:
                     break;

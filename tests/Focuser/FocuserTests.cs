@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ASCOM;
@@ -124,8 +125,8 @@ public class FocuserTests : IDisposable
         }
     }
 
-    // Every homing mode drives home to 0 first and then out to its position, stepping the backlash
-    // back in at the end.
+    // Every homing mode drives home to 0 first and then out to its position and the backlash
+    // beyond it, stepping the backlash back in at the end (so mode 1 never steps below 0).
     [Fact]
     public void HomingEndsAtTheModesPosition()
     {
@@ -134,7 +135,8 @@ public class FocuserTests : IDisposable
         {
             SetProfile(("HomeMode", mode));
             var focuser = Connect(7000);
-            Assert.Equal(position, focuser.Position);
+            var posAfterHome = typeof(Focuser).GetProperty("PosAfterHome", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(focuser);
+            Assert.Equal((position, position + 50), (focuser.Position, (int) posAfterHome));
             Disconnect(focuser);
         }
     }

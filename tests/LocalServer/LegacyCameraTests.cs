@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using ASCOM;
 using ASCOM.LANVENO.Camera.LocalServer.Legacy;
 using Xunit;
 
@@ -51,6 +52,21 @@ public class LegacyCameraTests : LocalServerTest
             var image = Expose(camera, 0.1);
             Assert.InRange(watch.ElapsedMilliseconds, 600, 10000);
             Assert.InRange(image.Cast<int>().Max(), 1000, 1100);
+            camera.Connected = false;
+            camera.Dispose();
+        });
+    }
+
+    // A request that the exposure's checks refuse throws from StartExposure, where the client
+    // sees it.
+    [Fact]
+    public void StartExposureThrowsWhatTheChecksRefuse()
+    {
+        AsClient(() =>
+        {
+            var camera = new LegacyCamera { Connected = true };
+            camera.NumX = 2000;
+            Assert.Throws<InvalidValueException>(() => camera.StartExposure(0.1, true));
             camera.Connected = false;
             camera.Dispose();
         });

@@ -19,7 +19,7 @@ namespace ASCOM.LANVENO.UI
     public abstract class LanvenoViewModelBase : ViewModelBase
     {
         private string _selectedDevice;
-        private Visibility _noDevicesVisibility;
+        private Visibility _noDevicesVisibility = Visibility.Hidden;
         private bool _haveDevices;
 
         private string _libVersion;

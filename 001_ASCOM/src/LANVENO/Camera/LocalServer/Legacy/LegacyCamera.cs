@@ -1522,13 +1522,9 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                 LightFramesCount++;
             }
 
-            // The exposure runs on its own long-running task, so this call returns before the
-            // frame is taken. ImageReady turns true when DoExposure finishes.
-            Task.Factory.StartNew(() =>
-            {
-                DoExposure(duration, isLight);
-
-            }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+            // DoExposure checks the request here, so the caller gets its exceptions; the frame is
+            // then taken on its own long-running task and this call returns before it is.
+            DoExposure(duration, isLight);
         }
 
 
@@ -1603,11 +1599,15 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             // LastExposureStartTime.
             _exposureStartTime = DateTime.Now;
             _exposureDuration = _lastExposureDuration = duration;
-            ExposeFrame(ft, exposureMs, setCameraState: true);
+            // ImageReady turns true when the task has taken the frame.
+            Task.Factory.StartNew(() =>
+            {
+                ExposeFrame(ft, exposureMs, setCameraState: true);
 
-            _imageReady = true;
+                _imageReady = true;
 
-            LogMessage("Finished", nameof(DoExposure), LanvenoLogLevel.Information);
+                LogMessage("Finished", nameof(DoExposure), LanvenoLogLevel.Information);
+            }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
         }
 
         /// <summary>
