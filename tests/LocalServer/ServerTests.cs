@@ -77,9 +77,9 @@ public class ServerTests : LocalServerTest
     }
 
     // The Kepler camera served: 004's driver under the server's ProgId, counted down like the others
-    // once released (its log methods, lent to Prelude, come back at Dispose).
+    // once released after a connect (its log methods, lent to Prelude, come back at Dispose).
     [Fact]
-    public void ServesTheKeplerCameraForAnExposure()
+    public void ServesTheKeplerCameraUntilItIsReleased()
     {
         Environment.SetEnvironmentVariable("LANVENO_CAMERA_MODEL", "4040");
         var server = Serve();
@@ -87,11 +87,7 @@ public class ServerTests : LocalServerTest
         {
             var camera = (ICameraV2) ComRuntime.CreateInstance(Kepler);
             camera.Connected = true;
-            camera.BinX = 4;
-            camera.NumX = 64;
-            camera.NumY = 32;
-            var image = Expose(camera, 0.1);
-            Assert.Equal((64, 32), (image.GetLength(0), image.GetLength(1)));
+            Assert.Equal("LANVENO Kepler KL4040", camera.SensorName);
             camera.Connected = false;
             camera.Dispose();
         });

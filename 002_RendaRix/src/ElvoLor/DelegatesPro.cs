@@ -183,7 +183,7 @@ namespace ElvoLor
         /// call below takes FPROUNPACKEDIMAGES. The two types are separate, and a value of one
         /// cannot be passed where the other is expected.
         /// </summary>
-        public unsafe delegate int FPROFrame_GetVideoFrameUnpackedDelegate(CameraDevice iHandle
+        internal unsafe delegate int FPROFrame_GetVideoFrameUnpackedDelegate(CameraDevice iHandle
             , void* pFrameData, ref uint Size, uint uiTimeoutMS,
                                             ref FPROUNPACKEDIMAGES_ pUPBuffers,
                                             ref FPROUNPACKEDSTATS pStats);
@@ -571,7 +571,7 @@ namespace ElvoLor
         public static FPROFrame_GetDummyPixelEnableDelegate FPROFrame_GetDummyPixelEnable;
         public static FPROFrame_GetVideoFrameDelegate FPROFrame_GetVideoFrame;
         public static FPROFrame_GetVideoFrameExtDelegate FPROFrame_GetVideoFrameExt;
-        public static FPROFrame_GetVideoFrameUnpackedDelegate FPROFrame_GetVideoFrameUnpacked;
+        internal static FPROFrame_GetVideoFrameUnpackedDelegate FPROFrame_GetVideoFrameUnpacked;
         public static FPROFrame_FreeUnpackedBuffersDelegate FPROFrame_FreeUnpackedBuffers;
         public static FPROFrame_FreeUnpackedStatisticsDelegate FPROFrame_FreeUnpackedStatistics;
         public static FPROFrame_SetDummyPixelEnableDelegate FPROFrame_SetDummyPixelEnable;

@@ -64,7 +64,7 @@ namespace RendaRix.Lib
             // priority over Cancelled when both are set. The uint timeout is cast to int, so
             // values above int.MaxValue become negative.
             int notify = WaitHandle.WaitAny(new WaitHandle[]{_waitEvent, _endedEvent, _cancelledEvent}, (int)timeoutMs);
-            if(Win32.WAIT_TIMEOUT == notify)
+            if(WaitHandle.WaitTimeout == notify)
             {
                 retSignal = EIOSWAIT.Timeout;
             }

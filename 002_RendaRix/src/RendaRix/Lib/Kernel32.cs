@@ -65,6 +65,19 @@ namespace RendaRix.Lib
 		[DllImport("kernel32.dll", SetLastError=true)]
 		public static extern bool CloseHandle(IntPtr hHandle );
 
+		/// <summary>
+		/// Kernel32.dll external method to load a library; IntPtr.Zero when it fails.
+		/// </summary>
+		[DllImport("kernel32.dll", SetLastError=true)]
+		public static extern IntPtr LoadLibrary(string lpFileName);
+
+		/// <summary>
+		/// Kernel32.dll external method to get the address of a library's export; IntPtr.Zero
+		/// when the library has no such export.
+		/// </summary>
+		[DllImport("kernel32.dll", SetLastError=true)]
+		public static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+
         #endregion
 
         /// <summary>
