@@ -202,6 +202,11 @@ namespace ASCOM.LANVENO.Kepler.UI
                 {
                     SenseMode[] cameraModesArray = cameraModes.ToArray();
                     LogMessage($"Current Modes table = {string.Join(", ", cameraModesArray.Select(x => x.ToString()))}");
+                    // The mode lists are replaced only when the camera's modes differ, so running
+                    // this again neither repeats them nor resets the bound selection.
+                    if (_modesList.SequenceEqual(cameraModesArray)) return;
+                    _modesList.Clear();
+                    ModeNames.Clear();
                     _modesList.AddRange(cameraModesArray);
                     ModeNames.AddRange(cameraModesArray.Select(x => x.Name));
                 }
