@@ -255,9 +255,10 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
         {
             switch (BiasDarkFlat)
             {
+                case BiasDarkFlatType.Bias:
                 case BiasDarkFlatType.Flat:
                 case BiasDarkFlatType.Dark:
-                    // Only Dark and Flat enable acquisition, and only on a connected HDR camera. A
+                    // Bias, Dark and Flat enable acquisition, only on a connected HDR camera. A
                     // zero exposure is accepted.
                     return CurrentCamera?.Connected == true && CurrentCamera.IsHDR && NumberOfFrames > 0 && FrameExposure >= 0;
                 default:
@@ -411,12 +412,12 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
                     var (lgavg, hgavg, lg_std, hg_std) =
                         LanvenoProCameraViewModel.GetFrameStats(_lgBuffer, _hgBuffer, frXSize, frYSize);
-                    // A negative average signals a statistics failure. Using break instead of
-                    // throw means the normalize-and-save code after the loop still runs.
+                    // A negative average signals a statistics failure. The run then ends like a
+                    // cancel, so no master is normalized or saved.
                     if (lgavg < 0)
                     {
                         MasterAcquisitionInfo = "Failed to get frame statistics";
-                        break;
+                        throw new OperationCanceledException();
                     }
 
                     LogMessage($"Acquisition {calFrameName} #{(i + 1)}, exp={exposure:0.0}s, avgLow={lgavg}+/-{lg_std}, avgHigh={hgavg}+/-{hg_std}", nameof(AcquireMasterFrames));
@@ -727,6 +728,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 // Any byte count other than a full frame counts as failure.
                 if (result != _frameSize)
                 {
+                    WrapperPro.CaptureStop(handle);
                     return false;
                 }
 
