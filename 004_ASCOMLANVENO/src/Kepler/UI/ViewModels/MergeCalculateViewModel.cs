@@ -779,7 +779,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 SelectedLowFramesStatsIndex = SelectedHighFramesStatsIndex = frames.Count - 1;
                 // report is false so the per-frame "Acquiring ..." text in MergeCalcResults is not
                 // replaced by fit results.
-                ChangeCalibrationPlot(false, false);
+                ChangeCalibrationPlot(false);
 
                 var thres = CurrentCamera.MergeThreshold;
                 // The frame that crosses the threshold has already been added to the series before
@@ -795,7 +795,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 }
             }
 
-            CurrentCamera.CameraState = CameraStates.cameraExposing;
+            CurrentCamera.CameraState = CameraStates.cameraIdle;
             // After the loop, including early breaks, the shutter is closed and the LED is
             // switched off with zero duration.
             CurrentCamera.OpenShutter(false);
@@ -1307,6 +1307,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             }
 
             _cancellationToken = new CancellationTokenSource();
+            _oldScaleX16 = CurrentCamera.ScaleX16;
 
             Task.Factory.StartNew(() =>
             {
