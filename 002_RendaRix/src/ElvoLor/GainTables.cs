@@ -351,8 +351,8 @@ namespace ElvoLor
         }
 
         /// <summary>
-        /// Gain values in LowGainTable and HighGainTable are the raw numbers from the array (400.0
-        /// to 16500.0), not divided by 1000.
+        /// Gain values in LowGainTable and HighGainTable are the numbers from the array divided by
+        /// 1000 (0.4 to 16.5).
         /// </summary>
         public void SetDefaultGainTablesKepler6060(NvStorage storage, bool initialize)
         {
@@ -372,8 +372,8 @@ namespace ElvoLor
                     13500, 14000, 14500, 15000, 15500, 16000, 16500
                 };
                 int[] absGains = gains.Select(g => g).ToArray();
-                LowGainTable = absGains.Select((g, i) => new SensorGain(i, (double)gains[i], i)).ToList();
-                HighGainTable = absGains.Select((g, i) => new SensorGain(i, (double)gains[i], i)).ToList();
+                LowGainTable = absGains.Select((g, i) => new SensorGain(i, (uint)gains[i], i)).ToList();
+                HighGainTable = absGains.Select((g, i) => new SensorGain(i, (uint)gains[i], i)).ToList();
 
                 DNETableLGFactory = new List<SensorGain>();
                 DNETableHGFactory = new List<SensorGain>();
