@@ -86,6 +86,11 @@ namespace ElvoLor
                 {
                     Stop();
                 }
+                else if (_id != 0)
+                {
+                    timeKillEvent(_id);
+                    _id = 0;
+                }
             }
 
         ElapsedEvent = null;
