@@ -376,14 +376,14 @@ namespace ElvoLor
 
                 storage.RestoreMergeSettingsFromFactorDefaults();
 
-                // These are int variables, so the double constructor is chosen and each Gain holds
-                // the value as written, for example 400.0.
+                // Each value is cast to uint, so the scaled constructor is chosen and each Gain is
+                // the value divided by GAIN_SCALE_FACTOR, for example 400 gives 0.4.
                 int[] gains = {400, 600, 800, 1000, 1200, 1400, 1500, 1600, 1800, 2000, 2200, 2400, 2500, 2600, 2800, 3000, 3200, 3400, 3500, 3600, 3800, 4000, 4200, 4400, 4500, 4600, 4800, 5000, 5200, 5400, 5500, 5600, 5800, 6000, 6200, 6400, 6500, 6600, 7000, 7500, 8000, 8500, 9000, 9500, 10000, 10500, 11000, 11500, 12000, 12500, 13000, 13500, 14000, 14500, 15000, 15500, 16000, 16500};
 
                 var index = Enumerable.Range(0, gains.Length).ToArray();
 
-                LowGainTable = index.Select(i => new SensorGain(i, gains[i], i)).ToList();
-                HighGainTable = index.Select(i => new SensorGain(i, gains[i], i)).ToList();
+                LowGainTable = index.Select(i => new SensorGain(i, (uint) gains[i], i)).ToList();
+                HighGainTable = index.Select(i => new SensorGain(i, (uint) gains[i], i)).ToList();
 
                 DNETableLGFactory = new List<SensorGain>();
                 DNETableHGFactory = new List<SensorGain>();
@@ -640,6 +640,7 @@ namespace ElvoLor
 
         ~HighPrecisionTimer()
         {
+            Stop();
             Dispose(false);
         }
 
