@@ -1522,7 +1522,9 @@ namespace ElvoLor
 			_tempTimer = null;
 
 			CheckDevice();
-			return CheckError(WrapperPro.Close(_handle), nameof(WrapperPro.Close));
+			int res = CheckError(WrapperPro.Close(_handle), nameof(WrapperPro.Close));
+			_handle = -1;
+			return res;
 		}
 
 		private void TempTimerOnElapsed(object sender, ElapsedEventArgs e)
@@ -1632,10 +1634,11 @@ namespace ElvoLor
 				_lastKnownExposure = exp;
 			}
 
+			bool binningChanged = SetBinning();
 			SetImageArea();
 
 			// Buffer setup
-			if (_areaUpdated || _lastKnownBufferSize == 0 || SetBinning())
+			if (_areaUpdated || _lastKnownBufferSize == 0 || binningChanged)
 			{
 				long t0 = sw.ElapsedMilliseconds;
 
@@ -2004,6 +2007,7 @@ namespace ElvoLor
 				int numLines;
 				int numPixels;
 				WrapperPro.GetUnscrambledKepler6060ImageData(buffer.Data, metadata.MetadataLength, out imageData, out numLines, out numPixels, metadata, areaToRead, false, false);
+				imageData.CopyTo(buffer.Image1D, 0);
 				TraceLine("Image1D, " + string.Join(" ", imageData.Take(10).Select(x => $"{x}")));
 			}
 			else
