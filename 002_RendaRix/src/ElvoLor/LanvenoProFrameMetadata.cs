@@ -1510,6 +1510,8 @@ namespace ElvoLor {
         metaData[arrayIndex++] = cbString[1];
         metaData[arrayIndex++] = cbString[0];
         StoreValue(CaptureTime, metaData, ref arrayIndex, sizeof(Int64));
+        // move the low 5 bytes of the value down to the start of the field
+        Array.Copy(metaData, arrayIndex - CAPTURE_TIME_SIZE, metaData, arrayIndex - sizeof(Int64), CAPTURE_TIME_SIZE);
 
         // go back three bytes so that only the 5 bytes of capture time are kept
         arrayIndex -= (CAPTURE_TIME_SIZE - 2);
@@ -1540,11 +1542,11 @@ namespace ElvoLor {
                                         (NonRowAlignedImage ? NON_ROW_ALLIGNED_IMAGE_MASK : 0));
         metaData[arrayIndex++] = (byte)HorizontalBinning;
         metaData[arrayIndex++] = (byte)VerticalBinning;
-        // Written as four big-endian bytes, then the index steps back one. The fourth byte is
-        // overwritten by the next field, leaving three bytes here.
-        StoreValue(BlackLevelAdjust, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_SIZE + 1);
+        // Shifted up one byte and written as four big-endian bytes, then the index steps back one.
+        // The next field overwrites the empty low byte, leaving the three value bytes here.
+        StoreValue((BlackLevelAdjust & 0xFFFFFFL) << 8, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_SIZE + 1);
         arrayIndex--;
-        StoreValue(BlackLevelSun, metaData, ref arrayIndex, BLACK_LEVEL_SUN_SIZE);
+        StoreValue(BlackLevelSun & 0xFFFF, metaData, ref arrayIndex, BLACK_LEVEL_SUN_SIZE);
         var convertedValue = ShutterOpenDelay;
         // Negative delays are stored as magnitude plus 0x80 rather than two's complement. For
         // example -5 is written as 0x0085.
@@ -1653,9 +1655,9 @@ namespace ElvoLor {
                                         (NonRowAlignedImage ? NON_ROW_ALLIGNED_IMAGE_MASK : 0));
         metaData[arrayIndex++] = (byte)HorizontalBinning;
         metaData[arrayIndex++] = (byte)VerticalBinning;
-        StoreValue(BlackLevelAdjust, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_SIZE + 1);
+        StoreValue((BlackLevelAdjust & 0xFFFFFFL) << 8, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_SIZE + 1);
         arrayIndex--;//correct for when value has only 23 bits + 1/2 bit
-        StoreValue(BlackLevelSun, metaData, ref arrayIndex, BLACK_LEVEL_SUN_SIZE);
+        StoreValue(BlackLevelSun & 0xFFFF, metaData, ref arrayIndex, BLACK_LEVEL_SUN_SIZE);
         var convertedValue = ShutterOpenDelay;
         if (convertedValue < 0) { convertedValue *= -1; convertedValue += NEGATIVE_BYTE_MASK; }
         StoreValue(convertedValue, metaData, ref arrayIndex, 2);
@@ -1700,6 +1702,11 @@ namespace ElvoLor {
 				metaData[arrayIndex++] = (byte)NumberOfDataChannels;
         metaData[arrayIndex] = 0xff;
         metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));
         arrayIndex++;
         StoreValue(BaseTemperature, metaData, ref arrayIndex, BASE_TEMPERATURE_SIZE);
         StoreValue(FPGATemperature, metaData, ref arrayIndex, FPGA_TEMPERATURE_SIZE);
@@ -1728,11 +1735,16 @@ namespace ElvoLor {
 
         StoreValue(LongitudeRaw, metaData, ref arrayIndex, LONGITUDE_SIZE);
 
-        Array.Copy(UnusedBytesAfterLongitude, 0, metaData, arrayIndex, UnusedBytesAfterLongitude.Length);
+        StoreString(LanvenoPilotVersion, metaData, ref arrayIndex, FLIPILOT_VERSION_SIZE);
+        StoreString(LibLanvenoProVersion, metaData, ref arrayIndex, LIB_LANVENO_PRO_VERSION_SIZE);
+        metaData[arrayIndex++] = HorizontalPixelSize;
+        metaData[arrayIndex++] = VerticalPixelSize;
 
-        StoreValue(BlackLevelAdjustHigh, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_HIGH_SIZE + 1);
+        StoreValue((BlackLevelAdjustHigh & 0xFFFFFFL) << 8, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_HIGH_SIZE + 1);
         arrayIndex--;//correct for when value has only 23 bits + 1/2 bit
-        StoreValue(BlackLevelSunHigh, metaData, ref arrayIndex, BLACK_LEVEL_SUN_HIGH_SIZE);
+        StoreValue(BlackLevelSunHigh & 0xFFFF, metaData, ref arrayIndex, BLACK_LEVEL_SUN_HIGH_SIZE);
+
+        Array.Copy(UnusedBytesAfterLongitude, 0, metaData, arrayIndex, UnusedBytesAfterLongitude.Length);
       } else {
         StoreValue(FirmwareVersion, metaData, ref arrayIndex, FIRMWARE_VERSION_SIZE);
         StoreValue(TemperatureSetPoint & 0xFFFF, metaData, ref arrayIndex, TEMPERATURE_SET_POINT_SIZE);
@@ -1762,9 +1774,9 @@ namespace ElvoLor {
         // Version 3 has two-byte horizontal binning here. Vertical binning moves to after the FPGA
         // temperature.
         StoreValue(HorizontalBinning, metaData, ref arrayIndex, HORIZONTAL_BINNING_V3_SIZE);
-        StoreValue(BlackLevelAdjust, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_SIZE + 1);
+        StoreValue((BlackLevelAdjust & 0xFFFFFFL) << 8, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_SIZE + 1);
         arrayIndex--;
-        StoreValue(BlackLevelSun, metaData, ref arrayIndex, BLACK_LEVEL_SUN_SIZE);
+        StoreValue(BlackLevelSun & 0xFFFF, metaData, ref arrayIndex, BLACK_LEVEL_SUN_SIZE);
         var convertedValue = ShutterOpenDelay;
         if (convertedValue < 0) { convertedValue *= -1; convertedValue += NEGATIVE_BYTE_MASK; }
         StoreValue(convertedValue, metaData, ref arrayIndex, 2);
@@ -1809,6 +1821,11 @@ namespace ElvoLor {
 				metaData[arrayIndex++] = (byte)NumberOfDataChannels;
         metaData[arrayIndex] = 0xff;
         metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));
+        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));
         arrayIndex++;
         StoreValue(BaseTemperature, metaData, ref arrayIndex, BASE_TEMPERATURE_SIZE);
         StoreValue(FPGATemperature, metaData, ref arrayIndex, FPGA_TEMPERATURE_SIZE);
@@ -1833,11 +1850,16 @@ namespace ElvoLor {
 
         StoreValue(LongitudeRaw, metaData, ref arrayIndex, LONGITUDE_SIZE);
 
-        Array.Copy(UnusedBytesAfterLongitude, 0, metaData, arrayIndex, UnusedBytesAfterLongitude.Length);
+        StoreString(LanvenoPilotVersion, metaData, ref arrayIndex, FLIPILOT_VERSION_SIZE);
+        StoreString(LibLanvenoProVersion, metaData, ref arrayIndex, LIB_LANVENO_PRO_VERSION_SIZE);
+        metaData[arrayIndex++] = HorizontalPixelSize;
+        metaData[arrayIndex++] = VerticalPixelSize;
 
-        StoreValue(BlackLevelAdjustHigh, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_HIGH_SIZE + 1);
+        StoreValue((BlackLevelAdjustHigh & 0xFFFFFFL) << 8, metaData, ref arrayIndex, BLACK_LEVEL_ADJUST_HIGH_SIZE + 1);
         arrayIndex--;//correct for when value has only 23 bits + 1/2 bit
-        StoreValue(BlackLevelSunHigh, metaData, ref arrayIndex, BLACK_LEVEL_SUN_HIGH_SIZE);
+        StoreValue(BlackLevelSunHigh & 0xFFFF, metaData, ref arrayIndex, BLACK_LEVEL_SUN_HIGH_SIZE);
+
+        Array.Copy(UnusedBytesAfterLongitude, 0, metaData, arrayIndex, UnusedBytesAfterLongitude.Length);
       }
       return metaData;
     }
@@ -1908,6 +1930,17 @@ namespace ElvoLor {
         Array.Copy(b, 0, metaData, arrayIndex, size);
         arrayIndex += size;
       }
+    }
+
+    /// <summary>
+    /// Writes the ASCII text of value into a field of size bytes and advances arrayIndex by size.
+    /// </summary>
+    private static void StoreString(string value, byte[] metaData, ref int arrayIndex, int size) {
+      if (!string.IsNullOrEmpty(value)) {
+        var b = Encoding.ASCII.GetBytes(value);
+        Array.Copy(b, 0, metaData, arrayIndex, Math.Min(b.Length, size));
+      }
+      arrayIndex += size;
     }
     #endregion Private Array Manipulation Methods
   }
