@@ -79,11 +79,12 @@ namespace ElvoLor
         /// </summary>
         public int Int16ToIntWithSignCheck(int size)
         {
-            var bytes = this.ToBytes(size);
+            var bytes = new byte[2];
+            Array.Copy(this.ToBytes(size), 0, bytes, 2 - size, size);
             // The sign bit is cleared before the bytes are swapped, because the first byte moves
             // to the end after the reversal.
-            bytes[0] = CheckForSignMagnitude(bytes[0], out var signed);
-            return BitConverter.ToInt16(CheckEndian(bytes, size), 0) * signed;
+            bytes[2 - size] = CheckForSignMagnitude(bytes[2 - size], out var signed);
+            return BitConverter.ToInt16(CheckEndian(bytes, 2), 0) * signed;
         }
 
         private static byte CheckForSignMagnitude(byte value, out int signed)
