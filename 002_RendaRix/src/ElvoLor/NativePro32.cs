@@ -154,7 +154,7 @@ namespace ElvoLor
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROCtrl_GetShutterFullPowerTime(int iHandle, out uint uiTime);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        internal static extern int FPROCtrl_GetTemperatureSetPoint(int iHandle, out int SetPoint);
+        internal static extern int FPROCtrl_GetTemperatureSetPoint(int iHandle, out double SetPoint);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROCtrl_SetExposure(int iHandle, UInt64 uiExposureTime, UInt64 uiDelayTime, bool bImmediate);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]

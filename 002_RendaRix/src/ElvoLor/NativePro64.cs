@@ -370,13 +370,8 @@ namespace ElvoLor
         internal static extern int FPROCtrl_GetShutterFullPowerTime(int iHandle, out uint uiTime);
 
 
-        /// <summary>
-        /// The set point comes back as an int, while FPROCtrl_SetTemperatureSetPoint takes a
-        /// double. A value written and then read back can therefore differ in type and resolution,
-        /// so callers should not compare the two directly.
-        /// </summary>
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        internal static extern int FPROCtrl_GetTemperatureSetPoint(int iHandle, out int setPoint);
+        internal static extern int FPROCtrl_GetTemperatureSetPoint(int iHandle, out double setPoint);
 
 
         /// <summary>
@@ -485,11 +480,6 @@ namespace ElvoLor
         internal static extern int FPROCtrl_SetShutterOverride(int iHandle, [MarshalAs(UnmanagedType.U1)] bool bOverride);
 
 
-        /// <summary>
-        /// The set point is passed as a double, unlike the int returned by
-        /// FPROCtrl_GetTemperatureSetPoint, so the native side receives a value with a fractional
-        /// part. The getter and setter are not symmetric and need separate handling.
-        /// </summary>
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         internal static extern int FPROCtrl_SetTemperatureSetPoint(int iHandle, double setPoint);
 
