@@ -59,9 +59,8 @@ namespace ElvoLor
         public const short NVSTORAGE_COUNTS_CLASS_LENGTH = NUMBER_SIZE + COUNTS_PER_ELECTRON_SIZE; //6 
 
         /// <summary>
-        /// Size of one merge line record as GetByteArray writes it, 26 bytes. Factory records are
-        /// written without the 2-byte threshold, so each takes only 24 bytes while the size is
-        /// still reckoned at 26.
+        /// Size of one merge line record as GetByteArray writes it, 26 bytes, for user and factory
+        /// records alike.
         /// </summary>
         public const short NVSTORAGE_MERGE_SLOPE_OFFSET_LENGTH = HIGH_LOW_THRESHOLD_INDEX_SIZE +
                                                                  BLACK_LEVEL_SIZE +
@@ -232,10 +231,9 @@ namespace ElvoLor
             if (index >= 0)
             {
                 ADUsPerElectron = NVADUsPerElectron;
-                // The gain indices are passed in already, so they are not copied. The flags also
-                // skip the black levels, so only the temperatures, offsets, gain ratio and
-                // threshold change here.
-                GetValuesFromMergeLine(MergeLineOffsetList[index], false, false); // just copy black levels, not gains
+                // The gain indices are passed in already, so they are not copied. The black levels
+                // are copied along with the temperatures, offsets, gain ratio and threshold.
+                GetValuesFromMergeLine(MergeLineOffsetList[index], true, false); // just copy black levels, not gains
                 var getFactoryElectronsPerCountHighIndex = GetFactoryElectronsPerCountHighIndex(highGainIndex);
                 if (getFactoryElectronsPerCountHighIndex >= 0)
                 {
@@ -262,7 +260,7 @@ namespace ElvoLor
             if (index >= 0)
             {
                 ADUsPerElectron = NVFactoryADUsPerElectron;
-                GetValuesFromMergeLine(FactoryMergeLineOffsetList[index], false, false); // just copy black levels, not gains
+                GetValuesFromMergeLine(FactoryMergeLineOffsetList[index], true, false); // just copy black levels, not gains
                 var factoryIndex = GetFactoryElectronsPerCountHighIndex(highGainIndex);
                 if (factoryIndex >= 0)
                 {
@@ -297,6 +295,10 @@ namespace ElvoLor
             FactoryMergeLineOffsetList = new List<MergeLineOffsetClass>();
             FactoryElectronsPerCountHighGainList = new List<ElectronsPerCountClass>();
             FactoryElectronsPerCountLowGainList = new List<ElectronsPerCountClass>();
+            NVNumberOfElectronsPerCountHighGains = 0;
+            NVNumberOfElectronsPerCountLowGains = 0;
+            NVNumberOfMergeLineOffsets = 0;
+            NVNumberOfFactoryMergeLineOffsets = 0;
         }
 
         /// <summary>
@@ -395,12 +397,16 @@ namespace ElvoLor
                 }
                 else
                 {
-                    // With a bad magic this only empties the lists. Unlike the user path, it does
-                    // not reset the other values to their defaults.
+                    // With a bad magic this only empties the lists and their counts. Unlike the user
+                    // path, it does not reset the other values to their defaults.
                     MergeLineOffsetList = new List<MergeLineOffsetClass>();	//must not be null
                     FactoryMergeLineOffsetList = new List<MergeLineOffsetClass>();	//must not be null
                     FactoryElectronsPerCountHighGainList = new List<ElectronsPerCountClass>();	//must not be null
                     FactoryElectronsPerCountLowGainList = new List<ElectronsPerCountClass>();
+                    NVNumberOfElectronsPerCountHighGains = 0;
+                    NVNumberOfElectronsPerCountLowGains = 0;
+                    NVNumberOfMergeLineOffsets = 0;
+                    NVNumberOfFactoryMergeLineOffsets = 0;
 
                     RestoringMergeSettings = false;
                     return;
@@ -494,8 +500,10 @@ namespace ElvoLor
         public void EraseNVStorage()
         {
             var erasedData = Enumerable.Repeat((byte)0xFF, (int)32).ToArray();
-            MergeLineOffsetList.Clear();
-            FactoryMergeLineOffsetList.Clear();
+            MergeLineOffsetList?.Clear();
+            FactoryMergeLineOffsetList?.Clear();
+            NVNumberOfMergeLineOffsets = 0;
+            NVNumberOfFactoryMergeLineOffsets = 0;
             WriteNVStorage(0, erasedData, (uint)erasedData.Length);
         }
 
@@ -554,10 +562,10 @@ namespace ElvoLor
                 StoreValue(mergeLineOffsetItem.Temperature3 * NVTEMPERATURE_DIVISOR, data, ref arrayIndex, TEMPERATURE_SIZE);
                 StoreValue(mergeLineOffsetItem.LineOffset3, data, ref arrayIndex, SLOPE_OFFSET_SIZE);
             }
-            // Factory records are written without a threshold, and the version 4 parser expects
-            // one, so this data is read back shifted.
+            // Factory records are written with a threshold, as the version 4 parser expects.
             foreach (var mergeLineOffsetItem in FactoryMergeLineOffsetList)
             {
+                StoreValue(mergeLineOffsetItem.HighLowThreshold, data, ref arrayIndex, HIGH_LOW_THRESHOLD_INDEX_SIZE);
                 StoreValue(mergeLineOffsetItem.BlackLevelHigh, data, ref arrayIndex, BLACK_LEVEL_SIZE);
                 StoreValue(mergeLineOffsetItem.BlackLevelLow, data, ref arrayIndex, BLACK_LEVEL_SIZE);
                 StoreValue(mergeLineOffsetItem.HighGainIndex, data, ref arrayIndex, GAIN_INDEX_SIZE);
