@@ -1591,15 +1591,15 @@ namespace ElvoLor
             Int32 numRowsTotal = (frameMetaData.PreDummyRows / frameMetaData.VerticalBinning) + numRowsInDataBufferTotal + (frameMetaData.PostDummyRows / frameMetaData.VerticalBinning);
             // Stride in bytes, 2 per ushort. Convert.ToInt32 on an int leaves the value unchanged.
             Int32 scrambledColsTotal = System.Convert.ToInt32(numColsInDataBufferTotal * 2);
-            // The line width is divided by the vertical binning, not the horizontal binning.
-            Int32 lineW = frameMetaData.HorizontalPixels / frameMetaData.VerticalBinning; // lineW is frameMetaData.HorizontalPixels/frameMetaData.VerticalBinning due to binning
+            // The line width is divided by the horizontal binning.
+            Int32 lineW = frameMetaData.HorizontalPixels / frameMetaData.HorizontalBinning; // lineW is frameMetaData.HorizontalPixels/frameMetaData.HorizontalBinning due to binning
             Int32 finalBufferSize = lineW * 2 * numRowsInDataBufferTotal;
             Int32 alternateLineTrav = 0;
             Int32 lowGainRawDataLength = lineW * 2;
 
             // Start offset of the first image pixel. The sum is divided by the binning as a whole.
-            // It is in pixel units but is used as a byte offset below.
-            Int32 startCurrentIndexForLine = (frameMetaData.PreDummyRows * numColsInDataBufferTotal + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            // It is converted from pixels to bytes, 2 per pixel, for the byte offset below.
+            Int32 startCurrentIndexForLine = 2 * ((frameMetaData.PreDummyRows * numColsInDataBufferTotal + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning);
 
             Byte[] lowGainArrayTemp = rawData;
 
@@ -1616,16 +1616,15 @@ namespace ElvoLor
             {
                 // now def do have to copy the array
                 // if both dummy lines are removed or it is not dummy lines removed
-                finalBufferSize = scrambledColsTotal * numRowsInDataBufferTotal;
+                finalBufferSize = scrambledColsTotal * numRowsTotal;
                 lowGainArrayTemp = new Byte[finalBufferSize];
 
                 // this call is the same in both situations
                 SwapBytesInArray(rawData, currentIndex, lowGainArrayTemp, finalBufferSize);
             }
 
-            // numRowsTotal includes dummy rows, but the destination only holds image rows, so any
-            // dummy rows would run past its end.
-            for (Int32 i = 0; i < numRowsTotal; i++)
+            // Only image rows are copied, because the destination holds no dummy rows.
+            for (Int32 i = 0; i < numRowsInDataBufferTotal; i++)
             {
                 System.Buffer.BlockCopy(lowGainArrayTemp, startCurrentIndexForLine, dummyPixelArray, alternateLineTrav, lowGainRawDataLength);
                 startCurrentIndexForLine += scrambledColsTotal;
@@ -2444,9 +2443,8 @@ namespace ElvoLor
         public static unsafe void UnpackVideoFrame(UInt32 metaData, byte[] frameBuf, byte[] finalBuf, UInt32 width, UInt32 height, UInt32 skipRows = 0, UInt32 finalBufOffsetBytes = 0)
         {
             UInt32 frameIdx = metaData;
-            // Rows are skipped at 3 bytes per pixel, twice the packed width. That matches an HDR
-            // frame, which holds two rows per image row.
-            frameIdx += skipRows * width * 3;
+            // Each skipped row advances one packed row of width * 3 / 2 bytes.
+            frameIdx += skipRows * width * 3 / 2;
             fixed (byte* fFinalBuf = finalBuf)
             {
                 UInt32* pFinalBuf = (UInt32*)(fFinalBuf + finalBufOffsetBytes);
