@@ -164,6 +164,11 @@ namespace ElvoLor
                 // the order must stay: unscramble first, then crop.
                 GetStraightCobaltImageDataWithBinning(rawData, currentIndex, out dummyPixelArray, frameMetaData);
 
+                if (dummyPixelArray == null)
+                {
+                    return false;
+                }
+
                 GetTargetArraysCobaltBinning(frameMetaData, ref dummyPixelArray, out frameAreaTotal, requestedArea, keepDummyRows, keepDummyPixelsInRows);
             }
             else
@@ -175,14 +180,19 @@ namespace ElvoLor
                 // array.
                 GetStraightCobaltImageData(rawData, currentIndex, out dummyPixelArray, frameMetaData, out frameArea, out frameAreaTotal);
 
+                if (frameAreaTotal == null)
+                {
+                    return false;
+                }
+
                 // The crop replaces dummyPixelArray with a new array of the requested size and
                 // rewrites the row and column bounds in frameMetaData. The metadata read before
                 // this call no longer describes the array afterwards.
                 GetTargetArraysCobalt(frameMetaData, ref dummyPixelArray, requestedArea, keepDummyRows, keepDummyPixelsInRows);
             }
 
-            // If the raw buffer was too short, GetStraightCobaltImageData leaves frameAreaTotal
-            // null, and this line throws a NullReferenceException.
+            // Both paths have assigned frameAreaTotal by this point, because a failed unscramble
+            // returns false above.
             frameW = frameAreaTotal.W;
             frameH = frameAreaTotal.H;
             return true;
@@ -270,10 +280,9 @@ namespace ElvoLor
                 }
             }
 
-            // Output rows are written starting after the pre-dummy rows. This holds even when
-            // dummy rows are dropped, in which case numRowsTotal is only frameAreaH and the final
-            // rows would fall outside the array.
-            int dataBufferStartRow = preDummyRows;
+            // Output rows are written starting after the pre-dummy rows when they are kept, and
+            // at the top of the output otherwise.
+            int dataBufferStartRow = keepDummyRows ? preDummyRows : 0;
             int frameBufferStartRow = preDummyRows;
             int totalFrameAreaH = frameAreaH;
 
@@ -807,10 +816,9 @@ namespace ElvoLor
                 }
             }
 
-            // When dummy rows are dropped, preDummyRows is still used as the output start.
-            // numRowsTotal is then only the binned image height, so the last rows would be out of
-            // range whenever preDummyRows is above zero.
-            int dataBufferStartRow = preDummyRows;
+            // When dummy rows are dropped, the output starts at row 0, since numRowsTotal is then
+            // only the binned image height.
+            int dataBufferStartRow = keepDummyRows ? preDummyRows : 0;
             int frameBufferStartRow = preDummyRows;
             int totalFrameAreaH = endWidthPostChannelSplit;
 
@@ -829,9 +837,9 @@ namespace ElvoLor
             {
                 int shortRows = 2 * halfImageRows - (frameAreaY + endWidthPostChannelSplit);
                 frameBufferStartRow += frameAreaY - shortRows;
-                // The post-dummy position is measured from the adjusted start row here, unlike the
-                // unbinned crop, which uses the short-row count.
-                totalFrameAreaH = 2 * (halfImageRows - frameBufferStartRow);
+                // The post-dummy position is measured from the short-row count, as in the
+                // unbinned crop.
+                totalFrameAreaH = 2 * (halfImageRows - shortRows);
             }
             else // rows stradle the two channels (bottom)
             {
@@ -1136,6 +1144,7 @@ namespace ElvoLor
             {
                 if (!RawDataHolds(rawData, (long)currentIndex, TwoChannelReadBytes(numRowsPerChannel / 2, numColsTotalHalf * 2, numColsTotalHalf, numColsTotalHalf)))
                 {
+                    pixelArray = null;
                     return;
                 }
 
@@ -1194,6 +1203,7 @@ namespace ElvoLor
             }
             catch (Exception)
             {
+                pixelArray = null;
             }
         }
 

@@ -203,9 +203,9 @@ namespace ASCOM.LANVENO.Kepler
             {
                 for (y = 0; y < frameHeight; y++)
                 {
-                    // Rows are read past the pre-dummy rows at the full buffer width, so the
+                    // Rows are read at the full buffer width, which holds no dummy rows, so the
                     // buffer stride can be wider than the copied width.
-                    var pos = (preDummyRows + y) * bufferW;
+                    var pos = y * bufferW;
                     for (x = 0; x < frameWidth; x++)
                         result[x, y] = temp[pos++];
                 }

@@ -1506,15 +1506,14 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
         }
 
         /// <summary>
-        /// Copies the unscrambled pixels into an array indexed [column, row]. The dummy rows that
-        /// precede the image in the buffer are skipped. The copied extent is the smallest of the
+        /// Copies the unscrambled pixels into an array indexed [column, row]. The buffer holds no
+        /// dummy rows. The copied extent is the smallest of the
         /// metadata's image area, the requested rectangle divided by the binning, and numX/numY.
         /// Anything not covered stays 0.
         /// </summary>
         private static void CopyCobaltImageData(ushort[] pixels, int bufferWidth, int bufferHeight, ElvoLor.LanvenoProFrameMetadata metadata, ElvoLor.LanvenoRect requiredRect)
         {
             finalImageArray = new int[numX, numY];
-            int dummyRows = metadata.PreDummyRows;
             int imageWidth = metadata.ImageStopColumn - metadata.ImageStartColumn + 1;
             int imageHeight = metadata.ImageStopRow - metadata.ImageStartRow + 1;
             int requiredWidth = requiredRect.W / binX;
@@ -1525,7 +1524,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Cobalt
 
             for (int row = 0; row < imageHeight; row++)
             {
-                int sourceIndex = (dummyRows + row) * bufferWidth;
+                int sourceIndex = row * bufferWidth;
                 // Stops early at the end of the pixel buffer rather than reading past it.
                 for (int column = 0; column < imageWidth && sourceIndex + column < pixels.Length; column++)
                 {
