@@ -63,6 +63,10 @@ namespace ElvoLor
             if (frameMetaData.HorizontalBinning > 1 || frameMetaData.VerticalBinning > 1)
             {
                 GetStraightCobaltImageDataWithBinning(rawData, currentIndex, out dummyPixelArray, frameMetaData);
+                if (dummyPixelArray == null)
+                {
+                    return false;
+                }
                 LanvenoRect frameAreaTotal;
 
                 GetTargetArraysCobaltBinning(frameMetaData, ref dummyPixelArray, out frameAreaTotal, requestedArea, keepDummyRows, keepDummyPixelsInRows);
@@ -75,6 +79,7 @@ namespace ElvoLor
                 LanvenoRect frameAreaTotal, frameArea;
 
                 GetStraightCobaltImageData(rawData, currentIndex, out dummyPixelArray,  frameMetaData, out frameAreaTotal, out frameArea);
+                if (frameArea == null) { return false; }
 
                 GetTargetArraysCobalt(frameMetaData, ref dummyPixelArray, requestedArea, keepDummyRows, keepDummyPixelsInRows);
                 // Here they come from the acquired image rectangle, not from the crop.
@@ -164,7 +169,7 @@ namespace ElvoLor
             int j2 = preDummyRows;
 
 
-            int i2 = preDummyRows;
+            int i2 = keepDummyRows ? preDummyRows : 0;
 
             int totalH = targetH;
             // Where the target rows sit in the source depends on how the acquired rows lie around
@@ -611,7 +616,7 @@ namespace ElvoLor
             int j2 = preDummyRowsBinned;
 
 
-            int i2 = preDummyRowsBinned;
+            int i2 = keepDummyRows ? preDummyRowsBinned : 0;
 
             // totalH counts binned image rows in the source ahead of the post dummy rows.
             int totalH = targetHBinned;
@@ -630,7 +635,7 @@ namespace ElvoLor
             {
                 int heightToSkip = 2 * halfVPix - (targetStartYBinned + targetHBinned);
                 j2 += targetStartYBinned - heightToSkip;
-                totalH = 2 * (halfVPix - j2);
+                totalH = 2 * (halfVPix - heightToSkip);
             }
             else
             {
@@ -852,6 +857,7 @@ namespace ElvoLor
             }
             if (!HasInputBytes(rawData, currentIndex, requiredBytes))
             {
+                pixelArray = null;
                 return;
             }
             try
@@ -906,7 +912,7 @@ namespace ElvoLor
                 }
                 frameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
             }
-            catch (Exception e) { }
+            catch (Exception e) { pixelArray = null; }
         }
 
         private static unsafe void GetStraightCobaltImageDataWithBinningOneChannel(Byte[] rawData, Int32 currentIndex, out UInt16[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, out LanvenoRect frameAreaTotal, out LanvenoRect frameArea)
@@ -1942,11 +1948,11 @@ namespace ElvoLor
             int rowPixels = (frameMetaData.PreDummyPixelsPerRow + frameMetaData.HorizontalPixels + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
             int totalRows = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + imageRows + frameMetaData.PostDummyRows / frameMetaData.VerticalBinning;
             int rowBytes = rowPixels * 2;
-            int imagePixelsPerRow = frameMetaData.HorizontalPixels / frameMetaData.VerticalBinning;
+            int imagePixelsPerRow = frameMetaData.HorizontalPixels / frameMetaData.HorizontalBinning;
             int dataBytes = imagePixelsPerRow * 2 * imageRows;
             int targetOffset = 0;
             int copyBytes = imagePixelsPerRow * 2;
-            int sourceOffset = (frameMetaData.PreDummyRows * rowPixels + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int sourceOffset = 2 * ((frameMetaData.PreDummyRows * rowPixels + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning);
             byte[] source = rawData;
             dummyPixelArray = new ushort[dataBytes / 2];
             // A pixel-ordered image is read from rawData offset by currentIndex. Otherwise the
@@ -1958,11 +1964,11 @@ namespace ElvoLor
             }
             else
             {
-                dataBytes = rowBytes * imageRows;
+                dataBytes = rowBytes * totalRows;
                 source = new byte[dataBytes];
                 SwapBytesInArray(rawData, currentIndex, source, dataBytes);
             }
-            for (int row = 0; row < totalRows; row++)
+            for (int row = 0; row < imageRows; row++)
             {
                 Buffer.BlockCopy(source, sourceOffset, dummyPixelArray, targetOffset, copyBytes);
                 sourceOffset += rowBytes;
@@ -2561,9 +2567,8 @@ namespace ElvoLor
         public static unsafe void UnpackVideoFrame(uint metaData, byte[] frameBuf, byte[] finalBuf, uint width, uint height, uint skipRows = 0, uint finalBufOffsetBytes = 0)
         {
             uint offset = metaData;
-            // Each skipped row advances width * 3 bytes, twice the width * 3 / 2 bytes of one
-            // packed row. This is the same step the hdrFrame paths below use.
-            offset += skipRows * width * 3;
+            // Each skipped row advances one packed row of width * 3 / 2 bytes.
+            offset += skipRows * width * 3 / 2;
             long pairCount = ((long)(width * height) + 1) / 2;
             // Output is written in whole pixel pairs, so width * height 5 needs 3 pairs, 12 bytes
             // past finalBufOffsetBytes. Reads from frameBuf use bounds-checked indexing and throw
