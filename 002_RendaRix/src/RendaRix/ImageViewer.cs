@@ -513,7 +513,8 @@ namespace RendaRix
 
 			// Check if buffer was already allocated
 			if ((_byteArrayIn != null) && 
-			    (_byteArrayIn.Length >= buffer.Image1D.Length))
+			    (_byteArrayIn.Length >= buffer.Image1D.Length) &&
+			    (_bitmap != null) && (_bitmap.Width == width) && (_bitmap.Height == height))
 			{
 				return;
 			}
@@ -538,7 +539,8 @@ namespace RendaRix
 		{
 			// Check if buffer was already allocated
 			if ((_byteArrayIn != null) && 
-			    (_byteArrayIn.Length >= buffer.Length))
+			    (_byteArrayIn.Length >= buffer.Length) &&
+			    (_bitmap != null) && (_bitmap.Width == width) && (_bitmap.Height == height))
 			{
 				return;
 			}
