@@ -16,6 +16,7 @@ namespace RendaRix.Lib
 	    private static CCamDeviceList _instance     = null;
         private static int  _refCount               = 0;
         private static uint _deviceHandle           = 0;
+        private static readonly object _mutexCreate = new object();
 
         private int  _numOpened                     = 0;
 
@@ -30,7 +31,6 @@ namespace RendaRix.Lib
         /// </summary>
         private static uint LANVENO_INDEX_TO_DEVHANDLE(int index) => (uint)index | (_deviceHandle << 8);
 
-        private readonly object _mutexInstance      = new object();
         private readonly object _mutexList          = new object();
         private readonly CLanvenoCamDevice [] _usbDevices = new CLanvenoCamDevice[MaxNumDevices];
         
@@ -41,11 +41,13 @@ namespace RendaRix.Lib
         }
 
         /// <summary>
-        /// Creation and the increment are not done under _mutexInstance. The constructor sets the
+        /// Creation and the increment are done under _mutexCreate. The constructor sets the
         /// count to 1, so each GetInstance needs a matching Release.
         /// </summary>
         public static CCamDeviceList GetInstance()
         {
+            lock(_mutexCreate)
+            {
             if (_instance != null)
             {
                 Interlocked.Increment(ref _refCount);
@@ -56,11 +58,12 @@ namespace RendaRix.Lib
             }
 
             return _instance;
+            }
         }
 
         public void Release()
         {
-            lock(_mutexInstance)
+            lock(_mutexCreate)
             {
                 if (_refCount <= 0)
                 {
@@ -183,8 +186,8 @@ namespace RendaRix.Lib
         }
 
         /// <summary>
-        /// Waits up to 20 seconds to reserve the device before disposing it. No handle comparison
-        /// is made, so whatever device currently occupies the slot is removed.
+        /// Waits up to 20 seconds to reserve the device before disposing it. The device in the
+        /// slot is removed only if it still belongs to the given handle.
         /// </summary>
         public void RemoveDevice(int iHandle)
         {
@@ -210,6 +213,11 @@ namespace RendaRix.Lib
                     var bFoundFree = false;
                     while (pDevice != null && !bFoundFree && (DateTime.Now - startTime).TotalMilliseconds < 20000)
                     {
+                        if (!pDevice.IsHandle(iHandle))
+                        {
+                            break;
+                        }
+
                         bFoundFree = pDevice.DeviceReserve();
 
                         if (bFoundFree)
