@@ -270,8 +270,8 @@ namespace RendaRix.Lib
             {
                 if (fibreDevices > 0)
                 {
-                    // Fibre results go into a copy made by Skip/ToArray, not into the caller's
-                    // array, so fibre entries never reach deviceInfo.
+                    // Fibre results go into a copy made by Skip/ToArray and are copied back into
+                    // the caller's array after the USB entries.
                     var fibreDeviceInfo = deviceInfo.Skip((int)usbDevices).ToArray();
 
                     if (device.GetAvailableDeviceList(fibreDeviceInfo, ref fibreDevices) > 0)
@@ -291,6 +291,8 @@ namespace RendaRix.Lib
                                 break;
                             }
                         }
+
+                        Array.Copy(fibreDeviceInfo, 0, deviceInfo, (int)usbDevices, (int)fibreDevices);
                     }
                     else
                     {
@@ -850,10 +852,9 @@ namespace RendaRix.Lib
         {
             lock (_mutexSync)
             {
-                // Set divides by 10000, but Get multiplies by 10260. A value that is set does not
-                // read back the same; 1,000,000 gives a count of 100, which reads back as
-                // 1,026,000.
-                uiFrameIntervalTime /= 10000;
+                // The interval is turned into a count of default row scan times, the same unit
+                // GetFrameInterval multiplies by when reading it back.
+                uiFrameIntervalTime /= FLIUSBDEV_CAP_ROWSCANTIME_DEFAULT_NSECS;
 
                 var uiValue = (uint)uiFrameIntervalTime;
 
