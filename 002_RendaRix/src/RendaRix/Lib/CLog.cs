@@ -16,7 +16,7 @@ namespace RendaRix.Lib
         /// <summary>
         /// Path.Combine is given the documents folder and this name in the constructor.
         /// </summary>
-        const string CLOG_LOGFILE_DIRECTORY = "/LANVENOLogs";
+        const string CLOG_LOGFILE_DIRECTORY = "LANVENOLogs";
 
         /// <summary>
         /// The size limit is 32 MiB. A log file larger than this is closed and a new one is started
@@ -30,6 +30,7 @@ namespace RendaRix.Lib
         // Functionality for this class implemented as 
         // a singleton.
         static CLog m_pInstance;
+        static readonly object m_instanceLock = new object();
 
         // for multithreading support...
         readonly CMutexAL _mutexClog = new CMutexAL();
@@ -78,10 +79,10 @@ namespace RendaRix.Lib
         #region Public functions
 
         /// <summary>
-        /// The null check and the assignment are not under the mutex.
+        /// The null check and the assignment are done under m_instanceLock.
         /// </summary>
         public static CLog getInstance() {
-
+            lock (m_instanceLock) {
             if (m_pInstance == null) {
 
                 //When this object is first created, the
@@ -92,6 +93,7 @@ namespace RendaRix.Lib
                 m_pInstance = new CLog();
             }
             return m_pInstance;
+            }
         }
 
         /// <summary>
@@ -282,7 +284,7 @@ namespace RendaRix.Lib
                  
                 //Now format the variable argument list and write it to the file
                 //as well.
-                string wTmpStr = string.Format(pStr, vaList);
+                string wTmpStr = (vaList == null || vaList.Length == 0) ? pStr : string.Format(pStr, vaList);
 
                 //Check to see if the '\n' character is in the string already...
                 if (wTmpStr.Length > 0 && wTmpStr[wTmpStr.Length - 1] == '\n') {
