@@ -143,14 +143,14 @@ namespace RendaRix.Lib
 
             try
             {
-                SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA deviceInterfaceDetailData = (SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA)Marshal.PtrToStructure(mem_ptr, typeof(SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA));
-                deviceInterfaceDetailData.cbSize = Marshal.SizeOf(typeof(SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA));
+                // cbSize is the native header size (8 in 64-bit, 4 + char size in 32-bit), not the marshalled size.
+                Marshal.WriteInt32(mem_ptr, IntPtr.Size == 8 ? 8 : 4 + Marshal.SystemDefaultCharSize);
 
                 // The same size variable is passed as both the buffer size and the required-size
                 // output.
                 if (SetupApi.SetupDiGetDeviceInterfaceDetail(hDevSet, ref pdiDevInterface, mem_ptr, dwRequiredSize, ref dwRequiredSize, IntPtr.Zero))
                 {
-                    pDevPath = deviceInterfaceDetailData.DevicePath;
+                    pDevPath = Marshal.PtrToStringAuto(IntPtr.Add(mem_ptr, 4));
                     result = true;
                 }
             }
