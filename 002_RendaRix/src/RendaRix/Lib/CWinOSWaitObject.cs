@@ -14,12 +14,12 @@ namespace RendaRix.Lib
 
         public CWinOSWaitObject()
         {
-            // The events are named, so they are shared across every process on the session that
-            // opens the same names. All three are manual-reset and stay signalled until Reset is
+            // The events are unnamed, so each instance owns its own set. All three are
+            // manual-reset and stay signalled until Reset is
             // called.
-            _waitEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "OSWaitEvent-Wait");
-            _endedEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "OSWaitEvent-Ended");
-            _cancelledEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "OSWaitEvent-Cancelled");
+            _waitEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+            _endedEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+            _cancelledEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
         }
         public void Dispose()
         {
