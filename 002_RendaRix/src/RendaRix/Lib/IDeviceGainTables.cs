@@ -76,11 +76,11 @@ namespace RendaRix.Lib
 
             if (bSorted == true)
             {
-                pTable = (GainValue[])_gainTablesSorted[(int)eTable].Clone();
+                pTable = (GainValue[])_gainTablesSorted[(int)eTable]?.Clone() ?? pTable;
             }
             else
             {
-                pTable = (GainValue[])_gainTablesDevice[(int)eTable].Clone();
+                pTable = (GainValue[])_gainTablesDevice[(int)eTable]?.Clone() ?? pTable;
             }
 
             return ret;
@@ -103,11 +103,11 @@ namespace RendaRix.Lib
             {
                 if (bSorted == true)
                 {
-                    _gainTablesSorted[(int)eTable].CopyTo(pTable, 0);
+                    _gainTablesSorted[(int)eTable]?.CopyTo(pTable, 0);
                 }
                 else
                 {
-                    _gainTablesDevice[(int)eTable].CopyTo(pTable, 0);
+                    _gainTablesDevice[(int)eTable]?.CopyTo(pTable, 0);
                 }
 
                 ret = 0;
