@@ -262,7 +262,7 @@ namespace RendaRix.Lib
 				// 500 ms is held back from the wait. If fewer than 500 ms remain, no wait happens:
 				// eResult stays Timeout and the frame is read straight away on the still-held
 				// device.
-				uiTimeoutMs -= 500u;
+				uiTimeoutMs = uiTimeoutMs >= 500u ? uiTimeoutMs - 500u : 0u;
 				if (uiTimeoutMs >= 500u)
 				{
 					//
@@ -1980,11 +1980,11 @@ namespace RendaRix.Lib
 				fixed(byte* pbuf = buf)
 					Uint32ToBuf(uiModeIndex, pbuf+2);
 
-				// Room for 40 bytes is requested. The device response buffer is sized 4 less, and
+				// Room for 40 bytes is requested. The device response buffer is sized the same, and
 				// the reply lands in that buffer.
 				uint cbSize = 8 * 5;
 				// Sets the device's own response buffer, which is used for the reply below.
-				device.SetResponseBufferSize(cbSize - 4);
+				device.SetResponseBufferSize(cbSize);
 				// Response looks like this:
 				//	4 bytes - number of bytes in string (N)
 				//  4 bytes - mode index
