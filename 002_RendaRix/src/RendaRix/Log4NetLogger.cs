@@ -74,7 +74,7 @@ namespace RendaRix
       LogImpl.Error(msg, exception);
       if (trace)
       {
-        Trace.TraceError(msg, exception);
+        Trace.TraceError(msg);
       }
     }
 
