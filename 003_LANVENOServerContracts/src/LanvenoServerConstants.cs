@@ -206,9 +206,9 @@ namespace LANVENO.Server.Contracts
                 // Only properties of T whose names match a server property exactly get a command.
                 // Add throws if a name is already registered, so each T must be extracted only
                 // once per dictionary.
-                if (sourceDict.ContainsKey(property.Name))
+                if (sourceDict.TryGetValue(property.Name, out PropertyInfo serverProperty))
                     commandsDict.Add(property.Name,
-                        (c, x) => ApplyProperty(businessObject, property, propertiesCache, x));
+                        (c, x) => ApplyProperty(businessObject, serverProperty, propertiesCache, x));
             }
         }
 
