@@ -522,7 +522,14 @@ namespace ASCOM.LANVENO
                     {
                         LogError($"Shutter client close exception", e);
                     }
-                    CheckResult(LanvenoLibrary.ControlShutter(dev, Shutter.Close), "ControlShutter");
+                    try
+                    {
+                        CheckResult(LanvenoLibrary.ControlShutter(dev, Shutter.Close), "ControlShutter");
+                    }
+                    catch (Exception e)
+                    {
+                        LogError("Shutter close exception", e);
+                    }
                     
                     if (LanvenoLibrary.Close(dev) >= 0)
                     {
@@ -673,6 +680,7 @@ namespace ASCOM.LANVENO
                     // Abort discards any image by clearing ImageReady before cancelling on the
                     // camera.
                     _cameraState = CameraStates.cameraIdle;
+                    _discardFrame = true;
                     _imageReady = false;
                     CheckResult(LanvenoLibrary.CancelExposure(_dev), "CancelExposure");
                     break;
@@ -925,6 +933,8 @@ namespace ASCOM.LANVENO
             }
 
             _coolerOn = value;
+            if (value)
+                CheckResult(LanvenoLibrary.SetTemperature(_dev, _setPointTemperature), "SetTemperature");
         }
     }
 
@@ -1133,6 +1143,7 @@ namespace ASCOM.LANVENO
     }
 
     private bool _imageReady;
+    private volatile bool _discardFrame;
     private bool _darkFrame;
     private int[,] _finalImageArray;
     private object[,] _imageArrayVariant;
@@ -1230,8 +1241,8 @@ namespace ASCOM.LANVENO
                 throw new InvalidOperationException("Call to LastExposureStartTime before the first image has been taken!");
             }
 
-            // The start time is local time formatted without a zone.
-            string timeString  = _exposureStartTime.ToString("yyyy-MM-ddTHH:mm:ss");
+            // The start time is converted to UTC and formatted without a zone.
+            string timeString  = _exposureStartTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
             LogMessage(timeString);
             return timeString;
@@ -1486,10 +1497,12 @@ namespace ASCOM.LANVENO
         set
         {
             // The set point is only sent to the camera while the cooler flag is on; otherwise the
-            // value is dropped without an error and the stored set point stays unchanged.
+            // value is stored and sent when the cooler is turned on.
             if (!_coolerOn)
             {
                 LogMessage($"Cooler is OFF, skip SetTemperature = {value}");
+                CheckRange(nameof(SetCCDTemperature), -70d, value, 70d);
+                _setPointTemperature = value;
                 return;
             }
             CheckConnected($"set {nameof(SetCCDTemperature)}", nameof(SetCCDTemperature));
@@ -1502,8 +1515,8 @@ namespace ASCOM.LANVENO
     }
 
     /// <summary>
-    /// Returns at once; the exposure runs on a long-running task. Validation errors thrown inside
-    /// DoExposure surface only on that task and are not seen by the caller. Counting light frames
+    /// Validation runs on the calling thread, so its errors reach the caller; the exposure then
+    /// runs on a long-running task. Counting light frames
     /// happens before validation, so rejected requests still raise LightFramesCount.
     /// </summary>
     public void StartExposure(double duration, bool isLight)
@@ -1511,8 +1524,7 @@ namespace ASCOM.LANVENO
         _imageReady = false;
         if (isLight)
             LightFramesCount++;
-        Task.Factory.StartNew(() => { DoExposure(duration, isLight); }, 
-                              CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+        DoExposure(duration, isLight);
     }
 
     private void DoExposure(double duration, bool isLight)
@@ -1581,11 +1593,14 @@ namespace ASCOM.LANVENO
         var frameType = isLight ? FrameType.Normal : FrameType.Dark;
         _exposureStartTime = DateTime.Now;
         _exposureDuration = _lastExposureDuration = duration;
-        ExposeFrame(frameType, exposureMs, true);
-        // ImageReady is set even if ExposeFrame caught and logged an error, so a failed frame
-        // still reads as ready.
-        _imageReady = true;
-        LogMessage("Finished");
+        _discardFrame = false;
+        Task.Factory.StartNew(() =>
+        {
+            ExposeFrame(frameType, exposureMs, true);
+            // ImageReady is set even if ExposeFrame caught and logged an error; only an abort clears it.
+            _imageReady = !_discardFrame;
+            LogMessage("Finished");
+        }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
     }
 
     /// <summary>
@@ -1598,10 +1613,9 @@ namespace ASCOM.LANVENO
         if (setCameraState)
             _cameraState = CameraStates.cameraExposing;
         // Buffer length is the unbinned subframe size NumX*NumY; the buffer and the final image
-        // array are only reallocated when that count changes, so a 100x200 frame after a 200x100
-        // frame reuses arrays of the wrong shape.
+        // array are reallocated when that count or the array shape changes.
         uint arrLen = _cameraNumX * _cameraNumY;
-        if (_buffer == null || _buffer.Length != arrLen)
+        if (_buffer == null || _buffer.Length != arrLen || _finalImageArray.GetLength(0) != _cameraNumX || _finalImageArray.GetLength(1) != _cameraNumY)
         {
             LogMessage("Allocating buffer", "ExposeFrame", LanvenoLogLevel.Debug);
             _buffer = new ushort[arrLen];

@@ -125,6 +125,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
         private bool _hasShutter;
         private bool _keepShutterOpened;
         private bool _imageReady;
+        private volatile bool _discardFrame;
         private bool _fastReadout;
         private bool _darkFrame;
 
@@ -541,7 +542,14 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
 
                         // The shutter is closed through the copied handle while the device is
                         // still open; Close comes last.
-                        CheckResult(RendaRix.Wrapper.ControlShutter(dev, Shutter.Close), "ControlShutter");
+                        try
+                        {
+                            CheckResult(RendaRix.Wrapper.ControlShutter(dev, Shutter.Close), "ControlShutter");
+                        }
+                        catch (Exception ex2)
+                        {
+                            LogError("Shutter close exception", ex2);
+                        }
 
                         if (RendaRix.Wrapper.Close(dev) >= 0)
                         {
@@ -705,6 +713,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                     // The state goes idle and the image is dropped before the cancel is sent, so
                     // both hold even if CancelExposure fails.
                     _cameraState = CameraStates.cameraIdle;
+                    _discardFrame = true;
                     _imageReady = false;
                     CheckResult(RendaRix.Wrapper.CancelExposure(_dev), "CancelExposure");
                     break;
@@ -934,10 +943,10 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
 
                 if (CanSetCCDTemperature)
                 {
-                    // _coolerOn is forced true first because the SetCCDTemperature setter does
-                    // nothing while the cooler is off. Switching off therefore sends a setpoint of
-                    // 30 to the camera before the flag is cleared. Switching on sends nothing; the
-                    // camera gets a target only from a later SetCCDTemperature write.
+                    // _coolerOn is forced true first because the SetCCDTemperature setter only
+                    // stores the value while the cooler is off. Switching off therefore sends a setpoint of
+                    // 30 to the camera before the flag is cleared. Switching on sends the stored
+                    // setpoint.
                     if (!value)
                     {
                         _coolerOn = true;
@@ -945,6 +954,10 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                     }
                 }
                 _coolerOn = value;
+                if (value && CanSetCCDTemperature)
+                {
+                    CheckResult(RendaRix.Wrapper.SetTemperature(_dev, _setPointTemperature), "SetTemperature");
+                }
             }
         }
 
@@ -1245,8 +1258,8 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                     throw new InvalidOperationException("Call to LastExposureStartTime before the first image has been taken!");
                 }
 
-                // Local time, without fractional seconds.
-                var exposureStartString = _exposureStartTime.ToString("yyyy-MM-ddTHH:mm:ss");
+                // UTC, without fractional seconds.
+                var exposureStartString = _exposureStartTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
                 LogMessage(exposureStartString, nameof(LastExposureStartTime), LanvenoLogLevel.Information);
                 return exposureStartString;
             }
@@ -1490,11 +1503,13 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             }
             set
             {
-                // While the cooler flag is off the request is dropped silently. No connection,
-                // capability or range check runs, and _setPointTemperature keeps its old value.
+                // While the cooler flag is off the setpoint is only range-checked and stored; it is
+                // sent when the cooler is turned on.
                 if (!_coolerOn)
                 {
                     LogMessage($"Cooler is OFF, skip SetTemperature = {value}", nameof(SetCCDTemperature), LanvenoLogLevel.Information);
+                    CheckRange(nameof(SetCCDTemperature), -70, value, 70);
+                    _setPointTemperature = value;
                     return;
                 }
                 CheckConnected("set SetCCDTemperature", nameof(SetCCDTemperature));
@@ -1599,12 +1614,13 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             // LastExposureStartTime.
             _exposureStartTime = DateTime.Now;
             _exposureDuration = _lastExposureDuration = duration;
-            // ImageReady turns true when the task has taken the frame.
+            // ImageReady turns true when the task has taken the frame, unless it was aborted.
+            _discardFrame = false;
             Task.Factory.StartNew(() =>
             {
                 ExposeFrame(ft, exposureMs, setCameraState: true);
 
-                _imageReady = true;
+                _imageReady = !_discardFrame;
 
                 LogMessage("Finished", nameof(DoExposure), LanvenoLogLevel.Information);
             }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
@@ -1622,10 +1638,10 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             {
                 _cameraState = CameraStates.cameraReading;
             }
-            // The buffer and image array are reallocated only when the pixel count changes.
+            // The buffer and image array are reallocated when the pixel count or the shape changes.
             // Otherwise both are reused, so a new frame overwrites the previous one in place.
             var totalPixels = _cameraNumX * _cameraNumY;
-            if (_buffer == null || _buffer.Length != totalPixels)
+            if (_buffer == null || _buffer.Length != totalPixels || _finalImageArray.GetLength(0) != _cameraNumX || _finalImageArray.GetLength(1) != _cameraNumY)
             {
                 LogMessage("Allocating buffer", nameof(ExposeFrame), LanvenoLogLevel.Debug);
                 _buffer = new ushort[totalPixels];
@@ -1700,8 +1716,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                                 RendaRix.Wrapper.SetTDI(_dev, 0, 0);
                             }, MessageFailed);
 
-                            // This UTC stamp goes to _lastExposureStartTime. LastExposureStartTime
-                            // formats _exposureStartTime, which is local time.
+                            // This UTC stamp goes to _lastExposureStartTime.
                             _lastExposureStartTime = DateTime.UtcNow.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss", CultureInfo.InvariantCulture);
                             LogMessage("AcquisitionState.Exposure", nameof(ExposeFrame), LanvenoLogLevel.Information);
                             RendaRix.Wrapper.HandleError(RendaRix.Wrapper.ExposeFrame(_dev), false);
