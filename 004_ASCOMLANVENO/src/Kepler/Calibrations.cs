@@ -43,7 +43,7 @@ namespace ASCOM.LANVENO.Kepler
         MergeCalcItem(MergeCalcItem item) : base(item)
         {
             Scale = item.Scale;
-            // UseLED is not copied, so a clone always has it false.
+            UseLED = item.UseLED;
             IsManual = item.IsManual;
             // The lists are new, but the FrameStatistics entries are the same objects shared with
             // the source item.
