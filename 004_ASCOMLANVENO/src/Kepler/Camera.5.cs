@@ -384,9 +384,11 @@ namespace ASCOM.LANVENO.Kepler
                             var index = _cameraStartX;
                             while (xIndex < _cameraNumX)
                             {
-                                // The float is cast straight to ushort, with no clamping before
-                                // the cast.
-                                ptr[xIndex] = (ushort) image[index + yIndex * w];
+                                // The float is clamped to the ushort range before the cast.
+                                var temp = image[index + yIndex * w];
+                                if (temp < 0) temp = 0;
+                                if (temp > ushort.MaxValue) temp = ushort.MaxValue;
+                                ptr[xIndex] = (ushort) temp;
                                 xIndex++;
                                 index++;
                             }
