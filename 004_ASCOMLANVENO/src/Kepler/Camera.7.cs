@@ -55,10 +55,10 @@ namespace ASCOM.LANVENO.Kepler
                         // LineDarkLow = [2, 100] and a 10 s exposure give dark = 2*10 + 100 = 120.
                         var dark = line[0] * exposureDurationSec + line[1];
                         var darkH = lineH[0] * exposureDurationSec + lineH[1];
-                        // The high-gain dark is added to the scaled low-gain dark. With darkH = 60
-                        // and Scale = 4, offset = 60 + 4*120 = 540. The two darks are also
+                        // The scaled low-gain dark is subtracted from the high-gain dark. With darkH = 60
+                        // and Scale = 4, offset = 60 - 4*120 = -420. The two darks are also
                         // returned separately as black1 and black2.
-                        var offset = darkH + _mergeCalcItem.Scale * dark;
+                        var offset = darkH - _mergeCalcItem.Scale * dark;
                         return (_mergeCalcItem.Scale, offset, MergeThreshold, dark, darkH, true);
                     }
 

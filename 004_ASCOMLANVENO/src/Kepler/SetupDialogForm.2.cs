@@ -322,7 +322,7 @@ namespace ASCOM.LANVENO.Kepler
                         gainRatio = calcItem.Scale;
 
                         // do not take black sun into account
-                        offset = estHighLevel + calcItem.Scale * estLowLevel;
+                        offset = estHighLevel - calcItem.Scale * estLowLevel;
                         isMergeCalculated = true;
                     }
 

@@ -211,9 +211,9 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                         highAvgDark = highAvgLine[0] * exposureDurationSec + highAvgLine[1];
 
                         mergeScale = mergeCalcItem.Scale;
-                        // Scale 4, low dark 100 and high dark 120 give an offset of 120 + 4 * 100
-                        // = 520.
-                        nvOffset = highAvgDark + mergeCalcItem.Scale * lowAvgDark;
+                        // Scale 4, low dark 100 and high dark 120 give an offset of 120 - 4 * 100
+                        // = -280.
+                        nvOffset = highAvgDark - mergeCalcItem.Scale * lowAvgDark;
                         valid = true;
                     }
 

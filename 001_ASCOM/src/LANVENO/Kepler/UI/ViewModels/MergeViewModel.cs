@@ -180,8 +180,8 @@ public class MergeViewModel : TabViewModelBase
 					darkLow = lineDarkLow[0] * exposureDurationSec + lineDarkLow[1];
 					darkHigh = lineDarkHigh[0] * exposureDurationSec + lineDarkHigh[1];
 					ratio = mergeItem.Scale;
-					// E.g. darkHigh 101, Scale 16, darkLow 5 gives offset 181.
-					offset = darkHigh + mergeItem.Scale * darkLow;
+					// E.g. darkHigh 101, Scale 16, darkLow 5 gives offset 21.
+					offset = darkHigh - mergeItem.Scale * darkLow;
 					isValid = true;
 				}
 			}
