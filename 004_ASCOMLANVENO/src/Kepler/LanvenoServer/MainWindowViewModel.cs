@@ -593,7 +593,8 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
             // Already disconnected: the shutter and the tooltip are left untouched.
             if (!Connected) return;
 
-            ShutterOpen = false;
+            if (SetProperty(ref _shutterOpen, false, nameof(ShutterOpen)))
+                OnPropertyChanged(nameof(ShutterStateTooltip));
             Connected = false;
             UpdateCameraText();
         }
@@ -748,7 +749,7 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
             // Only disconnection changes the name. On connection the name is left until a position
             // arrives.
             if (!available)
-                CurrentWheelName = "none";
+                SetProperty(ref _currentWheelName, "none", nameof(CurrentWheelName));
 
             InvalidateCommands();
         }
