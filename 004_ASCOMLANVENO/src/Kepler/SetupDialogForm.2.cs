@@ -948,9 +948,7 @@ namespace ASCOM.LANVENO.Kepler
                 () =>
                 {
                     this.CurrentCamera.ForceTraining();
-                }, () => { }, false);
-
-            MessageBox.Show("Training is done!", "Information");
+                }, () => this.InvokeUi(() => MessageBox.Show("Training is done!", "Information")), false);
         }
 
         /// <summary>

@@ -63,19 +63,12 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
         private void ForceTrainingExecute()
         {
-            // The error callback is left empty because the parent already reports the error.
+            // The message is shown on the UI thread once training has run.
             ParentModel.InvokeOnCamera(() =>
             {
                 CurrentCamera.ForceTraining();
             },
-            () =>
-            {
-                // Nothing to do on error, as an error message will already have been produced.
-            });
-
-            // Shown even when training failed, since it comes after InvokeOnCamera whatever the
-            // result.
-            MessageBox.Show("Training is done!", "Information");
+            () => Ext.OnUiThread(() => MessageBox.Show("Training is done!", "Information")));
         }
         #endregion Methods
     }

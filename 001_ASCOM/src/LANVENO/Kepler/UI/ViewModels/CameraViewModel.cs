@@ -65,11 +65,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 {
                     CurrentCamera.ForceTraining();
                 },
-                () =>
-                {
-                });
-            // Shown after InvokeOnCamera returns; the second callback passed to it is empty.
-            System.Windows.MessageBox.Show("Training is done!", "Information");
+                () => Ext.OnUiThread(() => System.Windows.MessageBox.Show("Training is done!", "Information")));
         }
 
         #endregion
