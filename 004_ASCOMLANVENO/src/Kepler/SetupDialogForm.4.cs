@@ -869,7 +869,7 @@ namespace ASCOM.LANVENO.Kepler
             // After the loop ends for any reason, the shutter is closed and, for LED runs, the LED
             // is switched off and its duration cleared. A return before this point would leave the
             // LED on.
-            CurrentCamera.CameraState = CameraStates.cameraExposing;
+            CurrentCamera.CameraState = CameraStates.cameraIdle;
             CurrentCamera.OpenShutter(false, true);
             if (!useLed)
                 return;
