@@ -136,6 +136,7 @@ namespace ASCOM.LANVENO.Kepler
         {
             MergeTestResults = string.Empty;
             MergeTestFramesStats.Clear();
+            _mergeTestFrames.Clear();
         }
 
         /// <summary>
@@ -179,7 +180,7 @@ namespace ASCOM.LANVENO.Kepler
                 return;
             }
 
-            MergeTestFramesStats.Clear();
+            InvokeUi(() => MergeTestFramesStats.Clear());
 
             var ledMergeTest = MergeTestUseLED;
 
@@ -609,7 +610,7 @@ namespace ASCOM.LANVENO.Kepler
 
         /// <summary>
         /// Writes every frame, including unchecked ones, with no header row. The columns follow
-        /// AsCsv order, and numbers are formatted in the current culture. A write error is traced,
+        /// AsCsv order, and numbers are formatted in the invariant culture. A write error is traced,
         /// not shown to the user.
         /// </summary>
         private void MergeTestFramesExportResults_Click(object sender, EventArgs e)
@@ -640,7 +641,7 @@ namespace ASCOM.LANVENO.Kepler
 
             try
             {
-                File.WriteAllLines(save.FileName, _mergeTestFrames.Select(x => string.Join(",", x.AsCsv)));
+                File.WriteAllLines(save.FileName, _mergeTestFrames.Select(x => string.Join(",", x.AsCsv.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)))));
             }
             catch (Exception ex)
             {
