@@ -153,8 +153,11 @@ namespace ASCOM.LANVENO.Kepler.UI
                 }
                 var modesArray = modes.ToArray();
                 LogMessage("Current Modes table = " + string.Join(", ", modesArray.Select(x => x.ToString())), nameof(InitModes));
-                // The mode lists are appended to, never cleared. Running this again on the same
-                // instance would add the modes a second time.
+                // The mode lists are replaced only when the camera's modes differ, so running this
+                // again on the same instance neither repeats them nor resets the bound selection.
+                if (_modesList.SequenceEqual(modesArray)) return;
+                _modesList.Clear();
+                ModeNames.Clear();
                 _modesList.AddRange(modesArray);
                 ModeNames.AddRange(modesArray.Select(x => x.Name));
             }, nameof(InitModes), "Init modes");
