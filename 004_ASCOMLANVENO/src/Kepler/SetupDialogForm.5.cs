@@ -114,10 +114,10 @@ namespace ASCOM.LANVENO.Kepler
         // relied on to deliver the complete image after this.
         Thread.Sleep((Int32)(exposureTimeSec * 1000));
         ret = WrapperPro.GetVideoFrame(h, _buffer, (UInt32)_frameSize, 0);
-        // A short or failed read returns false before CaptureStop, so the capture is left started
-        // on this path.
+        // A short or failed read stops the capture and returns false.
         if (ret != _frameSize)
         {
+          WrapperPro.CaptureStop(h);
           return false;
         }
 

@@ -261,10 +261,11 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
         private bool AcquireMasterCommandCanExecute()
         {
-            // Bias falls through to false, so masters can only be acquired for dark or flat, and
-            // only on a connected HDR camera with at least one frame and a non-negative exposure.
+            // Masters can be acquired for bias, dark or flat, but only on a connected HDR camera
+            // with at least one frame and a non-negative exposure.
             switch (BiasDarkFlat)
             {
+                case BiasDarkFlatType.Bias:
                 case BiasDarkFlatType.Dark:
                 case BiasDarkFlatType.Flat:
                     if (CurrentCamera?.Connected == true && CurrentCamera.IsHDR && NumberOfFrames > 0)
@@ -415,12 +416,12 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
 
                     // Check statistics
                     var (avgLow, avgHigh, stdevLow, stdevHigh) = LanvenoProCameraViewModel.GetFrameStats(_lgBuffer, _hgBuffer, width, height);
-                    // A negative average is how a failed statistics call is signalled; the loop
-                    // stops, but the frames summed so far are still averaged and saved.
+                    // A negative average is how a failed statistics call is signalled; the run then
+                    // ends like a cancel, so no master is averaged or saved.
                     if (avgLow < 0.0)
                     {
                         MasterAcquisitionInfo = "Failed to get frame statistics";
-                        break;
+                        throw new OperationCanceledException();
                     }
 
                     LogMessage($"Acquisition {bdf} #{index+1}, exp={frameExposure:0.0}s, avgLow={avgLow}+/-{stdevLow}, avgHigh={avgHigh}+/-{stdevHigh}", nameof(AcquireMasterFrames));
@@ -440,8 +441,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 // Produce averaged final masters
                 if (numberOfFrames > 1)
                 {
-                    // Dividing by the requested count: after an early break, fewer frames were
-                    // summed, so the master comes out darker than a true average.
+                    // Every requested frame was summed, so the requested count is the divisor.
                     var invFrames = 1.0 / numberOfFrames;
                     for (var i = 0; i < _lgBuffer.Length; i++)
                     {
@@ -538,7 +538,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
             {
                 // Restores every setting saved before the run; each step is inside one Try, so one
                 // failing setter skips the rest.
-                camera.CameraState = cameraExposing;
+                camera.CameraState = cameraIdle;
                 camera.IsFileNameExact = false;
                 camera.ScaleX16 = oldScaleX16;
                 camera.StartX = startX;
@@ -691,7 +691,10 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                 // to 2100 ms; anything but a full frame counts as a failure.
                 error = WrapperPro.GetVideoFrame(handle, _buffer, (uint)_frameSize, (uint)(exposure * 1000.0 + 100.0));
                 if ( error != _frameSize)
+                {
+                    WrapperPro.CaptureStop(handle);
                     return false;
+                }
 
                 // Splits the raw frame into separate low-gain and high-gain pixel arrays.
                 WrapperPro.UnpackVideoFrame(CurrentCamera.MetaDataSize, _buffer, _lgBuffer, _hgBuffer, (uint)CurrentCamera.CameraXSize, (uint)CurrentCamera.CameraYSize, ParentModel.IsHDR);

@@ -943,6 +943,7 @@ namespace ASCOM.LANVENO.Kepler.UI.ViewModels
                  // A whole frame must be read. Any other byte count counts as a failed capture.
                  if (result != _frameSize)
                  {
+                     WrapperPro.CaptureStop(handle);
                      return false;
                  }
 
