@@ -70,9 +70,9 @@ namespace ASCOM.LANVENO
 
         private void Report(string message)
         {
-            // Invoke lets the worker thread update the label; a call made on the UI thread runs
-            // directly.
-            lblHomingState.Invoke(() => lblHomingState.Text = message);
+            // BeginInvoke lets the worker thread update the label without waiting for the UI
+            // thread.
+            lblHomingState.BeginInvoke(new Action(() => lblHomingState.Text = message));
         }
 
         protected override void OnClosing(CancelEventArgs e)

@@ -45,7 +45,7 @@ namespace ASCOM.LANVENO
 
         private void Report(string message)
         {
-            lblHomingState.Invoke(() => lblHomingState.Text = message);
+            lblHomingState.BeginInvoke(new Action(() => lblHomingState.Text = message));
         }
 
         protected override void OnClosing(CancelEventArgs e)

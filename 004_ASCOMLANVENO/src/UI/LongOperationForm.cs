@@ -65,9 +65,9 @@ namespace ASCOM.LANVENO.UI
 
         private void Report(string message)
         {
-            // Called from the worker, so the label is set through Invoke on its own thread. The
-            // worker waits until the UI thread has applied it.
-            lblHomingState.Invoke(new Func<string>(() =>  lblHomingState.Text = message));
+            // Called from the worker, so the label is set through BeginInvoke on its own thread. The
+            // worker does not wait for the UI thread to apply it.
+            lblHomingState.BeginInvoke(new Func<string>(() =>  lblHomingState.Text = message));
         }
 
         protected override void OnClosing (CancelEventArgs e)
