@@ -29,8 +29,12 @@ namespace ASCOM.LANVENO {
         [DllImport("shcore.dll", SetLastError = true)]
         public static extern int SetProcessDpiAwareness(PROCESS_DPI_AWARENESS awareness);
 
-        [DllImport("user32.dll", SetLastError = true)]
-        public static extern bool SetProcessDpiAwarenessContext(DPI_AWARENESS_CONTEXT dpiFlag);
+        [DllImport("user32.dll", SetLastError = true, EntryPoint = "SetProcessDpiAwarenessContext")]
+        private static extern bool SetProcessDpiAwarenessContextNative(System.IntPtr dpiFlag);
+
+        public static bool SetProcessDpiAwarenessContext(DPI_AWARENESS_CONTEXT dpiFlag) {
+            return SetProcessDpiAwarenessContextNative(new System.IntPtr((int)dpiFlag));
+        }
     }
 
 }

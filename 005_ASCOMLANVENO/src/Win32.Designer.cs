@@ -1,5 +1,6 @@
 namespace ASCOM.LANVENO
 {
+    using System;
     using System.Runtime.InteropServices;
 
     /// <summary>
@@ -23,8 +24,13 @@ namespace ASCOM.LANVENO
         [DllImport("shcore.dll", SetLastError = true)]
         public static extern int SetProcessDpiAwareness(PROCESS_DPI_AWARENESS awareness);
 
-        [DllImport("user32.dll", SetLastError = true)]
-        public static extern bool SetProcessDpiAwarenessContext(DPI_AWARENESS_CONTEXT dpiFlag);
+        [DllImport("user32.dll", SetLastError = true, EntryPoint = "SetProcessDpiAwarenessContext")]
+        private static extern bool SetProcessDpiAwarenessContextNative(IntPtr dpiFlag);
+
+        public static bool SetProcessDpiAwarenessContext(DPI_AWARENESS_CONTEXT dpiFlag)
+        {
+            return SetProcessDpiAwarenessContextNative(new IntPtr((int)dpiFlag));
+        }
 
         public enum DPI_AWARENESS_CONTEXT
         {
