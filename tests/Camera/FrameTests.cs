@@ -41,4 +41,42 @@ public class FrameTests
         Assert.Equal(3 * (10 + 99 * 4) + 12, low[99]);
         Assert.Equal(high[0], low[0]);
     }
+
+    // FTM frames: post-dummy rows are not copied into the image, and the row width follows the
+    // horizontal binning.
+    [Fact]
+    public void FtmUnscrambleSkipsDummyRowsAndFollowsHorizontalBinning()
+    {
+        ushort[] image;
+        var withDummyRows = new LanvenoProFrameMetadata { HorizontalPixels = 8, ImageStopRow = 3, PostDummyRows = 2, PixelOrderedImage = true };
+        Assert.True(WrapperPro.GetUnscrambledFtmImageData(Rows(6, 8), 0, out image, withDummyRows));
+        Assert.Equal(new ushort[] { 300, 307 }, new[] { image[24], image[31] });
+
+        var binned = new LanvenoProFrameMetadata { HorizontalPixels = 8, ImageStopRow = 3, HorizontalBinning = 2, PixelOrderedImage = true };
+        Assert.True(WrapperPro.GetUnscrambledFtmImageData(Rows(4, 4), 0, out image, binned));
+        Assert.Equal(new ushort[] { 0, 303 }, new[] { image[0], image[15] });
+    }
+
+    // A Cobalt frame shorter than its metadata says is refused, binned or not.
+    [Fact]
+    public void CobaltUnscrambleRefusesAShortFrame()
+    {
+        var metadata = new LanvenoProFrameMetadata { HorizontalPixels = 16, VerticalPixels = 16, ImageStopRow = 15, ImageStopColumn = 15 };
+        var area = new LanvenoRect(0, 0, 16, 16);
+        Assert.False(WrapperPro.GetUnscrambledCobaltImageData(new byte[10], 0, out _, out _, out _, metadata, area));
+        metadata.HorizontalBinning = metadata.VerticalBinning = 2;
+        Assert.False(WrapperPro.GetUnscrambledCobaltImageData(new byte[10], 0, out _, out _, out _, metadata, area));
+    }
+
+    // Rows of 16-bit pixels in host order, each pixel row * 100 + column.
+    static byte[] Rows(int rows, int columns)
+    {
+        var raw = new byte[rows * columns * 2];
+        for (var i = 0; i < rows * columns; i++)
+        {
+            raw[2 * i] = (byte)(i / columns * 100 + i % columns);
+            raw[2 * i + 1] = (byte)((i / columns * 100 + i % columns) >> 8);
+        }
+        return raw;
+    }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using ElvoLor;
 using Xunit;
 
 public class KeplerConsoleTests
@@ -52,5 +53,23 @@ public class KeplerConsoleTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    // The camera class the program runs on: closed and opened again it still works, and a binning
+    // set after the buffer was made is the one the frame is taken with.
+    [Fact]
+    public void ReopenedCameraTakesItsFrameAtTheNewBinning()
+    {
+        var camera = new LanvenoProCamera(0);
+        camera.Open(true);
+        camera.Close();
+        camera.Open(true);
+        var buffer = camera.CreateBuffer();
+        camera.BinX = 2;
+        camera.CaptureStart(1, buffer);
+        camera.GetVideoFrame(buffer);
+        camera.CaptureStop();
+        camera.Close();
+        Assert.Equal(2, new LanvenoProFrameMetadata(FPRODEVICETYPE.GSENSE4040, buffer.Data).HorizontalBinning);
     }
 }

@@ -37,4 +37,17 @@ public class MetadataTests
     {
         Assert.False(new LanvenoProFrameMetadata(FPRODEVICETYPE.GSENSE4040, new byte[10]).IsValid);
     }
+
+    // The parser reads back what GetByteArray writes: version 1's capture time, and in version 2
+    // the black levels (a negative one too), the GPS bit, the library version and the pixel size.
+    [Fact]
+    public void ParsesWhatGetByteArrayWrites()
+    {
+        var version1 = new LanvenoProFrameMetadata { MetadataVersion = 1, MetadataLength = 156, CaptureTime = 0x123456789A };
+        Assert.Equal(0x123456789A, new LanvenoProFrameMetadata(FPRODEVICETYPE.GSENSE4040, version1.GetByteArray()).CaptureTime);
+
+        var version2 = new LanvenoProFrameMetadata { BlackLevelAdjust = 0x010203, BlackLevelSun = -5, GPSLocked = false, LanvenoPilotVersion = "1.2.3", LibLanvenoProVersion = "4.5.6", HorizontalPixelSize = 55 };
+        var parsed = new LanvenoProFrameMetadata(FPRODEVICETYPE.GSENSE4040, version2.GetByteArray());
+        Assert.Equal((0x010203, -5, false, "4.5.6", 55), ((int)parsed.BlackLevelAdjust, (int)parsed.BlackLevelSun, parsed.GPSLocked, parsed.LibLanvenoProVersion, (int)parsed.HorizontalPixelSize));
+    }
 }

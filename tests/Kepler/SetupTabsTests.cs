@@ -7,7 +7,8 @@ using Xunit;
 public class SetupTabsTests : KeplerTest
 {
     // Defaults of the model; BDF masters added to and removed from the master list; a merge
-    // calculation kept in the calibrations. The next connect reads back what they stored.
+    // calculation kept in the calibrations, whose offset takes the scaled low-gain dark from the
+    // high-gain one. The next connect reads back what they stored.
     [Fact]
     public void TabsWorkThroughTheDriverAndKeepTheirResults()
     {
@@ -20,11 +21,12 @@ public class SetupTabsTests : KeplerTest
         camera.BdfMasterFiles.RemoveAt(0);
         camera.WriteMastersInfo();
         Calibrations.AddOrReplace(camera.Calibrations.MergeCalcItems,
-            new MergeCalcItem { Temperature = 20, LowGainIndex = 14, HighGainIndex = 57, Scale = 5.5 });
+            new MergeCalcItem { Temperature = 20, LowGainIndex = 14, HighGainIndex = 57, Scale = 5.5, LineDarkLow = new[] { 0d, 120 }, LineDarkHigh = new[] { 0d, 60 } });
 
         camera.Connected = false;
         camera.Connected = true;
         Assert.Equal(new[] { "flat-low.fits" }, camera.BdfMasterFiles.Select(x => x.MasterLow));
-        Assert.Equal(5.5, camera.GetMergeScales(1, MergeCoefficientsType.UseAscomCalibration).scale);
+        var (scale, offset, _, _, _, _) = camera.GetMergeScales(1, MergeCoefficientsType.UseAscomCalibration);
+        Assert.Equal((5.5, 60 - 5.5 * 120), (scale, offset));
     }
 }

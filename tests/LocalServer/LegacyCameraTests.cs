@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using ASCOM;
 using ASCOM.LANVENO.Camera.LocalServer.Legacy;
 using Xunit;
@@ -9,7 +10,7 @@ using Xunit;
 public class LegacyCameraTests : LocalServerTest
 {
     // The host's job: light and dark frames on a binned subframe, whose rows the camera reads as
-    // the area and binning ask.
+    // the area and binning ask; a subframe of the same size turned on its side gets its own shape.
     [Fact]
     public void TakesLightAndDarkFramesOnABinnedSubframe()
     {
@@ -27,10 +28,14 @@ public class LegacyCameraTests : LocalServerTest
             camera.NumY = 100;
             var light = (int[,]) Expose(camera, 0.2).Clone();
             var dark = Expose(camera, 0.2, false);
+            camera.NumX = 100;
+            camera.NumY = 200;
+            var swapped = Expose(camera, 0.2);
             camera.Connected = false;
             camera.Dispose();
 
             Assert.Equal((200, 100), (light.GetLength(0), light.GetLength(1)));
+            Assert.Equal((100, 200), (swapped.GetLength(0), swapped.GetLength(1)));
             Assert.All(dark.Cast<int>(), v => Assert.InRange(v, 985, 1015));
             Assert.InRange(light.Cast<int>().Average(), 1250, 1450);
             Assert.True(Enumerable.Range(0, 100).Average(y => light[199, y]) > Enumerable.Range(0, 100).Average(y => light[0, y]) + 20);
@@ -67,6 +72,25 @@ public class LegacyCameraTests : LocalServerTest
             var camera = new LegacyCamera { Connected = true };
             camera.NumX = 2000;
             Assert.Throws<InvalidValueException>(() => camera.StartExposure(0.1, true));
+            camera.Connected = false;
+            camera.Dispose();
+        });
+    }
+
+    // An aborted exposure leaves no image ready.
+    [Fact]
+    public void AbortedExposureLeavesNoImage()
+    {
+        AsClient(() =>
+        {
+            var camera = new LegacyCamera { Connected = true };
+            camera.NumX = 64;
+            camera.NumY = 32;
+            camera.StartExposure(1.0, true);
+            Thread.Sleep(300);
+            camera.AbortExposure();
+            Thread.Sleep(2500);
+            Assert.False(camera.ImageReady);
             camera.Connected = false;
             camera.Dispose();
         });
