@@ -1599,7 +1599,7 @@ namespace ElvoLor
 
             // Start offset of the first image pixel. The sum is divided by the binning as a whole.
             // It is converted from pixels to bytes, 2 per pixel, for the byte offset below.
-            Int32 startCurrentIndexForLine = 2 * ((frameMetaData.PreDummyRows * numColsInDataBufferTotal + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning);
+            Int32 startCurrentIndexForLine = SizeOfUShort * ((frameMetaData.PreDummyRows * numColsInDataBufferTotal + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning);
 
             Byte[] lowGainArrayTemp = rawData;
 

@@ -1952,7 +1952,7 @@ namespace ElvoLor
             int dataBytes = imagePixelsPerRow * 2 * imageRows;
             int targetOffset = 0;
             int copyBytes = imagePixelsPerRow * 2;
-            int sourceOffset = 2 * ((frameMetaData.PreDummyRows * rowPixels + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning);
+            int sourceOffset = SizeOfUShort * ((frameMetaData.PreDummyRows * rowPixels + frameMetaData.PreDummyPixelsPerRow) / frameMetaData.HorizontalBinning);
             byte[] source = rawData;
             dummyPixelArray = new ushort[dataBytes / 2];
             // A pixel-ordered image is read from rawData offset by currentIndex. Otherwise the
