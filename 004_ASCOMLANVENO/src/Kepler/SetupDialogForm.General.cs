@@ -146,8 +146,8 @@ namespace ASCOM.LANVENO.Kepler
                 // camera server
                 if (!isDc230)
                 {
-                    this.AutoStartVelneVikerver = this.CurrentCamera.StartCamServerOnCameraConnected;
-                    this.LogMessage($"StartCamServerOnCameraConnected = {this.AutoStartVelneVikerver}");
+                    this.AutoStartCamServer = this.CurrentCamera.StartCamServerOnCameraConnected;
+                    this.LogMessage($"StartCamServerOnCameraConnected = {this.AutoStartCamServer}");
                 }
 
                 // radio buttons
@@ -380,7 +380,7 @@ namespace ASCOM.LANVENO.Kepler
             Try(() =>
               {
                   this.CurrentCamera.IsLogEnabled = this.EnableTrace;
-                  this.CurrentCamera.StartCamServerOnCameraConnected = this.AutoStartVelneVikerver;
+                  this.CurrentCamera.StartCamServerOnCameraConnected = this.AutoStartCamServer;
               }, "OnOk_Click", "Log Enable");
 
             Try(() =>

@@ -66,7 +66,7 @@ namespace ASCOM.LANVENO.Kepler
         private uint _mergeThreshold;
         private bool _mergeCalcUseLED;
         private bool _acquiringFrames;
-        private bool _autoStartVelneVikerver;
+        private bool _autoStartCamServer;
         private bool _scaleChannelX16;
         private FPRODEVICEINFO _selectedDevice;
         private bool _oldScaleX16;
@@ -299,10 +299,10 @@ namespace ASCOM.LANVENO.Kepler
             set { this.SetProperty(ref _enableTrace, value); }
         }
 
-        public bool AutoStartVelneVikerver
+        public bool AutoStartCamServer
         {
-            get { return _autoStartVelneVikerver; }
-            set { this.SetProperty(ref _autoStartVelneVikerver, value); }
+            get { return _autoStartCamServer; }
+            set { this.SetProperty(ref _autoStartCamServer, value); }
         }
 
         public bool ScaleChannelX16
@@ -654,7 +654,7 @@ namespace ASCOM.LANVENO.Kepler
             {
                 if (!isCobalt)
                 {
-                    this.BindProperty(chkAutoStartCamServer, x => x.Checked, () => AutoStartVelneVikerver);
+                    this.BindProperty(chkAutoStartCamServer, x => x.Checked, () => AutoStartCamServer);
                     this.BindProperty(chkScaleChannelX16, x => x.Checked, () => ScaleChannelX16);
                     this.BindProperty(chkFrameNumFrames, x => x.Checked, () => UseNFrames);
                     this.BindProperty(txtBoxFrameNumFrames, x => x.Text, () => NumberOfFramesToAccumulate);

@@ -54,7 +54,7 @@ namespace ASCOM.LANVENO.Kepler.UI
             set => SetProperty(ref _deviceType, value);
         }
         private string _currentTemperature;
-        private bool _autoStartVelneVikerver;
+        private bool _autoStartCamServer;
         private bool _isSaveFitsAsFloat;
 
         public bool IsSaveAsRaw
@@ -93,10 +93,10 @@ namespace ASCOM.LANVENO.Kepler.UI
             set => SetProperty(ref _currentTemperature, value);
         }
 
-        public bool AutoStartVelneVikerver
+        public bool AutoStartCamServer
         {
-            get => _autoStartVelneVikerver;
-            set => SetProperty(ref _autoStartVelneVikerver, value);
+            get => _autoStartCamServer;
+            set => SetProperty(ref _autoStartCamServer, value);
         }
         protected LanvenoCameraViewModelBase(Window view, TCamera camera) : base(view, camera)
         {
@@ -105,8 +105,8 @@ namespace ASCOM.LANVENO.Kepler.UI
             Modes = new ReadOnlyObservableCollection<SenseMode>(_modesList);
             ModeNames = new ObservableCollection<string>();
 
-            AutoStartVelneVikerver = CurrentCamera.StartCamServerOnCameraConnected;
-            LogMessage($"StartCamServerOnCameraConnected = {AutoStartVelneVikerver}", ".ctor");
+            AutoStartCamServer = CurrentCamera.StartCamServerOnCameraConnected;
+            LogMessage($"StartCamServerOnCameraConnected = {AutoStartCamServer}", ".ctor");
 
             LaunchCameraServerCommand = new RelayCommand(LaunchCameraServerCanExecute, LaunchCameraServerExecute);
 
@@ -187,7 +187,7 @@ namespace ASCOM.LANVENO.Kepler.UI
             UpdateToCamera();
             Prelude.Try(() =>
             {
-                CurrentCamera.StartCamServerOnCameraConnected = AutoStartVelneVikerver;
+                CurrentCamera.StartCamServerOnCameraConnected = AutoStartCamServer;
             }, nameof(OnOkCommand), "Log Enable");
             base.OnOkCommand();
         }
@@ -343,7 +343,7 @@ namespace ASCOM.LANVENO.Kepler.UI
                 IsSaveFitsAsFloat = CurrentCamera.IsSaveFitsAsFloat;
                 FileSaveName = CurrentCamera.FileSaveName;
                 ModeIndex = CurrentCamera.ModeIndex;
-                AutoStartVelneVikerver = CurrentCamera.StartCamServerOnCameraConnected;
+                AutoStartCamServer = CurrentCamera.StartCamServerOnCameraConnected;
             }
             base.UpdateFromCamera();
         }
@@ -358,7 +358,7 @@ namespace ASCOM.LANVENO.Kepler.UI
                 CurrentCamera.IsSaveFitsAsFloat = IsSaveFitsAsFloat;
                 CurrentCamera.FileSaveName = FileSaveName;
                 CurrentCamera.ModeIndex = ModeIndex;
-                CurrentCamera.StartCamServerOnCameraConnected = AutoStartVelneVikerver;
+                CurrentCamera.StartCamServerOnCameraConnected = AutoStartCamServer;
             }
             base.UpdateToCamera();
         }

@@ -40,7 +40,7 @@ namespace ASCOM.LANVENO.Kepler.UI
         private string _fileSaveName = null!;
         private FPRODEVICETYPE _deviceType;
         private string _currentTemperature = null!;
-        private bool _autoStartVelneVikerver;
+        private bool _autoStartCamServer;
         private bool _isSaveFitsAsFloat;
 
         private bool _isConnecting;
@@ -111,10 +111,10 @@ namespace ASCOM.LANVENO.Kepler.UI
             set => SetProperty(ref _currentTemperature, value);
         }
 
-        public bool AutoStartVelneVikerver
+        public bool AutoStartCamServer
         {
-            get => _autoStartVelneVikerver;
-            set => SetProperty(ref _autoStartVelneVikerver, value);
+            get => _autoStartCamServer;
+            set => SetProperty(ref _autoStartCamServer, value);
         }
 
         public bool IsConnecting
@@ -149,8 +149,8 @@ namespace ASCOM.LANVENO.Kepler.UI
             Devices = new(_devicesList);
             Modes = new(_modesList);
             ModeNames = [];
-            AutoStartVelneVikerver = CurrentCamera.StartCamServerOnCameraConnected;
-            LogMessage($"{nameof(CurrentCamera.StartCamServerOnCameraConnected)} = {AutoStartVelneVikerver}");
+            AutoStartCamServer = CurrentCamera.StartCamServerOnCameraConnected;
+            LogMessage($"{nameof(CurrentCamera.StartCamServerOnCameraConnected)} = {AutoStartCamServer}");
             LaunchCameraServerCommand = new RelayCommand(LaunchCameraServerCanExecute, LaunchCameraServerExecute);
             // Elapsed fires every 5000 ms on a thread-pool thread, not on the UI thread.
             _temperatureStatusTimer = new()
@@ -434,7 +434,7 @@ namespace ASCOM.LANVENO.Kepler.UI
                 IsSaveFitsAsFloat       = CurrentCamera.IsSaveFitsAsFloat;
                 FileSaveName            = CurrentCamera.FileSaveName;
                 ModeIndex               = CurrentCamera.ModeIndex;
-                AutoStartVelneVikerver = CurrentCamera.StartCamServerOnCameraConnected;
+                AutoStartCamServer = CurrentCamera.StartCamServerOnCameraConnected;
             }
 
             base.UpdateFromCamera();
