@@ -1690,7 +1690,7 @@ namespace ASCOM.LANVENO
                     }
                     case AcquisitionState.Exposing:
                     {
-                        VelneViktatus devStatus = default(VelneViktatus);
+                        DeviceStatus devStatus = default(DeviceStatus);
                         int timeLeft = 0;
                         if ((LanvenoLibrary.GetDeviceStatus(_dev, ref devStatus) < 0) ||
                             (LanvenoLibrary.GetExposureStatus(_dev, ref timeLeft) < 0))
@@ -1703,10 +1703,10 @@ namespace ASCOM.LANVENO
 
                         // An error status also counts as done, so a faulted camera still leaves
                         // the polling loop once timeLeft reaches zero instead of spinning forever.
-                        bool expDone = (devStatus == VelneViktatus.LanvenoDevStatExposureComplete) || (devStatus == VelneViktatus.LanvenoDevStatError);
+                        bool expDone = (devStatus == DeviceStatus.LanvenoDevStatExposureComplete) || (devStatus == DeviceStatus.LanvenoDevStatError);
 
                         // Data-available alone also ends polling, but not in the error state.
-                        if ((expDone && (timeLeft == 0)) || ((devStatus != VelneViktatus.LanvenoDevStatError) && ((devStatus & VelneViktatus.LanvenoDevStatDataAvailable) != 0)))
+                        if ((expDone && (timeLeft == 0)) || ((devStatus != DeviceStatus.LanvenoDevStatError) && ((devStatus & DeviceStatus.LanvenoDevStatDataAvailable) != 0)))
                         {
                             nextState = AcquisitionState.Download;
                             if ((numRbiFlushes == 0) && UseRbi && (RbiFlushes > 0))

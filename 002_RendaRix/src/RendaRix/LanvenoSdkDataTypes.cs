@@ -65,7 +65,7 @@ namespace RendaRix
     /// Denotes the status of the device driver.
     /// </summary>
     [Flags]
-    public enum VelneViktatus : uint
+    public enum DeviceStatus : uint
     {
 		/// <summary>
 		/// Denotes that the device is ready for a new exposure.

@@ -311,11 +311,11 @@ namespace RendaRix
         /// The raw status int is cast to the enum without validation, so bits the enum does not
         /// name are kept as they are. The enum is assigned even when the call fails.
         /// </summary>
-        public static int GetDeviceStatus(int dev, out VelneViktatus cameraStatus)
+        public static int GetDeviceStatus(int dev, out DeviceStatus cameraStatus)
         {
             int status;
             var n = Environment.Is64BitProcess ? Native64.LANVENOGetDeviceStatus(dev, out status) : Native32.LANVENOGetDeviceStatus(dev, out status);
-            cameraStatus = (VelneViktatus)status;
+            cameraStatus = (DeviceStatus)status;
             return n;
 
         }
@@ -324,7 +324,7 @@ namespace RendaRix
         /// Unlike the other methods, this overload returns the status flags in the first tuple
         /// element and the driver's error code in the second.
         /// </summary>
-        public static (int flagVelneViktatus, int) GetDeviceStatus(int dev){
+        public static (int statusFlags, int) GetDeviceStatus(int dev){
             int t;
             int status = Environment.Is64BitProcess ?
                 Native64.LANVENOGetDeviceStatus(dev, out t) :

@@ -1649,7 +1649,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                 _finalImageArray = new int[_cameraNumX, _cameraNumY];
             }
 
-            VelneViktatus deviceStatus = default;
+            DeviceStatus deviceStatus = default;
             var remainTime = 0;
             try
             {
@@ -1735,12 +1735,12 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                             }
                             else
                             {
-                                var imgReady = deviceStatus == VelneViktatus.Idle || deviceStatus == VelneViktatus.Unknown;
+                                var imgReady = deviceStatus == DeviceStatus.Idle || deviceStatus == DeviceStatus.Unknown;
                                 // A frame counts as finished when the status is Idle or Unknown
                                 // with no time remaining, or when any status other than Unknown
                                 // has its top bit set (the int.MinValue mask). Anything else keeps
                                 // polling.
-                                if ((imgReady && remainTime == 0) || deviceStatus != VelneViktatus.Unknown && ((int)deviceStatus & int.MinValue) != 0)
+                                if ((imgReady && remainTime == 0) || deviceStatus != DeviceStatus.Unknown && ((int)deviceStatus & int.MinValue) != 0)
                                 {
                                     state = AcquisitionState.Download;
                                     // rbiFlushes is 0 here with flushing configured only during
