@@ -2151,10 +2151,9 @@ namespace ElvoLor
             }
 
             double gainRatio = (Eyg1 * Exg0 - Exg1 * Eyg0) / denominator;
-            // Named lgMean but holding the fitted offset. It is passed on as the offset to the
-            // merge below.
-            double lgMean = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
-            double[] ret = { gainRatio, lgMean };
+            // The fitted offset is passed on as the offset to the merge below.
+            double fittedOffset = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
+            double[] ret = { gainRatio, fittedOffset };
             // When every pixel is in range, the high gain image is copied as is and no merge is
             // needed.
             if (count == sum_)
@@ -2164,7 +2163,7 @@ namespace ElvoLor
                 Array.Copy(hgBuf, finalBuf, count);
                 return ret;
             }
-            MergeFrames(finalBuf, hgBuf, width, height, overflow, gainRatio, lgMean);
+            MergeFrames(finalBuf, hgBuf, width, height, overflow, gainRatio, fittedOffset);
             return ret;
         }
 
@@ -2218,16 +2217,16 @@ namespace ElvoLor
             }
 
             double gainRatio = (Eyg1 * Exg0 - Exg1 * Eyg0) / denominator;
-            double lgMean = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
+            double fittedOffset = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
 
-            double[] ret = { gainRatio, lgMean };
+            double[] ret = { gainRatio, fittedOffset };
             if (pixelCount == sum_)
             {
                 Array.Copy(hgBuf, finalBuf, pixelCount);
                 return ret;
             }
 
-            MergeFrames(finalBuf, hgBuf, width, height, overflow, gainRatio, lgMean);
+            MergeFrames(finalBuf, hgBuf, width, height, overflow, gainRatio, fittedOffset);
             return ret;
         }
 
@@ -2281,16 +2280,16 @@ namespace ElvoLor
             }
 
             double gainRatio = (Eyg1 * Exg0 - Exg1 * Eyg0) / denominator;
-            double lgMean = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
+            double fittedOffset = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
 
-            double[] ret = { gainRatio, lgMean };
+            double[] ret = { gainRatio, fittedOffset };
             if (pixelCount == sum_)
             {
                 Array.Copy(hgBuf, finalBuf, pixelCount);
                 return ret;
             }
 
-            MergeFrames(finalBuf, hgBuf, overflowMask, width, height, gainRatio, lgMean);
+            MergeFrames(finalBuf, hgBuf, overflowMask, width, height, gainRatio, fittedOffset);
             return ret;
         }
 
@@ -2345,17 +2344,17 @@ namespace ElvoLor
             }
 
             double gainRatio = (Eyg1 * Exg0 - Exg1 * Eyg0) / denominator;
-            double lgMean = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
+            double fittedOffset = (Eyg0 * Exg0 - Eyg1 * Exxgg) / denominator;
             // When every pixel is in range, the HDR image replaces finalBuf directly.
             if (count == sum_)
             {
                 Array.Copy(hdrBuf, finalBuf, count);
-                return new double[] { gainRatio, lgMean };
+                return new double[] { gainRatio, fittedOffset };
             }
 
 
-            MergeFrames(finalBuf, hdrBuf, width, height, overflow, gainRatio, lgMean);
-            return new double[] { gainRatio, lgMean };
+            MergeFrames(finalBuf, hdrBuf, width, height, overflow, gainRatio, fittedOffset);
+            return new double[] { gainRatio, fittedOffset };
         }
 
         /// <summary>

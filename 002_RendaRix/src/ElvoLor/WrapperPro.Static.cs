@@ -225,12 +225,12 @@ namespace ElvoLor
             // 1025.
             int halfImageRows = (int)Math.Ceiling((double)(frameMetaData.VerticalPixels) / 2.0);
 
-            // Despite the name, this is the count of non-dummy columns in a line. It is used to
-            // find where the post-dummy columns start.
-            int numRowsInDataBufferTotalTemp = frameMetaData.HorizontalPixels - (frameMetaData.PreDummyPixelsPerRow + frameMetaData.PostDummyPixelsPerRow);
+            // The count of non-dummy columns in a line, used to find where the post-dummy columns
+            // start.
+            int nonDummyColsPerLine = frameMetaData.HorizontalPixels - (frameMetaData.PreDummyPixelsPerRow + frameMetaData.PostDummyPixelsPerRow);
             // Source stride in pixels. Every row of the unscrambled buffer is a full
             // HorizontalPixels wide.
-            int numRowsInDataBufferTotal = frameMetaData.HorizontalPixels;
+            int rowStridePixels = frameMetaData.HorizontalPixels;
             int preDummyRows = frameMetaData.PreDummyRows;
             int postDummyRows = frameMetaData.PostDummyRows;
             int preDummyPixels = frameMetaData.PreDummyPixelsPerRow;
@@ -252,7 +252,7 @@ namespace ElvoLor
             // Byte offsets inside a source row. The factor 2 is the size of a ushort, because
             // Buffer.BlockCopy counts bytes, not elements.
             int unscrambleRowOffset = (preDummyPixels + frameAreaX) * 2;
-            int unscrambleRowStartRightChannelOffset = (preDummyPixels + numRowsInDataBufferTotalTemp) * 2;
+            int unscrambleRowStartRightChannelOffset = (preDummyPixels + nonDummyColsPerLine) * 2;
             // The post-dummy block is placed right after the pre-dummy block plus the cropped
             // width in the output row, so dummy columns stay adjacent to the cropped image.
             int unscrambleRowEndRightChannelOffset = (preDummyPixels + frameAreaW) * 2;
@@ -263,7 +263,7 @@ namespace ElvoLor
             {
                 for (int i = 0; i < preDummyRows; i++)
                 {
-                    int rowInDataBufferByteOffset = i * numRowsInDataBufferTotal * 2;
+                    int rowInDataBufferByteOffset = i * rowStridePixels * 2;
                     int rowInOutDataBufferByteOffset = i * numColsTotal * 2;
 
                     if (keepDummyPixelsInRows)
@@ -320,7 +320,7 @@ namespace ElvoLor
 
             for (int i = frameBufferStartRow; i < stopRow; i++)
             {
-                int rowInDataBufferByteOffset = i * numRowsInDataBufferTotal * 2;
+                int rowInDataBufferByteOffset = i * rowStridePixels * 2;
                 int rowInOutDataBufferByteOffset = dataBufferStartRow * numColsTotal * 2;
 
                 if (keepDummyPixelsInRows)
@@ -353,7 +353,7 @@ namespace ElvoLor
 
                 for (int i = frameBufferStartRow; i < stopRow; i++)
                 {
-                    int rowInDataBufferByteOffset = i * numRowsInDataBufferTotal * 2;
+                    int rowInDataBufferByteOffset = i * rowStridePixels * 2;
                     int rowInOutDataBufferByteOffset = dataBufferStartRow * numColsTotal * 2;
 
                     if (keepDummyPixelsInRows)
@@ -515,13 +515,13 @@ namespace ElvoLor
         {
             const int dataPixelBitDepth16 = BITS_PER_PIXEL_16;
 
-            int numRowTotalHalf = frameMetaData.HorizontalPixels / 2;
+            int halfHorizontalPixels = frameMetaData.HorizontalPixels / 2;
             // Binned source stride. Each half line is rounded up after binning and then doubled.
             // For example, 2048 pixels with HorizontalBinning 3 give ceil(1024 / 3) × 2 = 684.
-            int numRowsInDataBufferTotalHalf = (((int)Math.Ceiling((double)(numRowTotalHalf) / frameMetaData.HorizontalBinning))) * 2;
+            int binnedRowStridePixels = (((int)Math.Ceiling((double)(halfHorizontalPixels) / frameMetaData.HorizontalBinning))) * 2;
 
             //below is the total rows in the raw data - not a whole lot of stuff goes on anyway
-            int numRowsInDataBufferTotalTemp = (int)(Math.Ceiling((double)Math.Ceiling((double)(frameMetaData.HorizontalPixels - (frameMetaData.PreDummyPixelsPerRow + frameMetaData.PostDummyPixelsPerRow)) / 2) / (double)(frameMetaData.HorizontalBinning))) * 2;
+            int nonDummyColsPerLine = (int)(Math.Ceiling((double)Math.Ceiling((double)(frameMetaData.HorizontalPixels - (frameMetaData.PreDummyPixelsPerRow + frameMetaData.PostDummyPixelsPerRow)) / 2) / (double)(frameMetaData.HorizontalBinning))) * 2;
 
             // Binned column in the source where the crop starts. Integer division drops any
             // remainder.
@@ -535,7 +535,7 @@ namespace ElvoLor
             {
                 if (targetImageArea.X + targetImageArea.W >= (frameMetaData.HorizontalPixels / 2)) // rows stradle the two channels (left)
                 {
-                    frameW = ((int)Math.Ceiling((double)(numRowTotalHalf - targetImageArea.X) / (double)frameMetaData.HorizontalBinning) + (int)Math.Ceiling((double)(targetImageArea.X + targetImageArea.W - (double)numRowTotalHalf) / (double)frameMetaData.HorizontalBinning));
+                    frameW = ((int)Math.Ceiling((double)(halfHorizontalPixels - targetImageArea.X) / (double)frameMetaData.HorizontalBinning) + (int)Math.Ceiling((double)(targetImageArea.X + targetImageArea.W - (double)halfHorizontalPixels) / (double)frameMetaData.HorizontalBinning));
                 }
                 else // rows in channel 1
                 {
@@ -569,9 +569,9 @@ namespace ElvoLor
 
                 for (int i = 0; i < numRowDummyPixelsAtTop; i++)
                 {
-                    Buffer.BlockCopy(lowGainDummyPixelArray, i * numRowsInDataBufferTotalHalf * 2, passedDummyPixelArray, i * numColsTotal * 2, preDummyPixels * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * numRowsInDataBufferTotalHalf + preDummyPixels + skipToXPos) * 2, passedDummyPixelArray, (i * numColsTotal + preDummyPixels) * 2, frameW * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * numRowsInDataBufferTotalHalf + preDummyPixels + numRowsInDataBufferTotalTemp) * 2, passedDummyPixelArray, (i * numColsTotal + preDummyPixels + frameW) * 2, postDummyPixels * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, i * binnedRowStridePixels * 2, passedDummyPixelArray, i * numColsTotal * 2, preDummyPixels * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * binnedRowStridePixels + preDummyPixels + skipToXPos) * 2, passedDummyPixelArray, (i * numColsTotal + preDummyPixels) * 2, frameW * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * binnedRowStridePixels + preDummyPixels + nonDummyColsPerLine) * 2, passedDummyPixelArray, (i * numColsTotal + preDummyPixels + frameW) * 2, postDummyPixels * 2);
                 }
 
                 int imageStartDataRow = numRowDummyPixelsAtTop;
@@ -580,9 +580,9 @@ namespace ElvoLor
 
                 for (int i = imageStartFrameRow; i < imageStopFrameRow; i++)
                 {
-                    Buffer.BlockCopy(lowGainDummyPixelArray, i * numRowsInDataBufferTotalHalf * 2, passedDummyPixelArray, imageStartDataRow * numColsTotal * 2, preDummyPixels * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * numRowsInDataBufferTotalHalf + preDummyPixels + skipToXPos) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels) * 2, frameW * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * numRowsInDataBufferTotalHalf + preDummyPixels + numRowsInDataBufferTotalTemp) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels + frameW) * 2, postDummyPixels * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, i * binnedRowStridePixels * 2, passedDummyPixelArray, imageStartDataRow * numColsTotal * 2, preDummyPixels * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * binnedRowStridePixels + preDummyPixels + skipToXPos) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels) * 2, frameW * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * binnedRowStridePixels + preDummyPixels + nonDummyColsPerLine) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels + frameW) * 2, postDummyPixels * 2);
                     imageStartDataRow++;
                 }
 
@@ -592,9 +592,9 @@ namespace ElvoLor
 
                 for (int i = imageStartFrameRow; i < imageStopFrameRow; i++)
                 {
-                    Buffer.BlockCopy(lowGainDummyPixelArray, i * numRowsInDataBufferTotalHalf * 2, passedDummyPixelArray, imageStartDataRow * numColsTotal * 2, preDummyPixels * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * numRowsInDataBufferTotalHalf + preDummyPixels + skipToXPos) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels) * 2, frameW * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * numRowsInDataBufferTotalHalf + preDummyPixels + numRowsInDataBufferTotalTemp) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels + frameW) * 2, postDummyPixels * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, i * binnedRowStridePixels * 2, passedDummyPixelArray, imageStartDataRow * numColsTotal * 2, preDummyPixels * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * binnedRowStridePixels + preDummyPixels + skipToXPos) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels) * 2, frameW * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (i * binnedRowStridePixels + preDummyPixels + nonDummyColsPerLine) * 2, passedDummyPixelArray, (imageStartDataRow * numColsTotal + preDummyPixels + frameW) * 2, postDummyPixels * 2);
                     imageStartDataRow++;
                 }
 
@@ -700,13 +700,13 @@ namespace ElvoLor
             const int dataPixelBitDepth16 = BITS_PER_PIXEL_16;
 
             // parameters
-            int numRowTotalHalf = frameMetaData.HorizontalPixels / 2;
-            // This is half the vertical pixel count, despite the name. It is used to test whether
-            // the vertical window straddles the middle.
-            int numRowHalf = frameMetaData.VerticalPixels / 2;
+            int halfHorizontalPixels = frameMetaData.HorizontalPixels / 2;
+            // Half the vertical pixel count, used to test whether the vertical window straddles the
+            // middle.
+            int halfVerticalPixels = frameMetaData.VerticalPixels / 2;
 
             // how wide is the "scrambled" data buffer
-            int numColsTotalHalf = (((int)Math.Ceiling((double)(numRowTotalHalf) / frameMetaData.HorizontalBinning))) * 2;
+            int numColsTotalHalf = (((int)Math.Ceiling((double)(halfHorizontalPixels) / frameMetaData.HorizontalBinning))) * 2;
             // Binned count of non-dummy columns. The non-dummy width is halved and rounded up,
             // binned and rounded up, then doubled. For example, 2000 with binning 2 gives
             // ceil(1000 / 2) × 2 = 1000.
@@ -724,11 +724,11 @@ namespace ElvoLor
             int endWidthPostChannelSplit;
             if (targetImageArea.X <= frameMetaData.HorizontalPixels / 2) // rows in channel1 (left)
             {
-                if (targetImageArea.X + targetImageArea.W >= numRowTotalHalf) // rows stradle the two channels (left)
+                if (targetImageArea.X + targetImageArea.W >= halfHorizontalPixels) // rows stradle the two channels (left)
                 {
                     endWidthPreChannelSplit = (
-                        (int)Math.Ceiling((double)(numRowTotalHalf - targetImageArea.X) / frameMetaData.HorizontalBinning)
-                        + (int)Math.Ceiling((double)(targetImageArea.X + targetImageArea.W - numRowTotalHalf) / frameMetaData.HorizontalBinning)
+                        (int)Math.Ceiling((double)(halfHorizontalPixels - targetImageArea.X) / frameMetaData.HorizontalBinning)
+                        + (int)Math.Ceiling((double)(targetImageArea.X + targetImageArea.W - halfHorizontalPixels) / frameMetaData.HorizontalBinning)
                     );
                 }
                 else // rows in channel 1
@@ -750,11 +750,11 @@ namespace ElvoLor
             // 300, half = 1000, binning 2 give 50 + 100 = 150 rows.
             if (targetImageArea.Y <= frameMetaData.VerticalPixels / 2) // rows in channel1 (left)
             {
-                if (targetImageArea.Y + targetImageArea.H >= numRowHalf) // rows stradle the two channels (left)
+                if (targetImageArea.Y + targetImageArea.H >= halfVerticalPixels) // rows stradle the two channels (left)
                 {
                     endWidthPostChannelSplit = (
-                        (int)Math.Ceiling((double)(numRowHalf - targetImageArea.Y) / frameMetaData.VerticalBinning)
-                        + (int)Math.Ceiling((double)(targetImageArea.Y + targetImageArea.H - numRowHalf) / frameMetaData.VerticalBinning)
+                        (int)Math.Ceiling((double)(halfVerticalPixels - targetImageArea.Y) / frameMetaData.VerticalBinning)
+                        + (int)Math.Ceiling((double)(targetImageArea.Y + targetImageArea.H - halfVerticalPixels) / frameMetaData.VerticalBinning)
                     );
                 }
                 else // rows in channel 1
@@ -1088,7 +1088,7 @@ namespace ElvoLor
 
         /// <summary>
         /// Same unscramble as the unbinned version, but lines are the binned half-line width
-        /// doubled. Dummy rows are not added. The output array is numRowsPerChannel rows by
+        /// doubled. Dummy rows are not added. The output array is numRowsBothChannels rows by
         /// numColsTotalHalf columns.
         /// </summary>
         private static unsafe void GetStraightCobaltImageDataWithBinning(
@@ -1101,17 +1101,17 @@ namespace ElvoLor
             // pixel before rounding up.
             int numColsTotalHalf = (((int)Math.Ceiling((double)(frameMetaData.HorizontalPixels / 2) / (double)frameMetaData.HorizontalBinning))) * 2;
 
-            int numRowsPerChannel;
+            int numRowsBothChannels;
 
             // When the window lies wholly in one half, the per-channel rows are the binned window
             // height, doubled for both channels.
             if (frameMetaData.ImageStopRow + 1 < frameMetaData.VerticalPixels / 2) // channel 2
             {
-                numRowsPerChannel = (int)Math.Ceiling((double)(frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning) * 2;
+                numRowsBothChannels = (int)Math.Ceiling((double)(frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning) * 2;
             }
             else if (frameMetaData.ImageStartRow >= frameMetaData.VerticalPixels / 2) // rows in channel 1
             {
-                numRowsPerChannel = (int)Math.Ceiling((double)(frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning) * 2;
+                numRowsBothChannels = (int)Math.Ceiling((double)(frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning) * 2;
             }
             else
             {
@@ -1134,15 +1134,14 @@ namespace ElvoLor
                     rowsInTop = (int)Math.Ceiling((double)(frameMetaData.VerticalPixels / 2) - frameMetaData.ImageStartRow);
                 }
 
-                numRowsPerChannel = (int)Math.Ceiling((double)rowsInTop / frameMetaData.VerticalBinning) * 2;
+                numRowsBothChannels = (int)Math.Ceiling((double)rowsInTop / frameMetaData.VerticalBinning) * 2;
             }
 
-            // numRowsPerChannel already counts both channels, despite its name.
-            pixelArray = new ushort[numRowsPerChannel * numColsTotalHalf];
+            pixelArray = new ushort[numRowsBothChannels * numColsTotalHalf];
 
             try
             {
-                if (!RawDataHolds(rawData, (long)currentIndex, TwoChannelReadBytes(numRowsPerChannel / 2, numColsTotalHalf * 2, numColsTotalHalf, numColsTotalHalf)))
+                if (!RawDataHolds(rawData, (long)currentIndex, TwoChannelReadBytes(numRowsBothChannels / 2, numColsTotalHalf * 2, numColsTotalHalf, numColsTotalHalf)))
                 {
                     pixelArray = null;
                     return;
@@ -1155,7 +1154,7 @@ namespace ElvoLor
 
                     int lineWInBytes = numColsTotalHalf;
                     int lineWInUShorts = numColsTotalHalf * 2;
-                    int numLinesPerChannel = numRowsPerChannel / 2;
+                    int numLinesPerChannel = numRowsBothChannels / 2;
 
                     int dataBufferStartRow = 0;
                     int frameBufferStartRow = 0;
@@ -1165,7 +1164,7 @@ namespace ElvoLor
                         // handle the channels instead of having to start over
                         byte* top = (byte*)upArr + (dataBufferStartRow * lineWInUShorts);
                         byte* topFar = top + lineWInUShorts - 2;
-                        byte* bottom = (byte*)upArr + ((numRowsPerChannel - dataBufferStartRow - 1) * lineWInUShorts);
+                        byte* bottom = (byte*)upArr + ((numRowsBothChannels - dataBufferStartRow - 1) * lineWInUShorts);
                         byte* bottomFar = bottom + lineWInUShorts - 2;
 
                         byte* rawDataTop = rawDataArray + (frameBufferStartRow * lineWInUShorts);
