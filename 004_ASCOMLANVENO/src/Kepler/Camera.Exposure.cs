@@ -479,14 +479,14 @@ namespace ASCOM.LANVENO.Kepler
             // The device takes nanoseconds. For example, 2.5 s becomes 2,500,000,000.
             var exposure   = (long)(exposureTimeSec * 1e9);
             
-            var xxx        = DoIntegrateFrames ? Math.Max(1, FramesToIntegrate) : 1;
+            var frames     = DoIntegrateFrames ? Math.Max(1, FramesToIntegrate) : 1;
             var delay      = (double)FrameExposureDelay * 1e9;
 
-            if (xxx > 1)
+            if (frames > 1)
             {
                 // When frames are integrated, the total time is split evenly across them. For
                 // example, 10 s over 4 frames gives 2.5 s per frame.
-                exposure /= xxx;
+                exposure /= frames;
 
                 switch (DeviceType)
                 {
