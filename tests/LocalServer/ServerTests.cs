@@ -76,7 +76,7 @@ public class ServerTests : LocalServerTest
         Assert.True(server.Join(TimeSpan.FromSeconds(30)));
     }
 
-    // The Kepler camera served: 004's driver under the server's ProgId, counted down like the others
+    // The Kepler camera served: ASCOM.LANVENO's driver under the server's ProgId, counted down like the others
     // once released after a connect (its log methods, lent to Prelude, come back at Dispose).
     [Fact]
     public void ServesTheKeplerCameraUntilItIsReleased()

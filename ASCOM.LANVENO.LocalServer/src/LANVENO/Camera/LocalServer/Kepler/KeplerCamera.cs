@@ -6,7 +6,7 @@ using LANVENO.Server.Contracts;
 namespace ASCOM.LANVENO.Camera.LocalServer.Kepler
 {
     /// <summary>
-    /// The Kepler camera served by the local server: 004's Kepler driver under the server's ProgId,
+    /// The Kepler camera served by the local server: ASCOM.LANVENO's Kepler driver under the server's ProgId,
     /// counted as a served object from construction until the GC finalizes it.
     /// </summary>
     [ComVisible(true)]
