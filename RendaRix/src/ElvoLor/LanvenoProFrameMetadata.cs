@@ -1594,16 +1594,7 @@ namespace ElvoLor {
 
 				metaData[arrayIndex++] = (byte)NumberOfDataChannels;
 
-        // The byte starts with all bits set, and each false flag clears its own bit with an AND
-        // mask. Bits not covered by a flag stay 1.
-        metaData[arrayIndex] = 0xff;
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));
-        arrayIndex++;
+        metaData[arrayIndex++] = GetControlBlock2Byte();
 
         StoreValue(BaseTemperature, metaData, ref arrayIndex, BASE_TEMPERATURE_SIZE);
         StoreValue(FPGATemperature, metaData, ref arrayIndex, FPGA_TEMPERATURE_SIZE);
@@ -1700,14 +1691,7 @@ namespace ElvoLor {
 				#endregion Pre/Post dummy rows
 
 				metaData[arrayIndex++] = (byte)NumberOfDataChannels;
-        metaData[arrayIndex] = 0xff;
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));
-        arrayIndex++;
+        metaData[arrayIndex++] = GetControlBlock2Byte();
         StoreValue(BaseTemperature, metaData, ref arrayIndex, BASE_TEMPERATURE_SIZE);
         StoreValue(FPGATemperature, metaData, ref arrayIndex, FPGA_TEMPERATURE_SIZE);
 
@@ -1819,14 +1803,7 @@ namespace ElvoLor {
 				#endregion Pre/Post dummy rows
 
 				metaData[arrayIndex++] = (byte)NumberOfDataChannels;
-        metaData[arrayIndex] = 0xff;
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));
-        metaData[arrayIndex] = (byte)(metaData[arrayIndex] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));
-        arrayIndex++;
+        metaData[arrayIndex++] = GetControlBlock2Byte();
         StoreValue(BaseTemperature, metaData, ref arrayIndex, BASE_TEMPERATURE_SIZE);
         StoreValue(FPGATemperature, metaData, ref arrayIndex, FPGA_TEMPERATURE_SIZE);
         // This slot takes the two bytes that versions 1 and 2 use for
@@ -1903,6 +1880,20 @@ namespace ElvoLor {
     #endregion Public Convert and Get methods
 
     #region Private Array Manipulation Methods
+    /// <summary>
+    /// The control byte after the data channels. It starts with all bits set, and each false flag
+    /// clears its own bit with an AND mask. Bits not covered by a flag stay 1.
+    /// </summary>
+    private byte GetControlBlock2Byte() {
+      var value = (byte)0xff;
+      value = (byte)(value & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));
+      value = (byte)(value & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));
+      value = (byte)(value & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));
+      value = (byte)(value & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));
+      value = (byte)(value & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));
+      return (byte)(value & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));
+    }
+
     /// <summary>
     /// Writes value big-endian in 2, 4 or 8 bytes and advances arrayIndex. Any other size writes
     /// nothing and leaves the index unchanged. The Convert calls throw OverflowException for
