@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using ASCOM.LANVENO.Kepler;
 using LANVENO.Server.Contracts;
 using Xunit;
@@ -6,12 +7,14 @@ using Xunit;
 public class ExposureTests : KeplerTest
 {
     // The host's job: light and dark frames on a binned subframe, in the HDR mode's merged channel
-    // (the default), read through ImageArray and ImageArrayVariant.
+    // (the default), read through ImageArray and ImageArrayVariant. The pixel size stays the
+    // sensor's.
     [Fact]
     public void TakesLightAndDarkFramesOnABinnedSubframe()
     {
         var camera = Connect();
         Area(camera, 2, 100, 50, 64, 32);
+        Assert.Equal((9.0, 9.0), (camera.PixelSizeX, camera.PixelSizeY));
         var light = Expose(camera, 0.1);
         var dark = Expose(camera, 0.1, false);
 
@@ -21,6 +24,18 @@ public class ExposureTests : KeplerTest
         Assert.InRange(light[20, 0] - light[0, 0], 262, 266);
         Assert.InRange(light[0, 20] - light[0, 0], 262, 266);
         Assert.Equal(dark.Cast<int>(), ((object[,]) camera.ImageArrayVariant).Cast<int>());
+    }
+
+    // A stopped exposure skips its download, so the last frame is not shown as its image.
+    [Fact]
+    public void StoppedExposureLeavesNoImage()
+    {
+        var camera = Connect();
+        DarkValue(camera, 0.1);
+        camera.StartExposure(2, false);
+        Thread.Sleep(200);
+        camera.StopExposure();
+        Assert.False(camera.ImageReady);
     }
 
     // In an HDR mode the pass channel picks low gain, high gain (both x16) or their merge.

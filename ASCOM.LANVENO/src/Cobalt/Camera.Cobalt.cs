@@ -45,7 +45,7 @@ namespace ASCOM.LANVENO.Cobalt
 		/// </summary>
 		internal const string DriverDescription = "ASCOM Camera Driver for LANVENO Cobalt";
 
-		private readonly LanvenoCobaltProfile _profile;
+		private readonly LanvenoCobaltProfile _profile = new LanvenoCobaltProfile();
 
 		private bool _doIntegrateFrames;
 		private int _framesToIntegrate;
@@ -1411,9 +1411,9 @@ namespace ASCOM.LANVENO.Cobalt
 			}
 		}
 
-		public double PixelSizeX => PixelSize.W * BinX;
+		public double PixelSizeX => PixelSize.W;
 
-		public double PixelSizeY => PixelSize.H * BinY;
+		public double PixelSizeY => PixelSize.H;
 
 		public int StartX
 		{
@@ -2071,9 +2071,8 @@ namespace ASCOM.LANVENO.Cobalt
 					_cts?.Cancel();
 					_lastExposureDuration = (DateTime.Now - _exposureStartTime).TotalSeconds;
 					CameraState = CameraStates.cameraIdle;
-					// Unlike an abort, a stop marks the image as ready, even though the download
-					// was skipped.
-					_imageReady = true;
+					// Like an abort, a stop skips the download, so no image is ready.
+					_imageReady = false;
 					break;
 				default:
 					LogMessage("Not exposing");

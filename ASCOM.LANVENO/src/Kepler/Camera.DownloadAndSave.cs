@@ -67,7 +67,10 @@ namespace ASCOM.LANVENO.Kepler
             for (var i = 0; i < numFrames; i++)
             {
                 //perform wait for single frame to continue the polling later using native methods if possible
-                WaitForFrame((i + 1) * singleFrameExposureSec);
+                if (!WaitForFrame((i + 1) * singleFrameExposureSec))
+                {
+                    return false;
+                }
 
                 var t0 = sw.ElapsedMilliseconds;
                 var res = WrapperPro.GetVideoFrame(_dev, _buffer, _lastKnownBufferSize, 0);
@@ -729,8 +732,8 @@ namespace ASCOM.LANVENO.Kepler
             CheckCapability(CanStopExposure, nameof(StopExposure), false);
 
             LogMessage($"State {CameraState}");
-            // Every listed state, idle included, stops the capture and marks the image ready; any
-            // other state throws.
+            // Every listed state, idle included, stops the capture and drops the image, as the
+            // download is skipped; any other state throws.
             switch (CameraState)
             {
                 case CameraStates.cameraIdle:
@@ -745,7 +748,7 @@ namespace ASCOM.LANVENO.Kepler
                     _cts?.Cancel();
                     UpdateLastExposureDuration();
                     CameraState = CameraStates.cameraIdle;
-                    _imageReady = true;
+                    _imageReady = false;
                     break;
                 default:
                     LogMessage(@"Not exposing");

@@ -405,18 +405,19 @@ namespace ASCOM.LANVENO.Kepler
                 var binWidth  = _ccdWidth / (uint)_binX;
                 var binHeight = _unbinnedAcqAreaH / (uint)_binY;
                 {
-                    if (!Prelude.Try(() => numFrames <= 1 || IsCobalt
+                    var acquired = Prelude.Try(() => numFrames <= 1 || IsCobalt
                                          ? AcquireSingleFrame(binWidth, binHeight)
-                                         : AcquireAndStackFrames(numFrames, binWidth, binHeight), nameof(StartFrameExposure)))
+                                         : AcquireAndStackFrames(numFrames, binWidth, binHeight), nameof(StartFrameExposure));
+                    // The capture is stopped and the shutter restored whether or not a frame came.
+                    CheckResult(() => WrapperPro.CaptureStop(_dev), string.Empty);
+                    FinalizeShutter();
+                    if (!acquired)
                     {
                         return;
                     }
                 }
 
                 LogMessage($@"Done, acquire image time = {sw.ElapsedMilliseconds*MinExposureResolution:0.000} s", nameof(StartFrameExposure), LanvenoLogLevel.Verbose);
-                
-                CheckResult(() => WrapperPro.CaptureStop(_dev), string.Empty);
-                FinalizeShutter();
 
                 // This guard ensures that only one download runs per exposure.
                 if (_downloadingFrame)
@@ -589,7 +590,10 @@ namespace ASCOM.LANVENO.Kepler
         /// </summary>
         private bool AcquireSingleFrame(uint binWidth, uint binHeight)
         {
-            WaitForFrame(_exposureDurationSec);
+            if (!WaitForFrame(_exposureDurationSec))
+            {
+                return false;
+            }
 
             var size = WrapperPro.GetVideoFrame(_dev, _buffer, _lastKnownBufferSize, 0);
 

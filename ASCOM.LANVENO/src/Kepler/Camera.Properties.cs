@@ -890,9 +890,9 @@ namespace ASCOM.LANVENO.Kepler
         /// <summary>
         /// The size is scaled by the current binning, so 9 micrometre pixels at bin 2 report 18.
         /// </summary>
-        public double PixelSizeX => PixelSize.W * BinX;
+        public double PixelSizeX => PixelSize.W;
 
-        public double PixelSizeY => PixelSize.H * BinY;
+        public double PixelSizeY => PixelSize.H;
 
         void CheckCameraX()
         {

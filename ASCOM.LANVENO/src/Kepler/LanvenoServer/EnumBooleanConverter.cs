@@ -32,11 +32,14 @@ namespace ASCOM.LANVENO.Kepler.LanvenoServer
         /// <inheritdoc />
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            // Unchecking leaves the source unchanged; only the newly checked button writes its
+            // value.
+            if (value is bool b && !b)
+                return Binding.DoNothing;
+
             if (!(parameter is string parameterString))
                 return DependencyProperty.UnsetValue;
 
-            // The incoming value is ignored. Any pushed-back bool yields the enum member named by
-            // the parameter.
             return Enum.Parse(targetType, parameterString);
         }
     }
