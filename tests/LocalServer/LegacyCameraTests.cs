@@ -95,4 +95,20 @@ public class LegacyCameraTests : LocalServerTest
             camera.Dispose();
         });
     }
+
+    // Each camera keeps its own log: disposing one, twice, leaves another's log working.
+    [Fact]
+    public void DisposingOneCameraKeepsAnothersLog()
+    {
+        AsClient(() =>
+        {
+            var first = new LegacyCamera();
+            var second = new LegacyCamera();
+            first.Dispose();
+            first.Dispose();
+            second.IsLogEnabled = true;
+            Assert.True(second.IsLogEnabled);
+            second.Dispose();
+        });
+    }
 }

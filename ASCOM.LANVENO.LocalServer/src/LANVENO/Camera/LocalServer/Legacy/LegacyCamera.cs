@@ -85,7 +85,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
         internal static readonly List<string> ListName = new List<string>();
         private static readonly List<int> ListDomain = new List<int>();
 
-        internal static TraceLogger Log;
+        internal TraceLogger Log;
 
         private const double FullWell = 89000;
         private const double ElectronsADU = 1.5;
@@ -246,8 +246,6 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
 
         public LegacyCamera()
         {
-            // Log is static, so each new instance replaces the logger that all instances write
-            // through.
             Log = new TraceLogger("", "LANVENO");
 
             //Actions
@@ -405,12 +403,12 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
         }
 
         /// <summary>
-        /// The logger is disabled and the static field set to null, so later LogMessage and
-        /// LogError calls do nothing. _disposed stops Connected from changing state.
+        /// The logger is disabled and the field set to null, so later LogMessage and LogError
+        /// calls, and a second Dispose, do nothing. _disposed stops Connected from changing state.
         /// </summary>
         public void Dispose()
         {
-            Log.Enabled = false;
+            if (Log != null) Log.Enabled = false;
             Dispose(ref Log);
             _disposed = true;
         }
@@ -1731,6 +1729,7 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
                             {
                                 LogMessage("Either GetDeviceStatus or GetExposureStatus failed!", nameof(ExposeFrame), LanvenoLogLevel.Information);
                                 isGood = false;
+                                _discardFrame = true;
                                 state = AcquisitionState.Download;
                             }
                             else
@@ -1794,6 +1793,8 @@ namespace ASCOM.LANVENO.Camera.LocalServer.Legacy
             catch (Exception ex)
             {
                 LogError(ex);
+                // The frame was not taken, so it is not reported ready.
+                _discardFrame = true;
             }
 
             // Reached after success and after any logged exception, so the state is idle at the
