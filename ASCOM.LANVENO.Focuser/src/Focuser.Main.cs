@@ -684,9 +684,10 @@ namespace ASCOM.LANVENO
 			{
 				// Do the homing if required
 				LogMessage("Homing the focuser...", nameof(ConnectFocuser));
+				var homed = false;
 				try
 				{
-					new LongOperationForm<Focuser>((report, token) => Homing(report, Backlash, PosAfterHome, token), LogMessage)
+					new LongOperationForm<Focuser>((report, token) => { Homing(report, Backlash, PosAfterHome, token); homed = !token.IsCancellationRequested; }, LogMessage)
 						{ Text = "LANVENO Focuser Homing", MainText = "Please wait while the focuser homes...." }.ShowDialog();
 				}
 				catch (Exception ex)
@@ -694,8 +695,8 @@ namespace ASCOM.LANVENO
 					LogError(ex);
 				}
 
-				// Set even when the homing dialog threw, because the exception is only logged.
-				Homed = true;
+				// Only a homing that ran to its end, neither failing nor cancelled, homes the device.
+				Homed = homed;
 			}
 			else
 			{

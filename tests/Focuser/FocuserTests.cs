@@ -141,6 +141,27 @@ public class FocuserTests : IDisposable
         }
     }
 
+    // Closing the homing dialog cancels the homing, and the focuser, not homed, does not move out.
+    [Fact]
+    public void CancelledHomingProhibitsMovingOut()
+    {
+        SetProfile(("HomeMode", (int) HomeModes.FullExtentHalf));
+        void Handler(object sender, EventArgs e)
+        {
+            var form = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "LANVENO Focuser Homing");
+            if (form == null)
+                return;
+            Application.Idle -= Handler;
+            form.Close();
+        }
+        Application.Idle += Handler;
+        var focuser = Connect(20000);
+        while (focuser.IsMoving)
+            Thread.Sleep(50);
+        Assert.Equal("Focuser must be HOMED before it can be moved out", Assert.Throws<Exception>(() => focuser.Move(focuser.Position + 100)).Message);
+        Disconnect(focuser);
+    }
+
     [Fact]
     public void ReadsAndWritesItsProfileKeysWithTheirDefaults()
     {
