@@ -435,7 +435,7 @@ namespace FitsUtilities
 					Array.Copy(imgRow, 0, dataArr, 0, imgRow.Length);
 					for (int x = 0; x < imgRow.Length; x++)
 					{
-						img[destIndex + x] = (UInt16)(bscale * dataArr[x] - bzero);
+						img[destIndex + x] = (UInt16)(bscale * dataArr[x] + bzero);
 					}
 					destIndex += imgRow.Length;
 				}

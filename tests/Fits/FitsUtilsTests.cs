@@ -35,7 +35,8 @@ public class FitsUtilsTests : IDisposable
         Assert.Equal(new short[] { -5, 7, -32768, 32767, 0, 32767 }, FitsUtils.ReadAsInt16(_path));
     }
 
-    // The drivers save unsigned pixels shifted by BZERO.
+    // The drivers save unsigned pixels shifted by BZERO; a file with another BZERO reads back
+    // with it added too.
     [Fact]
     public void UnsignedPixelsKeepTheirValuesThroughBzero()
     {
@@ -44,6 +45,8 @@ public class FitsUtilsTests : IDisposable
         FitsUtils.Write(_path, (object)shifted, 3, 2, null, 1.0, Start, "Red", "1.2.3", "Normal", 1 << 15);
         Assert.Equal(pixels, FitsUtils.ReadAsUInt16(_path));
         Assert.Null(FitsUtils.ReadAsFloat(_path));
+        FitsUtils.Write(_path, (object)new short[] { 0, 5, 1000, 7, 8, 9 }, 3, 2, null, 1.0, Start, "Red", "1.2.3", "Normal", 100);
+        Assert.Equal(new ushort[] { 100, 105, 1100, 107, 108, 109 }, FitsUtils.ReadAsUInt16(_path));
     }
 
     [Fact]
