@@ -330,7 +330,7 @@ namespace ElvoLor
         public string wcSerialNumber;
         public UInt32 uiProductNameLength;
         public string wcProductName;
-        public Byte usUSBPid;
+        public UInt16 usUSBPid;
         public UInt32 uiMaxPixelWidth;
         public UInt32 uiMaxPixelHeight;
         public UInt32 uiPixelDepths;

@@ -34,12 +34,14 @@ namespace ElvoLor
                 Result<bool> r = GetCapabilities(dev, out CAMERACAP caps);
                 if (!r)
                 {
+                    Close(dev);
                     return new Result<ILanvenoCamera>(r.Message);
                 }
                 FPRODEVICETYPE type = (FPRODEVICETYPE)caps.DeviceType;
-                // Unmapped types return an error; the device opened above is not closed here.
+                // Unmapped types return an error and close the device opened above.
                 if (!Types.TryGetValue(type, out var t))
                 {
+                    Close(dev);
                     return new Result<ILanvenoCamera>($"No camera class for '{type}'");
                 }
                 // Reflection finds the constructor by argument types; a mismatch throws and ends

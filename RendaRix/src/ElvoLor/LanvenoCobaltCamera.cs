@@ -1,20 +1,27 @@
 namespace ElvoLor
 {
     /// <summary>
-    /// Cobalt models ignore device info and capabilities; Close is the base version, which only
-    /// clears the id without calling the driver.
+    /// Cobalt models take their image size from the capabilities, and Close closes the device.
     /// </summary>
     internal abstract class LanvenoCobaltCamera : LanvenoCameraBase
     {
         protected LanvenoCobaltCamera(int dev, FPRODEVICEINFO device, CAMERACAP caps)
-            : base(dev) { }
+            : base(dev)
+        {
+            Width = caps.MaxPixelImageWidth;
+            Height = caps.MaxPixelImageHeight;
+        }
+
+        public override Result<bool> Close()
+        {
+            int dev = DevId;
+            base.Close();
+            return dev < 0 || WrapperPro.Close(dev) < 0 ? new Result<bool>($"Disconnecting from device {dev} failed!") : new Result<bool>(true);
+        }
     }
 
     internal class LanvenoCobaltDC230_42 : LanvenoCobaltCamera
     {
-        /// <summary>
-        /// Sensor width and height are never set for Cobalt models, so both stay 0.
-        /// </summary>
         private static readonly LanvenoPixelSize CameraPixelSize = new LanvenoPixelSize(9.0, 9.0);
 
         public LanvenoCobaltDC230_42(int dev, FPRODEVICEINFO device, CAMERACAP caps)

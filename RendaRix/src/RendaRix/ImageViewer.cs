@@ -266,7 +266,8 @@ namespace RendaRix
 							buf1.CopyTo(frameBuffer, 0);
 						}
 						
-						UpdateBuffer(buf1, (int) width, (int) height);
+						// The bitmap is drawn on the UI thread, so it is also written there.
+						Invoke(new Action(() => UpdateBuffer(buf1, (int) width, (int) height)));
 
 						// A listener that throws is logged here, so it does not stop processing.
 						try
