@@ -888,7 +888,7 @@ namespace ASCOM.LANVENO.Kepler
         }
 
         /// <summary>
-        /// The size is scaled by the current binning, so 9 micrometre pixels at bin 2 report 18.
+        /// The sensor's own pixel size at any binning: 9 micrometre pixels report 9 at bin 2 too.
         /// </summary>
         public double PixelSizeX => PixelSize.W;
 
