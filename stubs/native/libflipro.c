@@ -547,7 +547,7 @@ int FPROFrame_GetVideoFrame(int h, uint8_t *buffer, uint32_t *size, uint32_t tim
 	}
 	c.sent++;
 	c.count++;
-	c.lit = (c.type == 0 || c.type == 3) && (!c.override || c.shutter); /* normal or light flash frame */
+	c.lit = c.override ? c.shutter : c.type == 0 || c.type == 3; /* the override's shutter, or the camera's own for normal and light flash frames */
 	temps();
 	metadata(buffer);
 	gl = gainvalue(c.gain[0]);

@@ -46,14 +46,15 @@ public class ConnectTests : KeplerTest
     }
 
     // Cooling: the temperature loop (every 5 s) reads the sensor moving toward the set point at
-    // 0.5 C a second, and the cooler power; cooler off sets 30 C, above ambient.
+    // 0.5 C a second, and the cooler power; a set point given before the cooler is on is sent when
+    // it comes on; cooler off sets 30 C, above ambient.
     [Fact]
     public void CoolsTowardTheSetPoint()
     {
         var camera = Connect();
         Assert.Equal(20, camera.CCDTemperature);
-        camera.CoolerOn = true;
         camera.SetCCDTemperature = -10;
+        camera.CoolerOn = true;
         var changed = new SemaphoreSlim(0);
         camera.TemperatureChanged += (_, _) => changed.Release();
         Assert.True(changed.Wait(7000));

@@ -7,7 +7,7 @@ public class ShutterAndActionTests : KeplerTest
 {
     // The host's job: with the ASCOM controlled shutter (the default) the camera opens it for
     // light frames by itself and SetShutter requests are skipped; with the override the shutter
-    // stays as SetShutter leaves it, for light frames too.
+    // stays as SetShutter leaves it, for light frames too, and is closed for a dark frame only.
     [Fact]
     public void ShutterFollowsTheFrameOrTheOverride()
     {
@@ -20,14 +20,16 @@ public class ShutterAndActionTests : KeplerTest
         Assert.False(Lit(camera));
         camera.Action("SetShutter", "open");
         Assert.True(Lit(camera));
+        Assert.False(Lit(camera, false));
+        Assert.True(Lit(camera));
     }
 
     // A light frame of 0.1 s at bin 4 in low gain, where the dark level is 189 (x16).
-    static bool Lit(ASCOM.LANVENO.Kepler.Camera camera)
+    static bool Lit(ASCOM.LANVENO.Kepler.Camera camera, bool light = true)
     {
         camera.FramePassChannel = FinalDataType.LDR;
         Area(camera, 4, 0, 0, 8, 4);
-        return Expose(camera, 0.1).Cast<int>().Max() > 189 * 16;
+        return Expose(camera, 0.1, light).Cast<int>().Max() > 189 * 16;
     }
 
     // A Set/Get pair of SupportedActions, the modes list, and an unknown verb.

@@ -1042,6 +1042,8 @@ namespace ASCOM.LANVENO.Cobalt
 				}
 
 				_coolerOn = value;
+				if (CanSetCCDTemperature && value)
+					SetCCDTemperature = _targetTemperature;
 			}
 		}
 
@@ -1491,11 +1493,13 @@ namespace ASCOM.LANVENO.Cobalt
 			}
 			set
 			{
-				// When the cooler is off or the device is disconnected, the request is dropped and
-				// the target is left unchanged.
+				// When the cooler is off the target is only range-checked and stored, and CoolerOn
+				// sends it; when the device is disconnected the request is dropped.
 				if (_coolerOn == false)
 				{
 					LogMessage($"Cooler is OFF, skip SetTemperature = {value}");
+					CheckRange(-60, value, 60, nameof(SetCCDTemperature));
+					_targetTemperature = value;
 				}
 				else
 				{

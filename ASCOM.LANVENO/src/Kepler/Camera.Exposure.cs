@@ -79,11 +79,13 @@ namespace ASCOM.LANVENO.Kepler
             get => _targetTemperature;
             set
             {
-                // While the cooler is off the request is dropped and the stored target stays
-                // unchanged.
+                // While the cooler is off the target is only range-checked and stored; CoolerOn
+                // sends it when the cooler is turned on.
                 if (!_coolerOn)
                 {
                     LogMessage($"Cooler is OFF, skip SetTemperature = {value}", nameof(SetCCDTemperature), LanvenoLogLevel.Error);
+                    CheckRange(-60, value, 60, nameof(SetCCDTemperature));
+                    _targetTemperature = value;
                     return;
                 }
                 LogMessage(ToRetString(value), nameof(SetCCDTemperature), LanvenoLogLevel.Debug);
@@ -279,7 +281,8 @@ namespace ASCOM.LANVENO.Kepler
                 return;
             }
 
-            OpenShutter(_shutterOpen, true);
+            // A dark or bias frame closes the manual shutter; FinalizeShutter opens it again.
+            OpenShutter(_shutterOpen && isLight, true);
             LogMessage($"{nameof(OpenShutter)}({_shutterOpen})", nameof(SetShutterState), LanvenoLogLevel.Verbose);
         }
 

@@ -524,6 +524,8 @@ namespace ASCOM.LANVENO.Kepler
                 }
 
                 _coolerOn = value;
+                if (CanSetCCDTemperature && value)
+                    SetCCDTemperature = _targetTemperature;
 
             }
         }
