@@ -570,7 +570,7 @@ namespace FitsUtilities
 						dict[key] = new FitsLongCard(key, cmt, lngVal);
 						Console.WriteLine($"key={key}, value={lngVal}, comment='{cmt}'");
 					}
-					else if (double.TryParse(val, out var lfVal))
+					else if (double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out var lfVal))
 					{
 						dict[key] = new FitsDoubleCard(key, cmt, lfVal);
 						Console.WriteLine($"key={key}, value={lfVal}, comment='{cmt}'");
@@ -699,7 +699,7 @@ namespace FitsUtilities
 				// added below.
 				SaveMetaData(frameMetaData, expStartTime, h);
 
-				h.AddValue(nameof(Constants.SIMPLE), "T", Comments.SIMPLE);
+				h.AddValue(nameof(Constants.SIMPLE), true, Comments.SIMPLE);
 				h.AddValue(nameof(Constants.BITPIX), bitPix, Comments.BITPIX);
 				h.AddValue(nameof(Constants.NAXIS), 2, Comments.NAXIS);
 				h.AddValue(Constants.AXIS_1, width, Comments.AXIS_1);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using ElvoLor;
 using FitsUtilities;
@@ -62,7 +63,7 @@ public class FitsUtilsTests : IDisposable
 
     // The header takes the subframe origin (column on X, row on Y) and the temperature in tenths
     // of a degree; a blank filter name makes a card without a value, and the cards after it read
-    // back too.
+    // back too, also where the decimal separator is a comma.
     [Fact]
     public void HeaderCardsFollowTheMetadataAndABlankFilter()
     {
@@ -73,5 +74,18 @@ public class FitsUtilsTests : IDisposable
         Assert.Equal(("-15.5", "-15.5"), (cards["CCD-TEMP"].ValueStr, cards["SENSTEMP"].ValueStr));
         Assert.Null(cards["FILTER"].ValueStr);
         Assert.True(cards.ContainsKey("DATE"));
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+        try
+        {
+            cards = FitsUtils.GetCards(_path);
+            Assert.Equal("-15,5", cards["CCD-TEMP"].ValueStr);
+            Assert.True(cards.ContainsKey("DATE"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
