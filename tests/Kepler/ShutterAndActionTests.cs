@@ -7,7 +7,7 @@ public class ShutterAndActionTests : KeplerTest
 {
     // The host's job: with the ASCOM controlled shutter (the default) the camera opens it for
     // light frames by itself and SetShutter requests are skipped; with the override the shutter
-    // stays as SetShutter leaves it, for light frames too, and is closed for a dark frame only.
+    // stays as SetShutter leaves it for light frames, while a dark frame closes it and reopens it.
     [Fact]
     public void ShutterFollowsTheFrameOrTheOverride()
     {
@@ -24,7 +24,8 @@ public class ShutterAndActionTests : KeplerTest
         Assert.True(Lit(camera));
     }
 
-    // A light frame of 0.1 s at bin 4 in low gain, where the dark level is 189 (x16).
+    // A frame of 0.1 s (light, or dark when asked) at bin 4 in low gain, where the dark level is
+    // 189 (x16).
     static bool Lit(ASCOM.LANVENO.Kepler.Camera camera, bool light = true)
     {
         camera.FramePassChannel = FinalDataType.LDR;
